@@ -1,0 +1,14 @@
+namespace LanmeTro.Downloader.Core;
+
+/// <summary>
+/// ملخص تحليل حركة الباندويث.
+/// </summary>
+public sealed record BandwidthAnalyticsSummary(
+    long BytesToday,
+    long BytesLast7Days,
+    long BytesLast30Days,
+    long BytesAllTime,
+    int TotalFiles,
+    int CompletedFiles,
+    int UnfinishedFiles,
+    IReadOnlyList<CategoryBandwidthStat> CategoryBreakdown);

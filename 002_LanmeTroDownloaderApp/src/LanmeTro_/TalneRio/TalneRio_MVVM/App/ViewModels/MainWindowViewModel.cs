@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using LanmeTro.Downloader.Core;
+using LanmeTro.Downloader.Data;
+using LanmeTro.Downloader.App.Helpers;
+using LanmeTro.Downloader.App.Resources;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace LanmeTro.Downloader.App.ViewModels;
+
+public sealed partial class MainWindowViewModel : ObservableObject
+{
+    public async Task RestoreBackupAsync()
+    {
+        if (_dialogs == null)
+            return;
+        var backupPath = _dialogs.PromptOpenBackupFile();
+        if (!string.IsNullOrWhiteSpace(backupPath) && File.Exists(backupPath))
+        {
+            try
+            {
+                var bundle = await ProfileBackupService.ImportBackupAsync(backupPath).ConfigureAwait(true);
+                ApplySettings(bundle.Settings);
+                await _settingsService.SaveAsync(Settings).ConfigureAwait(true);
+                ApplyThemeResources(Settings.DarkThemeEnabled);
+                foreach (var item in bundle.Categories)
+                {
+                    if (string.IsNullOrWhiteSpace(item))
+                        continue;
+                    await _repository.AddCategoryAsync(item, default).ConfigureAwait(true);
+                }
+                await RefreshCategoryTreeAsync().ConfigureAwait(true);
+
+                int count = 0;
+                int skipped = 0;
+                var snapped = new List<(Ef2TransferItem Item, Uri Uri)>();
+                foreach (var item in bundle.Transfers)
+                {
+                    if (!SecurityValidator.IsSafeHttpUri(item.Url, out var uri))
+                        continue;
+                    if (!(Items ?? new ObservableCollection<DownloadItemViewModel>()).Any((DownloadItemViewModel x) => _sameDest(x.Uri, uri)))
+                    {
+                        if (!SecurityValidator.IsEthicalAndAuthorizedUri(uri, out _))
+                            skipped++;
+                        else
+                            snapped.Add((item, uri));
+                    }
+                }
+                foreach (var item in snapped)
+                {
+                    var transfer = item.Item;
+                    var uri = item.Uri;
+
+                    await CreateQuickDownloadAsync(uri, null, null, "Main queue", false, null, transfer.Description).ConfigureAwait(true);
+                    count++;
+                }
+                if (skipped > 0)
+                {
+                    string text = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                    StatusText = "Restored profile backup (" + count + " transfer(s), " + text + ")";
+                }
+                else
+                {
+                    StatusText = "Restored profile backup (" + count + " new transfer(s)).";
+                }
+                _dialogs.ShowMessage(string.Format(LocalizationManager.Instance["BackupRestoreSuccess"], (object)count));
+            }
+            catch (Exception ex)
+            {
+                _dialogs.ShowMessage(ex.Message);
+            }
+        }
+    }
+
+    private async Task ImportEf2TransfersFromPathAsync(string? filePath)
+    {
+        if (!string.IsNullOrWhiteSpace(filePath) && File.Exists(filePath))
+        {
+            try
+            {
+                var content = await File.ReadAllTextAsync(filePath);
+                int count = 0;
+                if (filePath.EndsWith(".metalink", StringComparison.OrdinalIgnoreCase) || filePath.EndsWith(".meta4", StringComparison.OrdinalIgnoreCase))
+                {
+                    var entries = MetalinkParser.Parse(content);
+                    int skippedPolicy = 0;
+                    foreach (var entry in entries)
+                    {
+                        var allAllowed = entry.MirrorUris.Where(u => SecurityValidator.IsEthicalAndAuthorizedUri(u, out _)).ToList();
+                        if (allAllowed.Count == 0) { skippedPolicy++; continue; }
+
+                        var row = await CreateQuickDownloadAsync(
+                            allAllowed[0],
+                            null,
+                            entry.FileName,
+                            "Main queue",
+                            false,
+                            null,
+                            entry.Description ?? $"Metalink ({allAllowed.Count} mirror(s))").ConfigureAwait(true);
+
+                        if (row is not null)
+                        {
+                            row.MirrorUris = allAllowed.Skip(1).ToList();
+                            row.ExpectedHash = entry.ExpectedHashHex;
+                            count++;
+                        }
+                    }
+                    if (skippedPolicy > 0)
+                    {
+                        var resultStr = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skippedPolicy);
+                        StatusText = $"Imported {count} Metalink file(s) ({resultStr})";
+                        _dialogs?.ShowMessage(resultStr);
+                    }
+                    else
+                    {
+                        StatusText = $"Imported {count} Metalink file(s) with mirrors & checksums.";
+                    }
+                }
+                else
+                {
+                    var list = Ef2TransferListSerializer.Parse(content);
+                    var transfers = new List<(Ef2TransferItem Item, Uri Uri)>();
+                    int skipped = 0;
+                    foreach (var item in list)
+                    {
+                        if (!SecurityValidator.IsSafeHttpUri(item.Url, out var uri))
+                            continue;
+                        if (!SecurityValidator.IsEthicalAndAuthorizedUri(uri, out _))
+                            skipped++;
+                        else
+                            transfers.Add((item, uri));
+                    }
+                    foreach (var item in transfers)
+                    {
+                        var transfer = item.Item;
+                        var uri = item.Uri;
+                        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        if (!string.IsNullOrWhiteSpace(transfer.Referer))
+                            headers["Referer"] = transfer.Referer;
+                        if (!string.IsNullOrWhiteSpace(transfer.UserAgent))
+                            headers["User-Agent"] = transfer.UserAgent;
+                        var queued = await CreateQuickDownloadAsync(uri, null, null, "Main queue", false, headers.Count > 0 ? headers : null, transfer.Description).ConfigureAwait(true);
+                        if (queued is not null)
+                            count++;
+                    }
+                    if (skipped > 0)
+                    {
+                        string res = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                        StatusText = $"Imported {count} download(s) ({res})";
+                        _dialogs?.ShowMessage(res);
+                    }
+                    else
+                    {
+                        StatusText = $"Imported {count} download(s).";
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _dialogs?.ShowMessage(ex.Message);
+            }
+        }
+    }
+
+    private async Task MagnetizeTorrentFileAsync()
+    {
+        if (_dialogs == null)
+            return;
+        string? text = _dialogs.PromptOpenTorrentFile(LocalizationManager.Instance["MagnetizeTorrentFile"]);
+        if (!string.IsNullOrWhiteSpace(text))
+        {
+            if (!TorrentParser.TryBuildMagnetUriFromTorrentFile(text, out var magnet, out _, out var error))
+            {
+                _dialogs.ShowMessage(error ?? "Invalid .torrent file.");
+                return;
+            }
+
+            try
+            {
+                System.Windows.Clipboard.SetText(magnet);
+            }
+            catch
+            {
+            }
+            StatusText = "Magnet URI copied to clipboard ✓";
+            bool confirmStart = _dialogs.Confirm(string.Format(LocalizationManager.Instance["MagnetizeStartPrompt"], (object)magnet));
+            if (confirmStart)
+                await AddAddressInteractiveAsync(magnet, "", "", false).ConfigureAwait(true);
+        }
+    }
+
+    private async Task GrabClipboardResourcesAsync()
+    {
+        if (_dialogs != null)
+        {
+            try
+            {
+                var clipboardText = MainWindowViewModel.GetSafeClipboardText();
+                string initialUrl = !string.IsNullOrWhiteSpace(clipboardText) && SecurityValidator.IsSafeHttpUri(clipboardText, out var uri) ? uri.AbsoluteUri : "https://start.example";
+                var evm = _dialogs.ShowSiteGrabber(initialUrl);
+                if (evm != null && evm.AcceptedItems.Count != 0)
+                {
+                    var filtered = new List<GrabbedRowViewModel>();
+                    int skipped = 0;
+                    foreach (var x in evm.AcceptedItems)
+                    {
+                        if (SecurityValidator.IsEthicalAndAuthorizedUri(x.Uri, out _))
+                            filtered.Add(x);
+                        else
+                            skipped++;
+                    }
+                    foreach (var item in filtered)
+                        await CreateQuickDownloadAsync(item.Uri, null, item.FileName, "Main queue", evm.StartImmediately, null, "Grabbed (" + item.Category + ")").ConfigureAwait(true);
+                    if (skipped > 0)
+                    {
+                        var resStr = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                        StatusText = $"Added {filtered.Count} grabbed resource(s) ({resStr})";
+                        _dialogs.ShowMessage(resStr);
+                    }
+                    else
+                    {
+                        StatusText = $"Added {filtered.Count} grabbed resource(s).";
+                    }
+                }
+            }
+            catch (Exception ex2)
+            {
+                _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex2));
+            }
+        }
+    }
+}
