@@ -10,7 +10,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Text.RegularExpressions;
 using MonoTorrent;
-using LanmeTro.Downloader.Logging;
 
 namespace LanmeTro.Downloader.Core;
 
