@@ -5,8 +5,26 @@ public readonly record struct ByteRange(long Start, long End)
     public long Length => End - Start + 1L;
 }
 
-public static class DynamicSegmentPlanner
+public sealed class DynamicSegmentPlanner
 {
+    /// <summary>
+    /// Plans the initial ranges of a fresh download: the largest range is halved with <see cref="Split"/>
+    /// until there is one range per connection or no range is large enough to split.
+    /// </summary>
+    public IReadOnlyList<ByteRange> CreateRanges(long total, int connections)
+    {
+        List<ByteRange> ranges = [new ByteRange(0L, total - 1L)];
+        while (ranges.Count < connections)
+        {
+            ByteRange largest = ranges.MaxBy(r => r.Length);
+            if (Split(largest, 0L) is not { } halves)
+                break;
+            ranges[ranges.IndexOf(largest)] = halves.First;
+            ranges.Add(halves.Second);
+        }
+        return [.. ranges.OrderBy(r => r.Start)];
+    }
+
     public static (ByteRange First, ByteRange Second)? Split(
         ByteRange range,
         long alreadyDownloaded,

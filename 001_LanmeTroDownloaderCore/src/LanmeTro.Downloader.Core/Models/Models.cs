@@ -108,6 +108,28 @@ public sealed record DownloaderSettings
     /// </summary>
     public int EffectiveMaxConnectionsCeiling => AllowHighConnectionCountUpTo32 ? 32 : 16;
 
+    // ---- Download engine: segment plan and media (HLS / yt-dlp) downloads ----
+    /// <summary>Plans the initial byte ranges of a fresh segmented download.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public DynamicSegmentPlanner SegmentPlanner { get; init; } = new();
+    /// <summary>Path of the yt-dlp program; when empty, <c>yt-dlp</c> is looked up on PATH.</summary>
+    public string? YtDlpPath { get; init; }
+    /// <summary>Path of ffmpeg (or its folder) handed to yt-dlp; when empty, yt-dlp finds it itself.</summary>
+    public string? FfmpegPath { get; init; }
+    /// <summary>Netscape-format cookie file handed to yt-dlp.</summary>
+    public string? CookieFilePath { get; init; }
+    /// <summary>Browser whose cookies yt-dlp reads (e.g. "firefox", "chrome").</summary>
+    public string? BrowserCookieSource { get; init; }
+    public bool EmbedMetadata { get; init; }
+    public bool EmbedChapters { get; init; }
+    public bool WriteThumbnail { get; init; }
+    /// <summary>When true, the user is notified when a media download finishes.</summary>
+    public bool SendNotifications { get; init; }
+    /// <summary>YouTube player client yt-dlp uses (e.g. "web", "android"); yt-dlp's choice when empty.</summary>
+    public string? YouTubeClient { get; init; }
+    /// <summary>When true, media download progress is also taken from the growing file, for stages yt-dlp reports no progress for.</summary>
+    public bool UseYtDlpChangedPoll { get; init; }
+
     // ---- Reliability & security feature settings ----
     /// <summary>When true, throttle the speed by <see cref="SmartSpeedLimitKbps"/> between the configured start and end hours.</summary>
     public bool SmartSpeedLimitEnabled { get; init; }

@@ -178,10 +178,10 @@ public sealed class ResumableDownloadEngine : IDisposable
     public async Task<Guid> DownloadAsync(DownloadRequest request, DurableDownloadOptions? options = null, IProgress<DownloadProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         options ??= new();
-        DownloadItemEntity? item = await _repository.GetItemAsync(options.ItemId, cancellationToken).ConfigureAwait(false);
-        string folder = item?.ContentFolderPath
-            ?? Path.Combine(_settings.TempDirectory, options.ItemId.ToString("N"));
-        string destination = item?.DestinationFilePath
+        DownloadItemEntity? item = await _repository.FindByIdAsync(options.ItemId, cancellationToken).ConfigureAwait(false);
+        string folder = item?.TempFolder
+            ?? Path.Combine(_settings.TemporaryDirectory, options.ItemId.ToString("N"));
+        string destination = item?.SavePath
             ?? request.Destination
             ?? throw new InvalidOperationException("Resumable downloads require DownloadRequest.Destination.");
         TokenBucketLimiter limiter = _downloadLimiters.GetOrAdd(options.ItemId, _ => new TokenBucketLimiter(options.SpeedLimitKbps));
@@ -193,16 +193,17 @@ public sealed class ResumableDownloadEngine : IDisposable
             }
         }
 
-        await _repository.UpdateStatusAsync(options.ItemId, DownloadItemStatus.Preparing, null, null, null, null, cancellationToken).ConfigureAwait(false);
+        await _repository.SetStateAsync(options.ItemId, StoredDownloadStatus.Preparing, null, cancellationToken).ConfigureAwait(false);
         (bool resumable, long? total, string? etag, DateTimeOffset? modified) = await ProbeAsync(request, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
 
         if (options.Protocol is DownloadProtocol.Hls or DownloadProtocol.Dash)
         {
-            int effectiveHlsConnections = ResolveEffectiveConnectionCount(options.MaxConnectionsPerFile, _settings);
+            int effectiveHlsConnections = ResolveEffectiveConnectionCount(options.Connections, _settings);
             HlsStreamDownloader hls = new(_repository, _client, limiter, _settings.FlushCheckpointsToDisk, effectiveHlsConnections);
             HlsDownloadResult result = await hls.DownloadAsync(options.ItemId, request.Address, destination, folder, options.HlsQualitySelection, options.HlsSubtitleLanguage, progress, cancellationToken).ConfigureAwait(false);
-            await _repository.UpdateStatusAsync(options.ItemId, DownloadItemStatus.Completed, null, result.TotalBytes, result.TotalBytes, null, cancellationToken).ConfigureAwait(false);
+            await _repository.UpdateMetadataAsync(options.ItemId, result.TotalBytes, false, null, null, cancellationToken).ConfigureAwait(false);
+            await _repository.SetStateAsync(options.ItemId, StoredDownloadStatus.Completed, null, cancellationToken).ConfigureAwait(false);
             return options.ItemId;
         }
         if (options.Protocol == DownloadProtocol.YtDlpMedia)
@@ -211,7 +212,7 @@ public sealed class ResumableDownloadEngine : IDisposable
                 ? "yt-dlp"
                 : _settings.YtDlpPath!;
             YtDlpDownloader ytdlp = new(downloaderPath, _settings.FfmpegPath, _repository, progress);
-            int ytDlpConnections = ResolveEffectiveConnectionCount(options.MaxConnectionsPerFile, _settings);
+            int ytDlpConnections = ResolveEffectiveConnectionCount(options.Connections, _settings);
             YtDlpDownloadOptions metadataOptions = new()
             {
                 Url = request.Address.ToString(),
@@ -235,7 +236,7 @@ public sealed class ResumableDownloadEngine : IDisposable
                 UseChangedPoll = _settings.UseYtDlpChangedPoll
             };
             await ytdlp.DownloadMediaAsync(options.ItemId, request.Address.ToString(), destination, metadataOptions, cancellationToken).ConfigureAwait(false);
-            await _repository.UpdateStatusAsync(options.ItemId, DownloadItemStatus.Completed, null, null, null, null, cancellationToken).ConfigureAwait(false);
+            await _repository.SetStateAsync(options.ItemId, StoredDownloadStatus.Completed, null, cancellationToken).ConfigureAwait(false);
             return options.ItemId;
         }
         if (resumable && total.HasValue)
@@ -244,15 +245,15 @@ public sealed class ResumableDownloadEngine : IDisposable
             IReadOnlyList<DownloadSegmentEntity> existing = await _repository.GetSegmentsAsync(options.ItemId, cancellationToken).ConfigureAwait(false);
             if (existing.Count == 0)
             {
-                int requestedConnections = ResolveEffectiveConnectionCount(options.MaxConnectionsPerFile, _settings);
+                int requestedConnections = ResolveEffectiveConnectionCount(options.Connections, _settings);
                 long minSegmentSize = _settings.MinimumSegmentBytes;
                 long maxConnectionsByDims = (total.Value + minSegmentSize - 1) / minSegmentSize;
                 int connections = (int)Math.Min(requestedConnections, Math.Max(1L, maxConnectionsByDims));
-                IReadOnlyList<DownloadSegment> planned = _settings.SegmentPlanner.CreateRanges(total.Value, connections);
+                IReadOnlyList<ByteRange> planned = _settings.SegmentPlanner.CreateRanges(total.Value, connections);
                 for (int index = 0; index < planned.Count; index++)
                 {
-                    DownloadSegment part = planned[index];
-                    string tempPath = Path.Combine(folder, part.TempFileName);
+                    ByteRange part = planned[index];
+                    string tempPath = Path.Combine(folder, $"{Guid.NewGuid():N}.part");
                     await _repository.AddSegmentAsync(new DownloadSegmentEntity { Id = Guid.NewGuid(), DownloadItemId = options.ItemId, Index = index, StartByte = part.Start, EndByte = part.End, DownloadedBytes = 0, TempFilePath = tempPath, Status = StoredSegmentStatus.Pending.ToString() }, cancellationToken).ConfigureAwait(false);
                 }
             }
@@ -260,7 +261,7 @@ public sealed class ResumableDownloadEngine : IDisposable
                 options.ItemId,
                 request,
                 total.Value,
-                ResolveEffectiveConnectionCount(options.MaxConnectionsPerFile, _settings),
+                ResolveEffectiveConnectionCount(options.Connections, _settings),
                 limiter,
                 options.RetryCount,
                 etag,
@@ -282,13 +283,13 @@ public sealed class ResumableDownloadEngine : IDisposable
                 .ConfigureAwait(false);
         }
 
-        await _repository.UpdateStatusAsync(options.ItemId, DownloadItemStatus.Assembling, null, null, null, null, cancellationToken).ConfigureAwait(false);
+        await _repository.SetStateAsync(options.ItemId, StoredDownloadStatus.Assembling, null, cancellationToken).ConfigureAwait(false);
         
         // Fetch authoritative expected size if missing or zero (e.g. chunked transfer encoding or HEAD failure)
         long? expectedTotal = total;
         if (expectedTotal is null or <= 0L)
         {
-            DownloadItemEntity? refreshedItem = await _repository.GetItemAsync(options.ItemId, cancellationToken).ConfigureAwait(false);
+            DownloadItemEntity? refreshedItem = await _repository.FindByIdAsync(options.ItemId, cancellationToken).ConfigureAwait(false);
             if (refreshedItem is not null && refreshedItem.TotalBytes is > 0L)
             {
                 expectedTotal = refreshedItem.TotalBytes;
@@ -297,7 +298,7 @@ public sealed class ResumableDownloadEngine : IDisposable
 
         await AssembleAsync(options.ItemId, destination, folder, expectedTotal, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
-        await _repository.UpdateStatusAsync(options.ItemId, DownloadItemStatus.Completed, null, null, null, null, cancellationToken).ConfigureAwait(false);
+        await _repository.SetStateAsync(options.ItemId, StoredDownloadStatus.Completed, null, cancellationToken).ConfigureAwait(false);
         return options.ItemId;
     }
 
