@@ -32,9 +32,9 @@ internal class Program
                 if (string.Equals(message.Type, "ping", System.StringComparison.OrdinalIgnoreCase))
                 {
                     BrowserNativeResponse pingResponse = new BrowserNativeResponse(
-                        ok: true,
-                        message: "LanmeTro Downloader Native Host Ready (v1.1)",
-                        version: "1.0.0"
+                        Ok: true,
+                        Message: "LanmeTro Downloader Native Host Ready (v1.1)",
+                        Version: "1.0.0"
                     );
                     await BrowserNativeMessagingProtocol.WriteFramedAsync(outputStream, pingResponse);
                     continue;
@@ -43,9 +43,9 @@ internal class Program
                 bool forwarded = await ForwardMessageToDesktopAsync(message);
 
                 BrowserNativeResponse response = new BrowserNativeResponse(
-                    ok: forwarded,
-                    message: forwarded ? "Forwarded to LanmeTro Downloader." : "Failed to reach LanmeTro Downloader desktop app.",
-                    version: "1.0.0"
+                    Ok: forwarded,
+                    Message: forwarded ? "Forwarded to LanmeTro Downloader." : "Failed to reach LanmeTro Downloader desktop app.",
+                    Version: "1.0.0"
                 );
                 await BrowserNativeMessagingProtocol.WriteFramedAsync(outputStream, response);
             }
@@ -55,9 +55,9 @@ internal class Program
             try
             {
                 BrowserNativeResponse response = new BrowserNativeResponse(
-                    ok: false,
-                    message: ex.Message,
-                    version: "1.0.0"
+                    Ok: false,
+                    Message: ex.Message,
+                    Version: "1.0.0"
                 );
                 await BrowserNativeMessagingProtocol.WriteFramedAsync(outputStream, response);
             }

@@ -23,7 +23,7 @@ public static class CommandLineRequestParser
         {
             var directValue = tokens.Count == 1 ? tokens[0].Value : string.Join(" ", tokens.Select(t => t.Value)).Trim();
             if (TryValidateDownloadTarget(directValue, out var normalizedDirect, out var directTargetError))
-                return new CommandLineParseResult(new CommandLineRequest(normalizedDirect!), Array.Empty<string>());
+                return new CommandLineParseResult(new CommandLineRequest(normalizedDirect!, null, null, false, false, false), Array.Empty<string>());
 
             if (TorrentParser.IsTorrentSource(directValue) && directTargetError is not null)
                 return Failure(directTargetError);

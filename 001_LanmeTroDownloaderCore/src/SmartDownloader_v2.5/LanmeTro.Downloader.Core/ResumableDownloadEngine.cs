@@ -262,7 +262,7 @@ public sealed class ResumableDownloadEngine : IDisposable
                 total.Value,
                 ResolveEffectiveConnectionCount(options.MaxConnectionsPerFile, _settings),
                 limiter,
-                options.RetryCount,
+                options.RetryCount ?? _settings.RetryCount,
                 etag,
                 progress,
                 cancellationToken)
