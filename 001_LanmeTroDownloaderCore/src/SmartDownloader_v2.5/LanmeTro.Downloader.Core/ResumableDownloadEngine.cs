@@ -263,7 +263,7 @@ public sealed class ResumableDownloadEngine : IDisposable
                 total.Value,
                 ResolveEffectiveConnectionCount(options.Connections, _settings),
                 limiter,
-                options.RetryCount,
+                options.RetryCount ?? _settings.RetryCount,
                 etag,
                 progress,
                 cancellationToken)
