@@ -156,6 +156,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 };
                 var options = new DurableDownloadOptions
                 {
+                    ItemId = item.Id,
                     Connections = Settings.DefaultConnections,
                     SpeedLimitKbps = item.SpeedLimitKbps,
                     DuplicateMode = DuplicateFileMode.AutoRename
