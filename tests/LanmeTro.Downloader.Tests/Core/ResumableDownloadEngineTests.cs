@@ -200,8 +200,12 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
     public async Task Hls_playlist_segments_become_one_file(string? quality, string variant)
     {
         _server.Files["/master.m3u8"] = Encoding.UTF8.GetBytes(
-            "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=300000,RESOLUTION=640x360,CODECS=\"avc1.4d401e,mp4a.40.2\"\nlo/index.m3u8\n" +
+            "#EXTM3U\n#EXT-X-MEDIA:TYPE=SUBTITLES,GROUP-ID=\"s\",LANGUAGE=\"en\",URI=\"subs/en.m3u8\"\n" +
+            "#EXT-X-STREAM-INF:BANDWIDTH=300000,RESOLUTION=640x360,CODECS=\"avc1.4d401e,mp4a.40.2\"\nlo/index.m3u8\n" +
             "#EXT-X-STREAM-INF:BANDWIDTH=2000000,RESOLUTION=1280x720\nhi/index.m3u8\n");
+        _server.Files["/subs/en.m3u8"] = Encoding.UTF8.GetBytes("#EXTM3U\n#EXTINF:4,\nc0.vtt\n#EXTINF:4,\nc1.vtt\n#EXT-X-ENDLIST\n");
+        _server.Files["/subs/c0.vtt"] = Encoding.UTF8.GetBytes("WEBVTT\n\n00:00.000 --> 00:01.000\nOne\n");
+        _server.Files["/subs/c1.vtt"] = Encoding.UTF8.GetBytes("WEBVTT\n\n00:04.000 --> 00:05.000\nTwo\n");
         List<byte> expected = [];
         foreach (string name in new[] { "lo", "hi" })
         {
@@ -217,9 +221,11 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
         (DownloadRequest request, DurableDownloadOptions options) = await NewDownloadAsync("/master.m3u8", 3, DownloadProtocol.Hls);
         using ResumableDownloadEngine engine = new(_repository, _settings);
 
-        await engine.DownloadAsync(request, options with { HlsQualitySelection = quality });
+        await engine.DownloadAsync(request, options with { HlsQualitySelection = quality, HlsSubtitleLanguage = "en" });
 
         Assert.Equal(expected.Count, (await AssertCompletedAsync(options, [.. expected])).TotalBytes);
+        Assert.Equal("WEBVTT\n\n00:00.000 --> 00:01.000\nOne\n\n00:04.000 --> 00:05.000\nTwo\n\n",
+            await File.ReadAllTextAsync(Path.ChangeExtension(request.Destination, ".en.vtt")));
     }
 
     [Theory]
