@@ -19,6 +19,8 @@ namespace LanmeTro.Downloader.Core;
 /// <param name="Category">دسته‌بندی (Category) دانلود.</param>
 /// <param name="Sha256Hex">هش SHA-256 فایل.</param>
 /// <param name="CompletedAtUtc">زمان پایان دانلود بر حسب UTC.</param>
+/// <param name="SourceUrl">آدرس مبدأ دانلود.</param>
+/// <param name="SizeText">حجم فایل به صورت خوانا (مثلاً 1.5 MB).</param>
 public sealed record WebhookCompletionPayload(
     string EventType,
     string Application,
@@ -28,7 +30,9 @@ public sealed record WebhookCompletionPayload(
     long SizeBytes,
     string Category,
     string? Sha256Hex,
-    DateTimeOffset CompletedAtUtc);
+    DateTimeOffset CompletedAtUtc,
+    string? SourceUrl = null,
+    string? SizeText = null);
 
 /// <summary>
 /// سرویس ارسال و تریگر هوشمند وب‌هوک n8n.

@@ -130,6 +130,9 @@ public sealed record DownloaderSettings
     /// <summary>Optional endpoint that is notified when a download completes.</summary>
     public string? CompletionWebhookUrl { get; init; }
 
+    /// <summary>Optional Authorization header value (e.g. "Bearer …") sent with the completion webhook.</summary>
+    public string? CompletionWebhookAuthorizationHeader { get; init; }
+
     /// <summary>When true, warn before queueing an artifact already present in history.</summary>
     public bool WarnOnDuplicateDownloads { get; init; } = true;
 

@@ -64,7 +64,7 @@ public sealed class QueueSchedulerService : IDisposable
                     continue;
                 }
 
-                var inScheduleDay = rule.Frequency == ScheduleFrequency.Once
+                var inScheduleDay = rule.Frequency == ScheduleFrequency.OneTime
                     ? DateOnly.FromDateTime(now) == rule.StartDate
                     : DateOnly.FromDateTime(now) >= rule.StartDate && rule.SelectedDays.Contains(now.DayOfWeek);
                 if (inScheduleDay && now.TimeOfDay > rule.StopTime.ToTimeSpan() && _isQueueRunning(queue.Name)) _stopQueue(queue.Name);
