@@ -1,0 +1,59 @@
+using System.Net;
+using System.Net.Sockets;
+using LanmeTro.Downloader.Core;
+
+namespace LanmeTro.Downloader.Tests.Core;
+
+public class FamilyAndShariaGuardServiceTests
+{
+    private const string DefaultWindows = "04:45-05:15, 12:00-12:30, 15:15-15:45, 18:00-18:30, 19:30-20:00";
+
+    [Theory]
+    [InlineData(DefaultWindows, "04:45", true)]
+    [InlineData(DefaultWindows, "12:29", true)]
+    [InlineData(DefaultWindows, "05:15", false)]
+    [InlineData(DefaultWindows, "13:00", false)]
+    [InlineData("23:50-00:10", "00:05", true)]
+    [InlineData("23:50-00:10", "23:40", false)]
+    [InlineData("soon, 25:00-26:00", "12:10", false)]
+    public void Prayer_quiet_window_covers_listed_times(string text, string time, bool expected)
+    {
+        var now = new DateTimeOffset(new DateTime(2026, 3, 2) + TimeSpan.Parse(time), TimeSpan.FromHours(3));
+        Assert.Equal(expected, FamilyAndShariaGuardService.IsWithinPrayerQuietWindow(text, now));
+    }
+
+    [Fact]
+    public void Parental_pin_is_hashed_and_checked()
+    {
+        var hash = FamilyAndShariaGuardService.HashParentalPin("4711");
+        Assert.DoesNotContain("4711", hash);
+        Assert.True(FamilyAndShariaGuardService.VerifyParentalPin("4711", hash));
+        Assert.False(FamilyAndShariaGuardService.VerifyParentalPin("4712", hash));
+        Assert.False(FamilyAndShariaGuardService.VerifyParentalPin("4711", "not a hash"));
+    }
+
+    [Fact]
+    public async Task Completion_webhook_is_posted_with_authorization()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/hook/");
+        listener.Start();
+
+        var send = FamilyAndShariaGuardService.SendCompletionWebhookAsync(
+            $"http://127.0.0.1:{port}/hook/", "Bearer t0k", "file.zip", "/nowhere/file.zip", "https://files.example/file.zip", "1.5 MB");
+        var context = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+        context.Response.StatusCode = 204;
+        context.Response.Close();
+
+        Assert.True(await send);
+        Assert.Equal(("POST", "Bearer t0k"), (context.Request.HttpMethod, context.Request.Headers["Authorization"]));
+        Assert.Contains("\"fileName\":\"file.zip\"", body);
+        Assert.Contains("\"sourceUrl\":\"https://files.example/file.zip\"", body);
+        Assert.Contains("\"sizeText\":\"1.5 MB\"", body);
+    }
+}
