@@ -6,7 +6,7 @@ public sealed class InfoHash : IEquatable<InfoHash>
 {
     private readonly byte[] _hash;
 
-    public InfoHash(byte[] hash)
+    internal InfoHash(byte[] hash)
     {
         if (hash.Length != 20)
         {

@@ -15,7 +15,7 @@ public sealed class FastResume
         VerifiedPieces = verifiedPieces.ToArray();
     }
 
-    public InfoHashes InfoHashes { get; }
+    internal InfoHashes InfoHashes { get; }
 
     internal bool[] VerifiedPieces { get; }
 
@@ -43,11 +43,12 @@ public sealed class FastResume
 
             var hash = new InfoHash(Convert.FromHexString(reader.ReadString()));
             int count = reader.ReadInt32();
-            var bits = new BitArray(reader.ReadBytes((count + 7) / 8));
-            if (count < 0 || bits.Length < count)
+            if (count < 0 || (count + 7L) / 8 != reader.BaseStream.Length - reader.BaseStream.Position)
             {
                 return false;
             }
+
+            var bits = new BitArray(reader.ReadBytes((count + 7) / 8));
 
             fastResume = new FastResume(new InfoHashes(hash), Enumerable.Range(0, count).Select(i => bits[i]).ToArray());
             return true;

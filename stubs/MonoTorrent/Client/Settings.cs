@@ -24,7 +24,7 @@ public sealed class EngineSettingsBuilder
         MaximumUploadRate = settings.MaximumUploadRate;
     }
 
-    public string CacheDirectory { get; set; } = Path.Combine(Environment.CurrentDirectory, "cache");
+    public string CacheDirectory { get; set; } = string.Empty;
     public bool AllowPortForwarding { get; set; }
     public bool AutoSaveLoadFastResume { get; set; }
     public int MaximumDownloadRate { get; set; }

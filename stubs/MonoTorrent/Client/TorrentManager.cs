@@ -35,6 +35,7 @@ public sealed class PeerCounts
 
 public sealed class TorrentManager
 {
+    private readonly string _saveDirectory;
     private bool[] _verifiedPieces;
 
     internal TorrentManager(InfoHashes infoHashes, Torrent? torrent, string saveDirectory, TorrentSettings settings)
@@ -42,7 +43,7 @@ public sealed class TorrentManager
         InfoHashes = infoHashes;
         Torrent = torrent;
         Settings = settings;
-        SavePath = saveDirectory;
+        _saveDirectory = saveDirectory;
         _verifiedPieces = new bool[torrent?.PieceCount ?? 0];
         Files = torrent?.Files.Select(f => new TorrentManagerFile(Path.GetFullPath(Path.Combine(saveDirectory, f.Path)))).ToList() ?? [];
     }
@@ -51,8 +52,6 @@ public sealed class TorrentManager
 
     /// <summary>The metadata; null for a magnet link, since it could only come from peers.</summary>
     public Torrent? Torrent { get; }
-
-    public string SavePath { get; }
 
     public TorrentSettings Settings { get; private set; }
 
@@ -99,8 +98,11 @@ public sealed class TorrentManager
         State = TorrentState.Hashing;
         try
         {
-            _verifiedPieces = await Task.Run(() => Torrent.VerifyPieces(SavePath));
-            State = RunningState;
+            _verifiedPieces = await Task.Run(() => Torrent.VerifyPieces(_saveDirectory));
+            if (State == TorrentState.Hashing)
+            {
+                State = RunningState;
+            }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
