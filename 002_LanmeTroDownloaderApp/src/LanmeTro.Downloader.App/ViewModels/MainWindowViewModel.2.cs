@@ -159,7 +159,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 if (!TorrentParser.TryParseTorrentSource(info.Address, out parsedTorrent, out PolicyBlockReason? blockReason))
                 {
-                    string msg = ExceptionTranslator.GetUserFriendlyMessage(blockReason != null ? new DownloaderException(DownloadErrorCode.InvalidUrl, blockReason.GetMessage(), policyBlockReason: blockReason) : new DownloaderException(DownloadErrorCode.UnsupportedProtocol, "Invalid or unauthorized BitTorrent source."));
+                    string msg = ExceptionTranslator.GetUserFriendlyMessage(blockReason != null ? new DownloaderException(DownloadErrorCode.InvalidUrl, blockReason.GetMessage(), policyReason: blockReason) : new DownloaderException(DownloadErrorCode.UnsupportedProtocol, "Invalid or unauthorized BitTorrent source."));
                     StatusText = msg;
                     _dialogs?.ShowMessage(msg);
                     return;
@@ -167,7 +167,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
             else if (!IngressPolicyFilter.IsUrlAllowed(info.Address, out _, out PolicyBlockReason? urlBlockReason))
             {
-                string msg = ExceptionTranslator.GetUserFriendlyMessage(urlBlockReason != null ? new DownloaderException(DownloadErrorCode.InvalidUrl, urlBlockReason.GetMessage(), policyBlockReason: urlBlockReason) : new DownloaderException(DownloadErrorCode.UnsupportedProtocol, "Invalid or unsupported URL address."));
+                string msg = ExceptionTranslator.GetUserFriendlyMessage(urlBlockReason != null ? new DownloaderException(DownloadErrorCode.InvalidUrl, urlBlockReason.GetMessage(), policyReason: urlBlockReason) : new DownloaderException(DownloadErrorCode.UnsupportedProtocol, "Invalid or unsupported URL address."));
                 StatusText = msg;
                 _dialogs?.ShowMessage(msg);
                 return;
@@ -237,7 +237,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             if (startNow)
             {
-                await StartDownloadAsync(downloadItem);
+                await ProcessAsync(downloadItem);
             }
         }
         catch (Exception ex)
@@ -388,7 +388,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             if (startNow)
             {
-                await StartDownloadAsync(item);
+                await ProcessAsync(item);
             }
 
             return item;

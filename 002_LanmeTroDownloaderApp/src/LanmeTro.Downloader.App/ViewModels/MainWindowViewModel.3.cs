@@ -24,7 +24,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var policyEx = new DownloaderException(
                         DownloadErrorCode.Internal,
                         policyBarrier?.GetMessage() ?? "This URL is blocked by ethical/authorized download policy.",
-                        policyBarrier: policyBarrier);
+                        policyReason: policyBarrier);
                     _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(policyEx));
                     return;
                 }
@@ -45,7 +45,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     QueueName = "Main queue"
                 };
                 foreach (var categoryName in names) info.Categories.Add(categoryName);
-                info.MetadataLoader = () => ProbeAsync(uri);
+                info.MetadataLoader = () => _probe.InspectAsync(uri, null);
                 info.AddCategoryHandler = () => CreateCategoryFromFileInfoAsync(info);
                 if (!_dialogs.ShowDownloadFileInfo(info)) return;
                 if (info.Action == "Later")
@@ -65,7 +65,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     ApplySettings(Settings with { CategoryPaths = paths });
                     await _settingsService.SaveAsync(Settings);
                 }
-                await CreateDownloadAsync(info, info.Action == "Start");
+                await CreateFromDialogAsync(info, info.Action == "Start");
             }
         }
         catch (Exception ex) { _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex)); }
@@ -86,7 +86,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!IngressPolicyFilter.ValidateAddressUpdate(dialog.Address, out var uri, out var addrBarrier))
             {
                 var ex = addrBarrier != null
-                    ? new DownloaderException(DownloadErrorCode.Internal, addrBarrier.GetMessage(), policyBarrier: addrBarrier)
+                    ? new DownloaderException(DownloadErrorCode.Internal, addrBarrier.GetMessage(), policyReason: addrBarrier)
                     : new DownloaderException(DownloadErrorCode.InvalidUrl, "Invalid or unsupported URL address.");
                 _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
                 return;
@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             SelectedItem.Url = uri.AbsoluteUri;
             if (dialog.UseAuthorization) SelectedItem.RequestHeaders = new Dictionary<string, string>{ ["Authorization"] = "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{dialog.Login}:{dialog.Password}"))};
             StatusText = LocalizationManager.Instance["AddressUpdated"];
-            await StartDownloadAsync(SelectedItem, null, default);
+            await ProcessAsync(SelectedItem);
         } catch (Exception ex) { _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex)); }
     }
 
@@ -105,7 +105,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             if (SelectedItem is null) { _dialogs?.ShowMessage(LocalizationManager.Instance["SelectDownload"]); return; }
             if (SelectedItem.Status == LocalizationManager.Instance["Completed"]) OpenPath(SelectedItem.SavePath);
-            else await StartDownloadAsync(SelectedItem, null, default);
+            else await ProcessAsync(SelectedItem);
         } catch (Exception ex) { _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex)); }
     }
 }

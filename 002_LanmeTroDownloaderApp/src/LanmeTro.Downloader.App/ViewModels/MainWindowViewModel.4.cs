@@ -2,13 +2,11 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using LanmeTro.Downloader.App.Helpers;
-using LanmeTro.Downloader.App.Models;
 using LanmeTro.Downloader.App.Resources;
 using LanmeTro.Downloader.Core;
 using LanmeTro.Downloader.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.Hosting;
 
 namespace LanmeTro.Downloader.App.ViewModels;
 
@@ -30,7 +28,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                  || source.EndsWith(".ef2", StringComparison.OrdinalIgnoreCase))
                 && File.Exists(source))
             {
-                await ImportTransferFileByPathAsync(source);
+                await ImportEf2TransfersFromPathAsync(source);
                 return;
             }
 

@@ -16,7 +16,6 @@ using LanmeTro.Downloader.Core;
 using LanmeTro.Downloader.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 
 namespace LanmeTro.Downloader.App.ViewModels;
@@ -188,7 +187,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        await ImportTransferFileByPathAsync(filePath).ConfigureAwait(true);
+        await ImportEf2TransfersFromPathAsync(filePath).ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -494,7 +493,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     Items.Insert(0, freshViewModel);
                     SelectedItem = freshViewModel;
 
-                    await StartDownloadAsync(freshViewModel).ConfigureAwait(true);
+                    await ProcessAsync(freshViewModel).ConfigureAwait(true);
                 }
                 catch (Exception ex)
                 {

@@ -25,7 +25,7 @@ public partial class SchedulerWindow : LocalizedWindow
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        await _viewModel.LoadQueuesAsync();
+        await _viewModel.InitializeAsync();
     }
 
     private void OnViewModelCloseRequested(object? sender, EventArgs e)

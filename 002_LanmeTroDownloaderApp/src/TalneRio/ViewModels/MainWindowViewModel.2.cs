@@ -7,11 +7,8 @@ using System.Text.RegularExpressions;
 using LanmeTro.Downloader.App.Helpers;
 using LanmeTro.Downloader.App.Resources;
 using LanmeTro.Downloader.App.Services;
-using LanmeTro.Downloader.App.src.TalneRio.Services;
-using LanmeTro.Downloader.App.src.Resources;
 using LanmeTro.Downloader.Core;
 using LanmeTro.Downloader.Data;
-using LanmeTro.Downloader.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -49,7 +46,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
 
                 _lastClipboardUrl = candidate;
                 _lastClipboardPrompt = DateTimeOffset.UtcNow;
-                await PromptDownloadInfoAsync(uri);
+                await OnIntegrationNewDownloadAsync(uri);
                 return;
             }
         } catch (Exception ex) {
@@ -92,7 +89,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
                     }
 
                     foreach (var uri in okUris) {
-                        await CreateQuickDownloadAsync(uri, queueName: "Main queue", start: false, headers: headerMap,
+                        await CreateQuickDownloadAsync(uri, queueName: "Main queue", startNow: false, headers: headerMap,
                             description: message.Description);
                     }
 
@@ -105,15 +102,15 @@ public sealed partial class MainWindowViewModel : ObservableObject {
                     }
                 } else if (!string.IsNullOrWhiteSpace(message.Url)) {
                     if (TorrentParser.IsTorrentSource(message.Url)) {
-                        await AddAddressInteractiveAsync(message.Url, string.Empty, string.Empty);
+                        await AddAddressInteractiveAsync(message.Url, string.Empty, string.Empty, false);
                     } else if (!IngressPolicyFilter.IsUrlAllowed(message.Url, out var uri, out var policy)) {
                         var ex = policy is not null
-                            ? new DownloaderException(DownloadErrorCode.InvalidInput, policy.GetMessage(), policyBlock: policy)
+                            ? new DownloaderException(DownloadErrorCode.InvalidInput, policy.GetMessage(), policyReason: policy)
                             : new DownloaderException(DownloadErrorCode.InvalidUrl, "Invalid or unsupported URL address.");
                         _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
                     } else {
-                        await CreateQuickDownloadAsync(uri!, filename: message.FileName, queueName: "Main queue",
-                            start: !message.QueueOnly, headers: headerMap, description: message.Description);
+                        await CreateQuickDownloadAsync(uri!, requestedFileName: message.FileName, queueName: "Main queue",
+                            startNow: !message.QueueOnly, headers: headerMap, description: message.Description);
                     }
                 }
 
@@ -137,7 +134,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
                      || protocolText.EndsWith(".meta4", StringComparison.OrdinalIgnoreCase)
                      || protocolText.EndsWith(".ef2", StringComparison.OrdinalIgnoreCase))
                     && File.Exists(protocolText)) {
-                    await ImportTransferFileByPathAsync(protocolText);
+                    await ImportEf2TransfersFromPathAsync(protocolText);
                     return;
                 }
             }
@@ -151,22 +148,22 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             var req = classic.Request;
             _exitAfterCompletion = req.ExitAfterCompletion;
             if (isManyProtocolTokens && TorrentParser.IsTorrentSource(req.Url!)) {
-                await AddAddressInteractiveAsync(req.Url!, string.Empty, string.Empty);
+                await AddAddressInteractiveAsync(req.Url!, string.Empty, string.Empty, false);
                 return;
             }
 
             if (!IngressPolicyFilter.IsUrlAllowed(req.Url!, out var parsedUri, out var blockReason)) {
                 var ex = blockReason is not null
-                    ? new DownloaderException(DownloadErrorCode.InvalidInput, blockReason.GetMessage(), policyBlock: blockReason)
+                    ? new DownloaderException(DownloadErrorCode.InvalidInput, blockReason.GetMessage(), policyReason: blockReason)
                     : new DownloaderException(DownloadErrorCode.InvalidUrl, "Invalid or unsupported URL address.");
                 _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
                 return;
             }
 
             var start = !req.AddToQueue && !req.StartQueue;
-            var item = await CreateQuickDownloadAsync(parsedUri!, req.Path, req.Filename, queueName: "Main queue", start: start);
+            var item = await CreateQuickDownloadAsync(parsedUri!, req.Filename, req.Path, queueName: "Main queue", startNow: start);
             if (item is not null && req.StartQueue) {
-                await StartQueueAsync(item.QueueName);
+                await TryStartNextQueue(item.QueueName);
             }
         } catch (Exception ex) {
             _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
@@ -177,13 +174,13 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         try {
             if (!IngressPolicyFilter.IsUrlAllowed(address!, out var uri, out var policy)) {
                 var ex = policy is not null
-                    ? new DownloaderException(DownloadErrorCode.InvalidInput, policy.GetMessage(), policyBlock: policy)
+                    ? new DownloaderException(DownloadErrorCode.InvalidInput, policy.GetMessage(), policyReason: policy)
                     : new DownloaderException(DownloadErrorCode.InvalidUrl, "Invalid or unsupported URL address.");
                 _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
                 return;
             }
 
-            await PromptDownloadInfoAsync(uri!);
+            await OnIntegrationNewDownloadAsync(uri!);
         } catch (Exception ex) {
             _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
         }

@@ -70,15 +70,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                 torrentFileInfoVm.MetadataLoader = async () =>
                 {
-                    return new FileProbeResult(true, torrentFileName, torrentSource.TotalBytes, true, null);
+                    return new FileProbeResult(torrentFileName, torrentSource.TotalBytes, true, "application/x-bittorrent");
                 };
 
                 torrentFileInfoVm.AddCategoryHandler = async () =>
                 {
-                    var inputName = _dialogs.ShowInput("Enter category name:", "Add Category", "");
+                    var inputName = _dialogs.ShowCategoryName();
                     if (!string.IsNullOrWhiteSpace(inputName))
                     {
-                        await _repository.AddCategoryAsync(new CategoryEntity { Name = inputName.Trim() });
+                        await _repository.AddCategoryAsync(inputName.Trim());
                     }
                 };
 
@@ -109,7 +109,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     await _settingsService.SaveAsync(Settings);
                 }
 
-                await CreateDownloadAsync(torrentFileInfoVm, torrentFileInfoVm.Action == "Start");
+                await CreateFromDialogAsync(torrentFileInfoVm, torrentFileInfoVm.Action == "Start");
                 return;
             }
 
@@ -182,15 +182,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             vm.MetadataLoader = async () =>
             {
-                return await DownloadFileProbe.ProbeAsync(uri, headers);
+                return await _probe.InspectAsync(uri, headers);
             };
 
             vm.AddCategoryHandler = async () =>
             {
-                var inputName = _dialogs.ShowInput("Enter category name:", "Add Category", "");
+                var inputName = _dialogs.ShowCategoryName();
                 if (!string.IsNullOrWhiteSpace(inputName))
                 {
-                    await _repository.AddCategoryAsync(new CategoryEntity { Name = inputName.Trim() });
+                    await _repository.AddCategoryAsync(inputName.Trim());
                 }
             };
 
@@ -221,7 +221,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 await _settingsService.SaveAsync(Settings);
             }
 
-            await CreateDownloadAsync(vm, vm.Action == "Start");
+            await CreateFromDialogAsync(vm, vm.Action == "Start");
         }
         catch (Exception ex)
         {

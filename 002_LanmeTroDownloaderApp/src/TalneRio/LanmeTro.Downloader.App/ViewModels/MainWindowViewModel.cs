@@ -43,7 +43,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                             return row;
                         })
                         .ToArray()
-                        .Select(row => StartDownloadAsync(row, null, queueCts.Token));
+                        .Select(row => ProcessAsync(row, queueCts.Token));
 
                     await Task.WhenAll(tasks);
 
@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!_dialogs.Confirm(LocalizationManager.Instance["ConfirmDelete"])) return;
             if (_torrentEngine is not null && SelectedItem.IsTorrent)
             {
-                await _torrentEngine.RemoveTorrentAsync(SelectedItem.Id, deleteFiles: false);
+                await _torrentEngine.RemoveTorrentAsync(SelectedItem.Id, deleteData: false);
             }
 
             await _repository.DeleteDownloadAsync(SelectedItem.Id);
@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (_dialogs == null) return;
             var torrentPath = _dialogs.PromptOpenTorrentFile();
             if (string.IsNullOrWhiteSpace(torrentPath)) return;
-            await AddAddressInteractiveAsync(torrentPath, string.Empty, string.Empty, ignoreFileSizeLimit: false);
+            await AddAddressInteractiveAsync(torrentPath, string.Empty, string.Empty, useAuthorization: false);
         }
 
         [RelayCommand]
@@ -246,7 +246,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             if (_torrentEngine is not null && item.IsTorrent)
             {
-                await _torrentEngine.RemoveTorrentAsync(item.Id, deleteFiles: false);
+                await _torrentEngine.RemoveTorrentAsync(item.Id, deleteData: false);
             }
 
             // Update ViewModel
@@ -314,7 +314,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
                 else
                 {
-                    _ = StartDownloadAsync(SelectedItem);
+                    _ = ProcessAsync(SelectedItem);
                 }
             }
         }
@@ -346,7 +346,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             if (item is null || _dialogs is null) return;
             if (_active.ContainsKey(item.Id)) return;
-            _ = StartDownloadAsync(item);
+            _ = ProcessAsync(item);
         }
 
         public async Task ShutdownAsync()

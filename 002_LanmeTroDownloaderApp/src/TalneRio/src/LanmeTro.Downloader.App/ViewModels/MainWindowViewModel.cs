@@ -108,10 +108,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var currentProgressVm = progressVm;
             currentProgressVm.IsPaused = false;
             currentProgressVm.PauseAction = () => cts.Cancel();
-            currentProgressVm.CancelAction = () => { cts.Cancel(); ResolveActiveEngine(item.Id)?.Remove(item.Id); };
-            currentProgressVm.ResumeAction = () => _ = ResumeAsync(item);
-            currentProgressVm.SpeedLimitChanged = value => ResolveActiveEngine(item.Id)?.UpdateSpeedLimit(item.Id, value);
-            currentProgressVm.RememberServerLimitChanged = remember => { _ = PersistServerLimitAsync(host, remember ? currentProgressVm.LimitKbps : null); };
+            currentProgressVm.CancelAction = () => { cts.Cancel(); if (item.IsTorrent) _ = _torrentEngine?.RemoveTorrentAsync(item.Id); };
+            currentProgressVm.ResumeAction = () => _ = ProcessAsync(item, default, currentProgressVm);
+            currentProgressVm.SpeedLimitChanged = value => { if (item.IsTorrent) _torrentEngine?.UpdateTorrentSpeedLimit(item.Id, value); else _engine.UpdateSpeedLimit(item.Id, value); };
+            currentProgressVm.RememberServerLimitChanged = remember => { _ = SaveSpeedLimitAsync(item, currentProgressVm.LimitEnabled ? currentProgressVm.LimitKbps : null, remember, host); };
             _dialogs.ShowProgress(currentProgressVm);
 
             var isTorrent = item.IsTorrent || TorrentParser.IsTorrentSource(item.Url);
@@ -134,7 +134,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     TorrentMagnetUri = item.Url.StartsWith("magnet:", StringComparison.OrdinalIgnoreCase) ? item.Url : null
                 };
                 var torrentProgress = new Progress<TorrentProgressReport>(progress =>
-                    _dispatcher.TryEnqueue(() =>
+                    Application.Current.Dispatcher.BeginInvoke(() =>
                     {
                         item.ApplyTorrentSwarmReport(progress);
                         currentProgressVm?.Update(item.ToCoreProgress(progress));
@@ -147,7 +147,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             else
             {
                 var request = new DownloadRequest(new Uri(item.Url), item.SavePath, Settings.DefaultConnections,
-                    RequestHeaders: item.RequestHeaders)
+                    Headers: item.RequestHeaders)
                 {
                     Category = item.Category,
                     Description = item.Description,
@@ -161,7 +161,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     DuplicateMode = DuplicateFileMode.AutoRename
                 };
                 var progress = new Progress<DownloadProgress>(p =>
-                    _dispatcher.TryEnqueue(() =>
+                    Application.Current.Dispatcher.BeginInvoke(() =>
                     {
                         item.Update(p);
                         currentProgressVm?.Update(p);
@@ -299,12 +299,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         Settings.MaxZipUncompressedBytes,
                         Settings.MaxZipCompressionRatio,
                         Settings.ApplyMarkOfTheWeb,
-                        violationPromptHandler: _ => _dialogs?.Confirm(string.Join("\n",
+                        ConfirmLimitOverride: _ => _dialogs?.Confirm(string.Join("\n",
                             LocalizationManager.Instance["ZipPrompt_Line1"],
                             LocalizationManager.Instance["ZipPrompt_Line2"],
                             LocalizationManager.Instance["ZipPrompt_Line3"],
                             LocalizationManager.Instance["ZipPrompt_Line4"])) ?? false,
-                        violationMessageSelector: (violationType, args) =>
+                        FormatOverridePrompt: (violationType, args) =>
                         {
                             return violationType switch
                             {
@@ -353,7 +353,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 currentProgressVm.RequestClose();
                 StatusText = completionSound;
-                _ = Application.Current?.Dispatcher.BeginInvoke(() => AddTorrentMagnet(item.SavePath));
+                _ = Application.Current?.Dispatcher.BeginInvoke(() => AddAddressInteractiveAsync(item.SavePath, "", "", false));
             }
             else
             {

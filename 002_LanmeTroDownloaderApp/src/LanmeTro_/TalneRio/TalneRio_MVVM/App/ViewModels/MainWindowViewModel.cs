@@ -95,8 +95,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                         var row = await CreateQuickDownloadAsync(
                             allAllowed[0],
-                            null,
                             entry.FileName,
+                            null,
                             "Main queue",
                             false,
                             null,
@@ -166,6 +166,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
     private async Task MagnetizeTorrentFileAsync()
     {
         if (_dialogs == null)
