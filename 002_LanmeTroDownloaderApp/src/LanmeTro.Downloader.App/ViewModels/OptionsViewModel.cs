@@ -160,7 +160,7 @@ public sealed partial class OptionsViewModel : ObservableObject
         try
         {
             var host = Path.Combine(AppContext.BaseDirectory, "LanmeTro.Downloader.BrowserHost.exe");
-            var result = BrowserIntegrationService.RegisterAllBrowsers(host, populateSeedDomains: true);
+            var result = BrowserIntegrationService.RegisterAllBrowsers(host);
             RefreshBrowserIntegrationSummary();
             ErrorText = result.Success ? "" : string.IsNullOrWhiteSpace(result.ErrorMessage) ? "" : result.ErrorMessage;
         }

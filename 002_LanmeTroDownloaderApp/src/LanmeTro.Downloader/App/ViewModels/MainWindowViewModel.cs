@@ -134,7 +134,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
     [ObservableProperty] private DownloadItemViewModel? selectedItem;
-    partial void OnSelectedItemChanged(DownloadItemViewModel? value) => OnPropertyChanged("HasSelection");
+    partial void OnSelectedItemChanged(DownloadItemViewModel? value) { OnPropertyChanged("HasSelection"); ServerBenchmarkCommand.NotifyCanExecuteChanged(); }
     [ObservableProperty] private string statusText;
     [ObservableProperty] private string searchText;
     partial void OnSearchTextChanged(string value) => DownloadsView.Refresh();

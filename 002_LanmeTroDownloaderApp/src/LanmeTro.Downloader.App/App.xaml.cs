@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace LanmeTro.Downloader.App;
+
+public partial class App : Application
+{
+}
