@@ -12,9 +12,9 @@ public class LocalizedWindow : Window
     {
         try
         {
-            Icon = new BitmapImage(new Uri("pack://application:,,,/TalneRio;component/Resources/asfartech.ico", UriKind.Absolute));
+            Icon = new BitmapImage(new Uri("pack://application:,,,/LanmeTroDownloader;component/Resources/asfartech.ico", UriKind.Absolute));
             FontFamily = Application.Current?.Resources["AppPrimaryFontFamily"] as FontFamily ??
-                         new FontFamily(new Uri("pack://application:,,,/TalneRio;component/Resources/Fonts/"), "./#Noto Sans Arabic, Segoe UI Variable Text, Segoe UI");
+                         new FontFamily(new Uri("pack://application:,,,/LanmeTroDownloader;component/Resources/Fonts/"), "./#Noto Sans Arabic, Segoe UI Variable Text, Segoe UI");
             TextOptions.SetTextFormattingMode(this, TextFormattingMode.Ideal);
             TextOptions.SetTextRenderingMode(this, TextRenderingMode.ClearType);
         }
