@@ -73,14 +73,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     return new FileProbeResult(torrentFileName, torrentSource.TotalBytes, true, "application/x-bittorrent");
                 };
 
-                torrentFileInfoVm.AddCategoryHandler = async () =>
-                {
-                    var inputName = _dialogs.ShowCategoryName();
-                    if (!string.IsNullOrWhiteSpace(inputName))
-                    {
-                        await _repository.AddCategoryAsync(inputName.Trim());
-                    }
-                };
+                torrentFileInfoVm.AddCategoryHandler = () => CreateCategoryFromFileInfoAsync(torrentFileInfoVm);
 
                 if (!_dialogs.ShowDownloadFileInfo(torrentFileInfoVm))
                 {
@@ -185,14 +178,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 return await _probe.InspectAsync(uri, headers);
             };
 
-            vm.AddCategoryHandler = async () =>
-            {
-                var inputName = _dialogs.ShowCategoryName();
-                if (!string.IsNullOrWhiteSpace(inputName))
-                {
-                    await _repository.AddCategoryAsync(inputName.Trim());
-                }
-            };
+            vm.AddCategoryHandler = () => CreateCategoryFromFileInfoAsync(vm);
 
             if (!_dialogs.ShowDownloadFileInfo(vm))
             {
