@@ -70,17 +70,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                 torrentFileInfoVm.MetadataLoader = async () =>
                 {
-                    return new FileProbeResult(true, torrentFileName, torrentSource.TotalBytes, true, null);
+                    return new FileProbeResult(torrentFileName, torrentSource.TotalBytes, true, "application/x-bittorrent");
                 };
 
-                torrentFileInfoVm.AddCategoryHandler = async () =>
-                {
-                    var inputName = _dialogs.ShowInput("Enter category name:", "Add Category", "");
-                    if (!string.IsNullOrWhiteSpace(inputName))
-                    {
-                        await _repository.AddCategoryAsync(new CategoryEntity { Name = inputName.Trim() });
-                    }
-                };
+                torrentFileInfoVm.AddCategoryHandler = () => CreateCategoryFromFileInfoAsync(torrentFileInfoVm);
 
                 if (!_dialogs.ShowDownloadFileInfo(torrentFileInfoVm))
                 {
@@ -109,7 +102,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     await _settingsService.SaveAsync(Settings);
                 }
 
-                await CreateDownloadAsync(torrentFileInfoVm, torrentFileInfoVm.Action == "Start");
+                await CreateFromDialogAsync(torrentFileInfoVm, torrentFileInfoVm.Action == "Start");
                 return;
             }
 
@@ -182,17 +175,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             vm.MetadataLoader = async () =>
             {
-                return await DownloadFileProbe.ProbeAsync(uri, headers);
+                return await _probe.InspectAsync(uri, headers);
             };
 
-            vm.AddCategoryHandler = async () =>
-            {
-                var inputName = _dialogs.ShowInput("Enter category name:", "Add Category", "");
-                if (!string.IsNullOrWhiteSpace(inputName))
-                {
-                    await _repository.AddCategoryAsync(new CategoryEntity { Name = inputName.Trim() });
-                }
-            };
+            vm.AddCategoryHandler = () => CreateCategoryFromFileInfoAsync(vm);
 
             if (!_dialogs.ShowDownloadFileInfo(vm))
             {
@@ -221,7 +207,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 await _settingsService.SaveAsync(Settings);
             }
 
-            await CreateDownloadAsync(vm, vm.Action == "Start");
+            await CreateFromDialogAsync(vm, vm.Action == "Start");
         }
         catch (Exception ex)
         {
