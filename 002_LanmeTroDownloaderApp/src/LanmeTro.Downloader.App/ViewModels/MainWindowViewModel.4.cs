@@ -12,7 +12,7 @@ namespace LanmeTro.Downloader.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    private async Task EnqueueAdd(string? address)
+    public async Task EnqueueAdd(string? address)
     {
         try
         {
@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    private async Task TryStartNextQueue(string queueName)
+    private async Task TryStartNextQueue(string queueName, LanmeTro.Downloader.Core.Scheduling.ScheduleRule? rule = null)
     {
         if (_shuttingDown || string.IsNullOrWhiteSpace(queueName) || IsQueueRunning(queueName))
         {
@@ -99,6 +99,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var runCts = new CancellationTokenSource();
         _queueRuns[queue.Name] = runCts;
         OnPropertyChanged("TrayTooltipText");
-        _ = RunQueueSessionAsync(queue.Name, null, runCts);
+        _ = RunQueueSessionAsync(queue.Name, rule, runCts);
     }
 }

@@ -62,6 +62,75 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ? LocalizationManager.Instance["AppTitle"]
         : $"{LocalizationManager.Instance["AppTitle"]} · {ActiveDownloadCount} · {TotalSpeedText}";
 
+    /// <summary>
+    /// Creates the services the pieces use over the loaded settings, starts the queue scheduler, the
+    /// synchronization timer and the clipboard monitor, and begins opening the vault and loading the downloads.
+    /// </summary>
+    public MainWindowViewModel(Window owner, SettingsService settingsService, DownloaderSettings settings)
+    {
+        Settings = settings;
+        _settingsService = settingsService;
+        _repository = new DownloadRepository(DownloaderDbContextFactory.CreateOptions());
+        _engine = new ResumableDownloadEngine(_repository, settings);
+        _torrentEngine = new TorrentDownloadEngine(_repository, settings);
+        _queueManager = new QueueManager();
+        _probe = new DownloadInfoProbe();
+        _credentialVault = new SiteCredentialVault();
+        _dialogs = new WpfDialogService(owner);
+        StatusText = LocalizationManager.Instance["Ready"];
+        CategoriesVisible = true;
+        Items.CollectionChanged += Items_CollectionChanged;
+        LocalizationManager.Instance.PropertyChanged += LocalizationChanged;
+
+        _queueScheduler = new QueueSchedulerService(_repository, (queueName, rule) => TryStartNextQueue(queueName, rule), StopQueue, IsQueueRunning);
+        _queueScheduler.Start();
+        _synchronizationTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(settings.SynchronizationIntervalMinutes) };
+        _synchronizationTimer.Tick += SynchronizationTimer_Tick;
+        _synchronizationTimer.Start();
+
+        // Clipboard monitor: a changed clipboard text goes to ProcessClipboardTextAsync while the settings turn it on.
+        var lastClipboardText = GetSafeClipboardText();
+        var clipboardTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        clipboardTimer.Tick += async (_, _) =>
+        {
+            if (_shuttingDown || !Settings.ClipboardMonitorEnabled) return;
+            var text = GetSafeClipboardText();
+            if (text == lastClipboardText) return;
+            lastClipboardText = text;
+            await ProcessClipboardTextAsync(text);
+        };
+        clipboardTimer.Start();
+
+        Initialization = LoadAsync();
+    }
+
+    /// <summary>Completes when the vault is open and the stored downloads and the category tree are loaded.</summary>
+    public Task Initialization { get; }
+
+    private async Task LoadAsync()
+    {
+        await InitializeVaultAsync();
+        foreach (var entity in await _repository.GetAllDownloadsAsync()) Items.Add(new DownloadItemViewModel(entity));
+        await RefreshCategoryTreeAsync();
+    }
+
+    /// <summary>Selecting a node of the category tree filters the downloads list by the node's filter.</summary>
+    public void SelectCategoryNode(CategoryNodeViewModel node)
+    {
+        _selectedFilter = node.Filter;
+        DownloadsView.Refresh();
+        StatusText = node.Name;
+    }
+
+    /// <summary>The scheduler window over this view model's repository and queue runs.</summary>
+    public SchedulerWindow CreateSchedulerWindow() =>
+        new(_repository, queueName => TryStartNextQueue(queueName), StopQueue, ExecutePostCompletionAction, UpdateQueueConcurrency);
+
+    private void StopQueue(string queueName)
+    {
+        if (_queueRuns.TryGetValue(queueName, out var runCts)) runCts.Cancel();
+    }
+
     private ICollectionView CreateDownloadsView()
     {
         var view = CollectionViewSource.GetDefaultView(Items);

@@ -11,7 +11,7 @@ namespace LanmeTro.Downloader.App.Services;
 /// </summary>
 public sealed class SingleInstancePipe
 {
-    public const string PipeName = "TalneRio.SingleInstance";
+    public const string PipeName = "LanmeTroDownloader.SingleInstance";
     public event Action<IReadOnlyList<string>>? ArgumentsReceived;
 
     public async Task RunServerAsync(CancellationToken cancellationToken)

@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         }
     }
 
-    private async Task OpenMonitoredUrlFromSingleInstanceAsync(IEnumerable<string> arguments) {
+    public async Task OpenMonitoredUrlFromSingleInstanceAsync(IEnumerable<string> arguments) {
         try {
             var args = arguments.ToArray();
             if (args.Length == 0) {

@@ -92,6 +92,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 case LanmeTro.Downloader.Core.Scheduling.PostCompletionAction.Shutdown:
                 case LanmeTro.Downloader.Core.Scheduling.PostCompletionAction.Restart:
                 case LanmeTro.Downloader.Core.Scheduling.PostCompletionAction.Sleep:
+                case LanmeTro.Downloader.Core.Scheduling.PostCompletionAction.Hibernate:
                     _pendingPowerActionCts?.Cancel();
                     _pendingPowerActionCts = new CancellationTokenSource();
                     var token = _pendingPowerActionCts.Token;
@@ -117,6 +118,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                                         break;
                                     case LanmeTro.Downloader.Core.Scheduling.PostCompletionAction.Sleep:
                                         System.Windows.Forms.Application.SetSuspendState(System.Windows.Forms.PowerState.Suspend, false, false);
+                                        break;
+                                    case LanmeTro.Downloader.Core.Scheduling.PostCompletionAction.Hibernate:
+                                        System.Windows.Forms.Application.SetSuspendState(System.Windows.Forms.PowerState.Hibernate, false, false);
                                         break;
                                 }
                             });

@@ -215,7 +215,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                             skipped++;
                     }
                     foreach (var item in filtered)
-                        await CreateQuickDownloadAsync(item.Uri, null, item.FileName, "Main queue", evm.StartImmediately, null, "Grabbed (" + item.Category + ")").ConfigureAwait(true);
+                        await CreateQuickDownloadAsync(item.Uri, item.FileName, null, "Main queue", evm.StartImmediately, null, "Grabbed (" + item.Category + ")").ConfigureAwait(true);
                     if (skipped > 0)
                     {
                         var resStr = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
