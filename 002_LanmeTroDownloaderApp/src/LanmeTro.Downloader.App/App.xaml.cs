@@ -28,6 +28,7 @@ public partial class App : Application
         }
 
         await DownloaderDbContextFactory.InitializeAsync();
+        await new DownloadRepository(DownloaderDbContextFactory.CreateOptions()).RecoverInterruptedAsync();
         var settingsService = new SettingsService();
         var settings = await settingsService.LoadAsync();
         SecurityValidator.FamilyContentShieldEnabled = settings.EnableFamilyContentShield;

@@ -247,6 +247,28 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
         Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(0.9), $"512 KiB at 256 KiB/s took {clock.Elapsed}");
     }
 
+    [Fact]
+    public async Task Segments_left_Active_by_a_killed_process_resume_after_recovery()
+    {
+        byte[] data = _server.Files["/file.bin"] = Bytes(4 * 1024 * 1024, 7);
+        _server.StallFrom = 2 * 1024 * 1024;
+        (DownloadRequest request, DurableDownloadOptions options) = await NewDownloadAsync("/file.bin", 2);
+        using ResumableDownloadEngine engine = new(_repository, _settings);
+        using CancellationTokenSource cts = new();
+        Task first = engine.DownloadAsync(request, options, null, cts.Token);
+        for (Stopwatch wait = Stopwatch.StartNew(); _server.Stalled < 1 && wait.Elapsed < TimeSpan.FromSeconds(20);) await Task.Delay(20);
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        foreach (DownloadSegmentEntity s in await _repository.GetSegmentsAsync(options.ItemId)) // as a killed process leaves them
+            if (s.Status != nameof(StoredSegmentStatus.Completed)) await _repository.CheckpointAsync(s.Id, s.DownloadedBytes, StoredSegmentStatus.Active);
+        _server.StallFrom = long.MaxValue;
+
+        await _repository.RecoverInterruptedAsync();
+        await engine.DownloadAsync(request, options).WaitAsync(TimeSpan.FromSeconds(60));
+
+        await AssertCompletedAsync(options, data);
+    }
+
     /// <summary>HTTP/1.1 server on 127.0.0.1 serving test bytes, with switchable Range support, throttling, short bodies and hanging ranges.</summary>
     private sealed class ByteServer : IDisposable
     {

@@ -20,7 +20,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// and creates a download for each address permitted by policy.
     /// </summary>
     /// <returns>A task representing the asynchronous batch download setup process.</returns>
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task BatchDownloadAsync()
     {
         if (_dialogs is null)

@@ -79,6 +79,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _dialogs = new WpfDialogService(owner);
         StatusText = LocalizationManager.Instance["Ready"];
         CategoriesVisible = true;
+        _downloadsView = CreateDownloadsView();
         Items.CollectionChanged += Items_CollectionChanged;
         LocalizationManager.Instance.PropertyChanged += LocalizationChanged;
 

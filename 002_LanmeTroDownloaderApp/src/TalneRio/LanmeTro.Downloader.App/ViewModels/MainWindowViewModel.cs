@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         }
 
-        [RelayCommand]
+        [RelayCommand(AllowConcurrentExecutions = true)]
         private async Task OpenTorrentFileAsync()
         {
             if (_dialogs == null) return;

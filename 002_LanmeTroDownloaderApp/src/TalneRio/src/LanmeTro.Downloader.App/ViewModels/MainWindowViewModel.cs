@@ -32,7 +32,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // 2. Metered Network Guard
         var netAssess = NetworkCostMonitor.AssessCurrentNetwork(Settings.TreatCurrentNetworkAsMetered);
-        if (netAssess.IsMeteredOrHotspotLikely)
+        if (Settings.PauseOnMeteredNetwork && netAssess.IsMeteredOrHotspotLikely)
         {
             if (Settings.MeteredNetworkMode == MeteredNetworkBehaviorMode.Pause)
             {
@@ -400,6 +400,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             _active.Remove(item.Id);
             leaseDisposable?.Dispose();
+            if (progressVm is not null) progressVm.PauseAction = progressVm.CancelAction = null;
             cts.Dispose();
             if (workTask is not null)
             {

@@ -166,7 +166,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    [CommunityToolkit.Mvvm.Input.RelayCommand(AllowConcurrentExecutions = true)]
     private async Task MagnetizeTorrentFileAsync()
     {
         if (_dialogs == null)
