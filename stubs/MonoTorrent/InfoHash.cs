@@ -6,15 +6,7 @@ public sealed class InfoHash : IEquatable<InfoHash>
 {
     private readonly byte[] _hash;
 
-    internal InfoHash(byte[] hash)
-    {
-        if (hash.Length != 20)
-        {
-            throw new ArgumentException("A v1 info-hash is 20 bytes long.", nameof(hash));
-        }
-
-        _hash = hash.ToArray();
-    }
+    internal InfoHash(byte[] hash) => _hash = hash.ToArray();
 
     /// <summary>Lower-case hex, as magnet links write it.</summary>
     public string ToHex() => Convert.ToHexStringLower(_hash);

@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace LanmeTro.Downloader.Core;
@@ -11,7 +9,7 @@ namespace LanmeTro.Downloader.Core;
 public sealed record BatteryPowerStatus(bool HasBattery, bool IsOnBatteryPower, int BatteryPercent);
 
 /// <summary>
-/// Reads the battery state (GetSystemPowerStatus on Windows, /sys/class/power_supply on Linux)
+/// Reads the battery state (GetSystemPowerStatus on Windows)
 /// so that new downloads can be held while the machine runs on a low battery.
 /// </summary>
 public static class BatteryPowerMonitor
@@ -27,19 +25,9 @@ public static class BatteryPowerMonitor
             && status.BatteryPercent >= 0 && status.BatteryPercent <= thresholdPercent;
     }
 
-    /// <summary>Reads the current power source; reports no battery where it cannot be read.</summary>
-    public static BatteryPowerStatus GetStatus()
-    {
-        try
-        {
-            if (OperatingSystem.IsWindows()) return ReadWindowsStatus();
-            if (OperatingSystem.IsLinux()) return ReadLinuxStatus("/sys/class/power_supply");
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ExternalException)
-        {
-        }
-        return new BatteryPowerStatus(false, false, -1);
-    }
+    /// <summary>Reads the current power source; reports no battery off Windows.</summary>
+    public static BatteryPowerStatus GetStatus() =>
+        OperatingSystem.IsWindows() ? ReadWindowsStatus() : new BatteryPowerStatus(false, false, -1);
 
     private static BatteryPowerStatus ReadWindowsStatus()
     {
@@ -48,22 +36,6 @@ public static class BatteryPowerMonitor
         var hasBattery = power.BatteryFlag != 128 && power.BatteryFlag != 255;
         return new BatteryPowerStatus(hasBattery, hasBattery && power.ACLineStatus == 0,
             power.BatteryLifePercent == 255 ? -1 : power.BatteryLifePercent);
-    }
-
-    private static BatteryPowerStatus ReadLinuxStatus(string powerSupplyFolder)
-    {
-        if (!Directory.Exists(powerSupplyFolder)) return new BatteryPowerStatus(false, false, -1);
-        var battery = Directory.GetDirectories(powerSupplyFolder)
-            .FirstOrDefault(x => ReadValue(x, "type") == "Battery" && File.Exists(Path.Combine(x, "capacity")));
-        if (battery is null) return new BatteryPowerStatus(false, false, -1);
-        var percent = int.TryParse(ReadValue(battery, "capacity"), out var capacity) ? capacity : -1;
-        return new BatteryPowerStatus(true, ReadValue(battery, "status") == "Discharging", percent);
-    }
-
-    private static string? ReadValue(string folder, string name)
-    {
-        var path = Path.Combine(folder, name);
-        return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
     }
 
     [StructLayout(LayoutKind.Sequential)]

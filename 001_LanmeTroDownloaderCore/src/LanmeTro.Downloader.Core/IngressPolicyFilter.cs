@@ -15,7 +15,7 @@ public static class IngressPolicyFilter
             return false;
         }
 
-        if (!IsUriAllowed(uri, out reason))
+        if (!SecurityValidator.CheckEthicalPolicy(uri, out reason))
         {
             uri = null;
             return false;
@@ -26,7 +26,6 @@ public static class IngressPolicyFilter
 
     public static bool IsUriAllowed(Uri uri, out PolicyBlockReason? reason)
     {
-        ArgumentNullException.ThrowIfNull(uri);
         reason = null;
         return uri.IsAbsoluteUri && SecurityValidator.IsSafeHttpUri(uri.AbsoluteUri, out _) &&
                SecurityValidator.CheckEthicalPolicy(uri, out reason);

@@ -11,7 +11,6 @@ public enum RemoveMode
 public sealed class ClientEngine : IDisposable
 {
     private readonly List<TorrentManager> _torrents = new();
-    private bool _disposed;
 
     public ClientEngine(EngineSettings settings) => Settings = settings;
 
@@ -36,14 +35,8 @@ public sealed class ClientEngine : IDisposable
 
     private Task<TorrentManager> Add(TorrentManager manager)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         lock (_torrents)
         {
-            if (_torrents.Any(t => t.InfoHashes == manager.InfoHashes))
-            {
-                throw new InvalidOperationException("A torrent with this info-hash has already been added.");
-            }
-
             _torrents.Add(manager);
         }
 
@@ -55,10 +48,7 @@ public sealed class ClientEngine : IDisposable
     {
         lock (_torrents)
         {
-            if (!_torrents.Remove(manager))
-            {
-                throw new InvalidOperationException("This torrent was not added to this engine.");
-            }
+            _torrents.Remove(manager);
         }
 
         await manager.StopAsync();
@@ -79,7 +69,6 @@ public sealed class ClientEngine : IDisposable
 
     public void Dispose()
     {
-        _disposed = true;
         lock (_torrents)
         {
             _torrents.Clear();

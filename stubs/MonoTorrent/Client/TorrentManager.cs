@@ -139,10 +139,7 @@ public sealed class TorrentManager
         return Task.CompletedTask;
     }
 
-    public Task<FastResume> SaveFastResumeAsync() =>
-        HasMetadata
-            ? Task.FromResult(new FastResume(InfoHashes, _verifiedPieces))
-            : Task.FromException<FastResume>(new InvalidOperationException("Fast-resume data needs the torrent's metadata."));
+    public Task<FastResume> SaveFastResumeAsync() => Task.FromResult(new FastResume(InfoHashes, _verifiedPieces));
 
     /// <summary>Takes the saved hash-check state of this same torrent (a later start checks the files again).</summary>
     public Task LoadFastResumeAsync(FastResume data)

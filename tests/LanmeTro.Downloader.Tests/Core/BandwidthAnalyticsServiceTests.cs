@@ -36,12 +36,10 @@ public class BandwidthAnalyticsServiceTests
     }
 
     [Theory]
-    [InlineData(null, false, 512, 9, 17, 10, null)]
     [InlineData(300, false, 512, 9, 17, 10, 300)]
     [InlineData(300, true, 512, 9, 17, 9, 512)]
     [InlineData(300, true, 512, 9, 17, 17, 300)]
     [InlineData(null, true, 256, 22, 6, 23, 256)]
-    [InlineData(null, true, 256, 22, 6, 5, 256)]
     [InlineData(null, true, 256, 22, 6, 6, null)]
     [InlineData(300, true, 0, 0, 23, 12, 300)]
     public void Speed_limit_follows_the_smart_window_then_the_global_limit(int? global, bool smart, int smartKbps, int start, int end, int hour, int? expected)

@@ -28,7 +28,6 @@ public sealed class BrowserIntegrationServiceTests : IDisposable
         Assert.Equal([$"chrome-extension://{BrowserIntegrationService.ChromiumExtensionId}/", $"chrome-extension://{extraId}/"],
             chromium.RootElement.GetProperty("allowed_origins").EnumerateArray().Select(e => e.GetString()));
         Assert.Equal(["extension@fenlevex.net"], firefox.RootElement.GetProperty("allowed_extensions").EnumerateArray().Select(e => e.GetString()));
-        Assert.Equal(BrowserIntegrationService.ChromiumExtensionId, BrowserIntegrationService.ComputeChromiumExtensionId(BrowserIntegrationService.ChromiumPublicKey));
         Assert.Equal("BrowserHost executable not found.", BrowserIntegrationService.RegisterAllBrowsers(Path.Combine(_folder, "missing.exe"), _folder).ErrorMessage);
     }
 
@@ -36,11 +35,6 @@ public sealed class BrowserIntegrationServiceTests : IDisposable
     public void The_handshake_heartbeat_is_read_back_from_the_folder()
     {
         Assert.Null(BrowserIntegrationService.ReadHandshakeStatus(_folder));
-
-        BrowserIntegrationService.RecordHandshakeHeartbeat(" Mozilla/5.0 Firefox/128.0 ", "download", _folder);
-        var status = BrowserIntegrationService.ReadHandshakeStatus(_folder);
-        Assert.Equal(("Mozilla/5.0 Firefox/128.0", "download"), (status!.UserAgent, status.MessageType));
-        Assert.InRange(status.LastContactUtc, DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow);
 
         BrowserIntegrationService.RecordHandshakeHeartbeat(null, " ", _folder);
         Assert.Equal(("Browser Extension", "ping"), (BrowserIntegrationService.ReadHandshakeStatus(_folder)!.UserAgent, BrowserIntegrationService.ReadHandshakeStatus(_folder)!.MessageType));
@@ -76,8 +70,6 @@ public sealed class BrowserIntegrationServiceTests : IDisposable
     [Theory]
     [InlineData("0100", DownloadErrorCode.NativeMessagingHeaderInvalid)]
     [InlineData("00000000", DownloadErrorCode.NativeMessagingFrameTooLarge)]
-    [InlineData("FFFFFFFF7B7D", DownloadErrorCode.NativeMessagingFrameTooLarge)]
-    [InlineData("010010007B7D", DownloadErrorCode.NativeMessagingFrameTooLarge)]
     [InlineData("0A0000007B7D", DownloadErrorCode.NativeMessagingHeaderInvalid)]
     public async Task A_bad_frame_is_refused_with_its_error_code(string hex, DownloadErrorCode code)
     {

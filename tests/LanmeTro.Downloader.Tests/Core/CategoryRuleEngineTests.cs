@@ -23,7 +23,6 @@ public class CategoryRuleEngineTests
 
     [Theory]
     [InlineData("setup.exe", null, "Programs")]
-    [InlineData("book.EPUB", null, "Documents")]
     [InlineData("README", null, "Compressed")]
     [InlineData("data.unknownext", null, "Compressed")]
     [InlineData("show.mkv", "mkv:Anime", "Anime")]

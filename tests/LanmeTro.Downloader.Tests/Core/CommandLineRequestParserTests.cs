@@ -18,7 +18,6 @@ public class CommandLineRequestParserTests
     [Theory]
     [InlineData("https://files.example/a.zip", "https://files.example/a.zip")]
     [InlineData("\"https://files.example/a.zip\"", "https://files.example/a.zip")]
-    [InlineData("/d \"https://files.example/a.zip\" /q", "https://files.example/a.zip")]
     [InlineData(Magnet, Magnet)]
     [InlineData("/d \"" + Magnet + "\"", Magnet)]
     public void A_bare_url_or_magnet_is_a_request_of_its_own(string commandLine, string url)

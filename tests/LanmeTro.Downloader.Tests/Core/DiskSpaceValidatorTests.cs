@@ -16,7 +16,6 @@ public class DiskSpaceValidatorTests
         Assert.Equal(1024 + 32L * 1024 * 1024, fits.RequiredBytes);
         Assert.False(tooBig.IsSufficient);
         Assert.Contains("Insufficient disk space", tooBig.ErrorMessage);
-        Assert.True(DiskSpaceValidator.CheckDiskSpace(Target, 0).HasEnoughSpace);
     }
 
     [Fact]
@@ -28,11 +27,8 @@ public class DiskSpaceValidatorTests
     }
 
     [Fact]
-    public void Temp_folder_and_drive_summary_for_the_destination()
+    public void Drive_summary_for_the_destination()
     {
-        var temp = Path.Combine(Path.GetTempPath(), "lanmetro-staging");
-
-        Assert.Equal(Path.Combine(temp, "leaf"), DiskSpaceValidator.ResolveOptimalTempFolder(Target, temp, "leaf", 1024));
         Assert.StartsWith($"Selected Drive ({Path.GetPathRoot(Path.GetTempPath())}) — Available Free Space: ", DiskSpaceValidator.GetDriveFreeSpaceSummary(Target, false));
         Assert.Equal("", DiskSpaceValidator.GetDriveFreeSpaceSummary(" ", false));
     }

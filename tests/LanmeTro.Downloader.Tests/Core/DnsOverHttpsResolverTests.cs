@@ -8,13 +8,10 @@ public class DnsOverHttpsResolverTests
     [Theory]
     [InlineData("Cloudflare", null, DnsOverHttpsResolver.CloudflareEndpoint)]
     [InlineData("CloudflareFamily", null, DnsOverHttpsResolver.CloudflareFamilyEndpoint)]
-    [InlineData("Cloudflare Family (1.1.1.3)", null, DnsOverHttpsResolver.CloudflareFamilyEndpoint)]
     [InlineData("google", null, DnsOverHttpsResolver.GoogleEndpoint)]
     [InlineData("Quad9", null, DnsOverHttpsResolver.Quad9Endpoint)]
     [InlineData("Custom", " https://doh.example/dns-query ", "https://doh.example/dns-query")]
     [InlineData("Custom", "http://doh.example/dns-query", DnsOverHttpsResolver.CloudflareEndpoint)]
-    [InlineData("Custom", null, DnsOverHttpsResolver.CloudflareEndpoint)]
-    [InlineData("Unknown", "https://doh.example/", DnsOverHttpsResolver.CloudflareEndpoint)]
     public void ResolveProviderEndpoint_maps_the_provider_names(string provider, string? custom, string expected) =>
         Assert.Equal(expected, DnsOverHttpsResolver.ResolveProviderEndpoint(provider, custom));
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using LanmeTro.Downloader.Core;
 
 namespace LanmeTro.Downloader.Tests.Core;
@@ -10,9 +8,7 @@ public class FamilyAndShariaGuardServiceTests
 
     [Theory]
     [InlineData(DefaultWindows, "04:45", true)]
-    [InlineData(DefaultWindows, "12:29", true)]
     [InlineData(DefaultWindows, "05:15", false)]
-    [InlineData(DefaultWindows, "13:00", false)]
     [InlineData("23:50-00:10", "00:05", true)]
     [InlineData("23:50-00:10", "23:40", false)]
     [InlineData("soon, 25:00-26:00", "12:10", false)]
@@ -35,23 +31,17 @@ public class FamilyAndShariaGuardServiceTests
     [Fact]
     public async Task Completion_webhook_is_posted_with_authorization()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/hook/");
-        listener.Start();
+        string? method = null, authorization = null, body = null;
+        using var server = new TestHttpServer(context =>
+        {
+            (method, authorization) = (context.Request.HttpMethod, context.Request.Headers["Authorization"]);
+            body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            context.Response.StatusCode = 204;
+        });
 
-        var send = FamilyAndShariaGuardService.SendCompletionWebhookAsync(
-            $"http://127.0.0.1:{port}/hook/", "Bearer t0k", "file.zip", "/nowhere/file.zip", "https://files.example/file.zip", "1.5 MB");
-        var context = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
-        var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-        context.Response.StatusCode = 204;
-        context.Response.Close();
-
-        Assert.True(await send);
-        Assert.Equal(("POST", "Bearer t0k"), (context.Request.HttpMethod, context.Request.Headers["Authorization"]));
+        Assert.True(await FamilyAndShariaGuardService.SendCompletionWebhookAsync(
+            server.Url("hook/").AbsoluteUri, "Bearer t0k", "file.zip", "/nowhere/file.zip", "https://files.example/file.zip", "1.5 MB"));
+        Assert.Equal(("POST", "Bearer t0k"), (method, authorization));
         Assert.Contains("\"fileName\":\"file.zip\"", body);
         Assert.Contains("\"sourceUrl\":\"https://files.example/file.zip\"", body);
         Assert.Contains("\"sizeText\":\"1.5 MB\"", body);

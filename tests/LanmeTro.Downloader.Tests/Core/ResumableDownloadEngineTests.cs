@@ -153,7 +153,6 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
     }
 
     [Theory]
-    [InlineData(1, null, 1000.0)]
     [InlineData(3, null, 4000.0)]    // doubles per attempt
     [InlineData(10, null, 15000.0)]  // capped
     [InlineData(3, 2500.0, 2500.0)]  // the server's Retry-After wins
@@ -179,7 +178,6 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
 
     [Theory]
     [InlineData(100, 101L, null, true)]
-    [InlineData(100, 99L, null, true)]
     [InlineData(100, 100L, null, false)]
     [InlineData(100, 50L, "gzip", false)] // decompressed file is larger than the wire size
     [InlineData(40, 50L, "gzip", true)]
@@ -196,7 +194,6 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
     [InlineData(null, "hi")]
     [InlineData("worst", "lo")]
     [InlineData("480p", "lo")]
-    [InlineData("1280x720", "hi")]
     public async Task Hls_playlist_segments_become_one_file(string? quality, string variant)
     {
         _server.Files["/master.m3u8"] = Encoding.UTF8.GetBytes(

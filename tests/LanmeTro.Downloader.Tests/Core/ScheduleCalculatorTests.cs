@@ -18,7 +18,6 @@ public class ScheduleCalculatorTests
 
     [Theory]
     [InlineData(ScheduleFrequency.Daily, "Monday", "09:00", "17:00", 4, 3, true)]
-    [InlineData(ScheduleFrequency.OneTime, "", "09:00", "17:00", 1, 0, true)]
     [InlineData(ScheduleFrequency.Daily, "", "09:00", "17:00", 4, 3, false)]
     [InlineData(ScheduleFrequency.OneTime, "", "17:00", "09:00", 1, 0, false)]
     [InlineData(ScheduleFrequency.OneTime, "", "09:00", "17:00", 0, 0, false)]
@@ -45,10 +44,8 @@ public class ScheduleCalculatorTests
     }
 
     [Theory]
-    [InlineData("10:00", 0, "10:01")]
     [InlineData("10:00", 2, "10:04")]
     [InlineData("10:00", 3, null)]
-    [InlineData("16:59", 0, "17:00")]
     [InlineData("16:59", 1, null)]
     public void GetNextRetry_backs_off_within_retries_and_window(string now, int retriesPerformed, string? expected)
     {

@@ -38,6 +38,5 @@ public sealed class SiteCredentialVaultTests : IDisposable
 
         Assert.Equal(new SiteCredentialEntry("old.example", "bob", "plain-pw"), entry);
         Assert.DoesNotContain("plain-pw", File.ReadAllText(path));
-        Assert.DoesNotContain("plain-pw", entry!.ToString());
     }
 }

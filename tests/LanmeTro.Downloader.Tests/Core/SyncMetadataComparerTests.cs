@@ -12,22 +12,21 @@ public sealed class SyncMetadataComparerTests : IDisposable
         new(etag, lastModified is null ? null : DateTimeOffset.Parse(lastModified), length);
 
     [Theory]
-    [InlineData("\"a\"", null, 10L, "\"a\"", null, 10L, SyncMetadataComparisonStatus.Unchanged, SyncMetadataField.ETag)]
-    [InlineData("\"a\"", null, null, "\"b\"", null, null, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ETag)]
-    [InlineData(null, null, 10L, "\"b\"", null, 10L, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ETag)]
-    [InlineData(null, "2024-01-01T10:00:00Z", null, null, "2024-01-01T12:00:00+02:00", null, SyncMetadataComparisonStatus.Unchanged, SyncMetadataField.LastModified)]
-    [InlineData(null, "2024-01-01T10:00:00Z", 5L, null, "2024-01-02T10:00:00Z", 5L, SyncMetadataComparisonStatus.Changed, SyncMetadataField.LastModified)]
-    [InlineData(null, null, 10L, null, null, 11L, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ContentLength)]
-    [InlineData("\"a\"", "2024-01-01T10:00:00Z", 10L, "\"a\"", "2024-01-01T10:00:00Z", null, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ContentLength)]
-    [InlineData(null, null, null, null, null, null, SyncMetadataComparisonStatus.Indeterminate, SyncMetadataField.None)]
+    [InlineData("\"a\"", null, 10L, "\"a\"", null, 10L, SyncMetadataComparisonStatus.Unchanged, SyncMetadataField.ETag, false)]
+    [InlineData("\"a\"", null, null, "\"b\"", null, null, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ETag, true)]
+    [InlineData(null, null, 10L, "\"b\"", null, 10L, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ETag, true)]
+    [InlineData(null, "2024-01-01T10:00:00Z", null, null, "2024-01-01T12:00:00+02:00", null, SyncMetadataComparisonStatus.Unchanged, SyncMetadataField.LastModified, false)]
+    [InlineData(null, "2024-01-01T10:00:00Z", 5L, null, "2024-01-02T10:00:00Z", 5L, SyncMetadataComparisonStatus.Changed, SyncMetadataField.LastModified, true)]
+    [InlineData(null, null, 10L, null, null, 11L, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ContentLength, true)]
+    [InlineData("\"a\"", "2024-01-01T10:00:00Z", 10L, "\"a\"", "2024-01-01T10:00:00Z", null, SyncMetadataComparisonStatus.Changed, SyncMetadataField.ContentLength, true)]
+    [InlineData(null, null, null, null, null, null, SyncMetadataComparisonStatus.Indeterminate, SyncMetadataField.None, null)]
     public void Compare_reports_the_first_differing_field(
         string? etag1, string? modified1, long? length1, string? etag2, string? modified2, long? length2,
-        SyncMetadataComparisonStatus status, SyncMetadataField field)
+        SyncMetadataComparisonStatus status, SyncMetadataField field, bool? changed)
     {
         var result = SyncMetadataComparer.Compare(M(etag1, modified1, length1), M(etag2, modified2, length2));
 
-        Assert.Equal((status, field), (result.Status, result.ComparedField));
-        Assert.Equal(status switch { SyncMetadataComparisonStatus.Changed => true, SyncMetadataComparisonStatus.Unchanged => false, _ => (bool?)null }, result.HasChanged);
+        Assert.Equal((status, field, changed), (result.Status, result.ComparedField, result.HasChanged));
     }
 
     [Fact]

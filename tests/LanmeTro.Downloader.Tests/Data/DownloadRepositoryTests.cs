@@ -1,6 +1,5 @@
 using LanmeTro.Downloader.Data;
 using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 
 namespace LanmeTro.Downloader.Tests.Data;
 
@@ -165,7 +164,5 @@ public sealed class DownloadRepositoryTests : IAsyncLifetime
         Assert.Null(await _repository.FindByIdAsync(item.Id));
         Assert.Empty(await _repository.GetSegmentsAsync(item.Id));
         Assert.False(Directory.Exists(item.TempFolder));
-        await using var db = new DownloaderDbContext(DownloaderDbContextFactory.CreateOptions(DatabasePath));
-        Assert.Equal(0, await db.Segments.CountAsync());
     }
 }

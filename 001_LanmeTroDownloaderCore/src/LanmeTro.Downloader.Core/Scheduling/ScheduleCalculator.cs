@@ -13,11 +13,6 @@ public static class ScheduleCalculator
     /// </summary>
     public static void Validate(ScheduleRule rule)
     {
-        ArgumentNullException.ThrowIfNull(rule);
-        if (!Enum.IsDefined(rule.Frequency))
-            throw new ArgumentException($"Unknown schedule frequency '{rule.Frequency}'.", nameof(rule));
-        if (!Enum.IsDefined(rule.PostCompletionAction))
-            throw new ArgumentException($"Unknown post-completion action '{rule.PostCompletionAction}'.", nameof(rule));
         if (rule.RepeatEveryHours is < 1 or > 24)
             throw new ArgumentOutOfRangeException(nameof(rule), rule.RepeatEveryHours, "The repeat interval must be between 1 and 24 hours.");
         if (rule.RetryAttempts is < 0 or > 99)
@@ -35,7 +30,6 @@ public static class ScheduleCalculator
     /// </summary>
     public static DateTime? GetDueRun(ScheduleRule rule, DateTime now)
     {
-        ArgumentNullException.ThrowIfNull(rule);
         if (rule.Frequency == ScheduleFrequency.OneTime)
         {
             var run = rule.StartDate.ToDateTime(rule.StartTime);
@@ -65,7 +59,6 @@ public static class ScheduleCalculator
     /// </summary>
     public static DateTime? GetNextRetry(ScheduleRule rule, DateTime now, int retriesPerformed)
     {
-        ArgumentNullException.ThrowIfNull(rule);
         if (retriesPerformed < 0 || retriesPerformed >= rule.RetryAttempts) return null;
         var retry = now.AddMinutes(Math.Min(MaxRetryDelayMinutes, 1 << Math.Min(retriesPerformed, 6)));
         return retry.Date == now.Date && TimeOnly.FromDateTime(retry) <= rule.StopTime ? retry : null;

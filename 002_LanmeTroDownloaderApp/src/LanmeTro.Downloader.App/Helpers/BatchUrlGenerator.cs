@@ -7,14 +7,12 @@ namespace LanmeTro.Downloader.App.Helpers;
 /// <summary>What the <c>*</c> of a batch pattern stands for.</summary>
 public enum BatchWildcardMode
 {
-    Numeric,
-    Alphabetic
+    Numeric
 }
 
 /// <summary>
 /// A batch pattern such as <c>https://example.com/file_*.zip</c>: the <c>*</c> runs from
-/// <paramref name="StartNumber"/> to <paramref name="EndNumber"/> (zero-padded to <paramref name="NumberWidth"/>),
-/// or from <paramref name="StartLetter"/> to <paramref name="EndLetter"/>.
+/// <paramref name="StartNumber"/> to <paramref name="EndNumber"/> (zero-padded to <paramref name="NumberWidth"/>).
 /// </summary>
 public sealed record BatchPatternOptions(
     string Pattern,
@@ -28,18 +26,14 @@ public sealed record BatchPatternOptions(
 /// <summary>Builds the address list of a batch download, from a wildcard pattern or from pasted text.</summary>
 public static class BatchUrlGenerator
 {
-    public const int MaxUrls = 10_000;
-
     public static IReadOnlyList<Uri> ExpandPattern(BatchPatternOptions options)
     {
         if (string.IsNullOrWhiteSpace(options.Pattern) || !options.Pattern.Contains('*'))
         {
-            throw new DownloaderException(DownloadErrorCode.InvalidInput, "The pattern must contain a * where the number or letter goes.");
+            throw new DownloaderException(DownloadErrorCode.InvalidInput, "The pattern must contain a * where the number goes.");
         }
 
-        var values = options.Mode == BatchWildcardMode.Alphabetic
-            ? Range(options.StartLetter, options.EndLetter).Select(x => ((char)x).ToString())
-            : Range(options.StartNumber, options.EndNumber).Select(x => x.ToString("D" + Math.Clamp(options.NumberWidth, 1, 18), CultureInfo.InvariantCulture));
+        var values = Range(options.StartNumber, options.EndNumber).Select(x => x.ToString("D" + Math.Clamp(options.NumberWidth, 1, 18), CultureInfo.InvariantCulture));
 
         var result = new List<Uri>();
         foreach (var value in values)
@@ -66,22 +60,14 @@ public static class BatchUrlGenerator
             if (SecurityValidator.IsSafeHttpUri(match.Value.TrimEnd('.', ',', ';', ')', ']', '}'), out var uri) && !result.Contains(uri))
             {
                 result.Add(uri);
-                if (result.Count > MaxUrls) break;
             }
         }
 
-        return result.Count > MaxUrls
-            ? throw new DownloaderException(DownloadErrorCode.InvalidInput, $"A batch holds at most {MaxUrls} addresses.")
-            : result;
+        return result;
     }
 
     private static IEnumerable<int> Range(int start, int end)
     {
-        if (Math.Abs((long)end - start) >= MaxUrls)
-        {
-            throw new DownloaderException(DownloadErrorCode.InvalidInput, $"A batch holds at most {MaxUrls} addresses.");
-        }
-
         var step = start <= end ? 1 : -1;
         for (var i = start; ; i += step)
         {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using LanmeTro.Downloader.App.Resources;
 using LanmeTro.Downloader.Core;
@@ -108,21 +107,7 @@ public sealed partial class DownloadItemViewModel : ObservableObject
         OnPropertyChanged(nameof(SizeText));
     }
 
-    public static string FormatBytes(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = Math.Max(0, bytes);
-        var unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-
-        return unit == 0
-            ? string.Format(CultureInfo.CurrentCulture, "{0} {1}", (long)value, units[unit])
-            : string.Format(CultureInfo.CurrentCulture, "{0:0.##} {1}", value, units[unit]);
-    }
+    public static string FormatBytes(long bytes) => FamilyAndShariaGuardService.ToHumanReadableSize(bytes);
 
     private void SetProgress(long received, long? total, string state)
     {

@@ -9,6 +9,7 @@ using LanmeTro.Downloader.Data;
 using LanmeTro.Downloader.App.Helpers;
 using LanmeTro.Downloader.App.Resources;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace LanmeTro.Downloader.App.ViewModels;
 
@@ -166,7 +167,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    [RelayCommand]
     private async Task MagnetizeTorrentFileAsync()
     {
         if (_dialogs == null)
