@@ -396,6 +396,15 @@ public sealed class DownloadRepository
         await db.SaveChangesAsync(ct);
     }
 
+    /// <summary>Records the downloaded bytes of a download that keeps no segments.</summary>
+    public async Task UpdateDownloadedBytesAsync(Guid id, long downloadedBytes, CancellationToken ct = default)
+    {
+        await using var db = new DownloaderDbContext(_options);
+        var item = await db.Downloads.SingleAsync(x => x.Id == id, ct);
+        item.DownloadedBytes = downloadedBytes;
+        await db.SaveChangesAsync(ct);
+    }
+
     /// <summary>Updates the lifecycle state and optional failure message.</summary>
     public async Task SetStateAsync(Guid id, StoredDownloadStatus state, string? error = null, CancellationToken ct = default)
     {
@@ -414,16 +423,26 @@ public sealed class DownloadRepository
     /// <summary>Persists a segment's latest progress and updates the aggregate item progress.</summary>
     public async Task<long> CheckpointAsync(Guid segmentId, long downloadedBytes, StoredSegmentStatus status, CancellationToken ct = default)
     {
-        await using var db = new DownloaderDbContext(_options);
-        var segment = await db.Segments.SingleAsync(x => x.Id == segmentId, ct);
-        var maximum = segment.EndByte - segment.StartByte + 1;
-        segment.DownloadedBytes = Math.Clamp(downloadedBytes, 0, maximum);
-        segment.Status = status.ToString();
-        var itemId = segment.DownloadItemId;
-        var item = await db.Downloads.Include(x => x.Segments).SingleAsync(x => x.Id == itemId, ct);
-        item.DownloadedBytes = item.Segments.Sum(x => x.DownloadedBytes);
-        await db.SaveChangesAsync(ct);
-        return item.DownloadedBytes;
+        await _gate.WaitAsync(ct);
+        try
+        {
+            await using var db = new DownloaderDbContext(_options);
+            await using var tx = await db.Database.BeginTransactionAsync(ct);
+            var segment = await db.Segments.SingleAsync(x => x.Id == segmentId, ct);
+            var maximum = segment.EndByte - segment.StartByte + 1;
+            segment.DownloadedBytes = Math.Clamp(downloadedBytes, 0, maximum);
+            segment.Status = status.ToString();
+            var itemId = segment.DownloadItemId;
+            var item = await db.Downloads.Include(x => x.Segments).SingleAsync(x => x.Id == itemId, ct);
+            item.DownloadedBytes = item.Segments.Sum(x => x.DownloadedBytes);
+            await db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+            return item.DownloadedBytes;
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     /// <summary>Recalculates aggregate progress from all segment checkpoints.</summary>

@@ -224,6 +224,7 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
         await engine.DownloadAsync(request, options with { HlsQualitySelection = quality, HlsSubtitleLanguage = "en" });
 
         Assert.Equal(expected.Count, (await AssertCompletedAsync(options, [.. expected])).TotalBytes);
+        Assert.Equal(expected.Count, (await _repository.FindByIdAsync(options.ItemId))!.DownloadedBytes);
         Assert.Equal("WEBVTT\n\n00:00.000 --> 00:01.000\nOne\n\n00:04.000 --> 00:05.000\nTwo\n\n",
             await File.ReadAllTextAsync(Path.ChangeExtension(request.Destination, ".en.vtt")));
     }
@@ -324,6 +325,27 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
         {
             _stop.Cancel();
             _listener.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task Dns_over_https_resolves_the_host_of_a_download()
+    {
+        TcpListener closed = new(IPAddress.Loopback, 0);
+        closed.Start();
+        string endpoint = $"https://127.0.0.1:{((IPEndPoint)closed.LocalEndpoint).Port}/dns-query";
+        closed.Stop();
+        byte[] data = _server.Files["/file.bin"] = Bytes(1000, 7);
+        foreach (bool doh in new[] { true, false })
+        {
+            (DownloadRequest request, DurableDownloadOptions options) = await NewDownloadAsync("/file.bin", 1);
+            request = request with { Address = new UriBuilder(request.Address) { Host = "localhost" }.Uri };
+            using ResumableDownloadEngine engine = new(_repository, _settings with { EnableDnsOverHttps = doh, DnsOverHttpsProvider = "Custom", CustomDnsOverHttpsEndpoint = endpoint });
+
+            Exception? error = await Record.ExceptionAsync(() => engine.DownloadAsync(request, options));
+
+            Assert.Equal(doh, error is HttpRequestException);
+            if (!doh) await AssertCompletedAsync(options, data);
         }
     }
 }

@@ -168,4 +168,17 @@ public sealed class DownloadRepositoryTests : IAsyncLifetime
         await using var db = new DownloaderDbContext(DownloaderDbContextFactory.CreateOptions(DatabasePath));
         Assert.Equal(0, await db.Segments.CountAsync());
     }
+
+    [Fact]
+    public async Task Concurrent_checkpoints_store_the_sum_of_the_segments()
+    {
+        var item = await AddItemAsync(total: 8000, segments: 8);
+        var segments = await _repository.GetSegmentsAsync(item.Id);
+
+        for (var round = 1; round <= 20; round++)
+        {
+            await Task.WhenAll(segments.Select(s => Task.Run(() => _repository.CheckpointAsync(s.Id, round * 10, StoredSegmentStatus.Active))));
+            Assert.Equal(8 * round * 10, (await _repository.FindByIdAsync(item.Id))!.DownloadedBytes);
+        }
+    }
 }

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using LanmeTro.Downloader.Data;
@@ -25,6 +26,7 @@ public sealed class ResumableDownloadEngine : IDisposable
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _hostSemaphores = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _limiterSync = new();
     private readonly Dictionary<Guid, int> _pendingSpeedLimits = new();
+    private readonly DnsOverHttpsResolver? _dohResolver;
     private bool _disposed;
 
     public ResumableDownloadEngine(DownloadRepository repository, DownloaderSettings settings, HttpMessageHandler? customHandler = null)
@@ -51,6 +53,28 @@ public sealed class ResumableDownloadEngine : IDisposable
             }
             socketsHandler.Proxy = proxy;
             socketsHandler.UseProxy = true;
+        }
+        else if (customHandler is null && settings.EnableDnsOverHttps
+            && !DnsOverHttpsResolver.ShouldBypassDoHForProxy(settings.ProxyAddress)
+            && innerHandler is SocketsHttpHandler dohHandler)
+        {
+            // Connect to the addresses the DoH resolver gives for the request's host.
+            DnsOverHttpsResolver resolver = _dohResolver = new(null, DnsOverHttpsResolver.ResolveProviderEndpoint(settings.DnsOverHttpsProvider, settings.CustomDnsOverHttpsEndpoint));
+            dohHandler.ConnectCallback = async (context, ct) =>
+            {
+                IReadOnlyList<IPAddress> addresses = await resolver.ResolveIPv4Async(context.DnsEndPoint.Host, ct).ConfigureAwait(false);
+                Socket socket = new(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+                try
+                {
+                    await socket.ConnectAsync([.. addresses], context.DnsEndPoint.Port, ct).ConfigureAwait(false);
+                    return new NetworkStream(socket, ownsSocket: true);
+                }
+                catch
+                {
+                    socket.Dispose();
+                    throw;
+                }
+            };
         }
 
         _client = new(innerHandler)
@@ -203,6 +227,7 @@ public sealed class ResumableDownloadEngine : IDisposable
             HlsStreamDownloader hls = new(_repository, _client, limiter, _settings.FlushCheckpointsToDisk, effectiveHlsConnections);
             HlsDownloadResult result = await hls.DownloadAsync(options.ItemId, request.Address, destination, folder, options.HlsQualitySelection, options.HlsSubtitleLanguage, progress, cancellationToken).ConfigureAwait(false);
             await _repository.UpdateMetadataAsync(options.ItemId, result.TotalBytes, false, null, null, cancellationToken).ConfigureAwait(false);
+            await _repository.UpdateDownloadedBytesAsync(options.ItemId, result.TotalBytes, cancellationToken).ConfigureAwait(false);
             await _repository.SetStateAsync(options.ItemId, StoredDownloadStatus.Completed, null, cancellationToken).ConfigureAwait(false);
             return options.ItemId;
         }
@@ -743,6 +768,7 @@ public sealed class ResumableDownloadEngine : IDisposable
     {
         if (_disposed) return;
         _client.Dispose();
+        _dohResolver?.Dispose();
         foreach (SemaphoreSlim gate in _hostSemaphores.Values) gate.Dispose();
         _disposed = true;
     }
