@@ -58,6 +58,20 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
             new DurableDownloadOptions { ItemId = id, Connections = connections, DuplicateMode = DuplicateFileMode.AutoRename, Protocol = protocol });
     }
 
+    /// <summary>Starts a 4 MiB download whose second-half ranges hang, and cancels it once <paramref name="stalledRanges"/> of them hang.</summary>
+    private async Task<(byte[], DownloadRequest, DurableDownloadOptions)> CancelWhileRangesStallAsync(ResumableDownloadEngine engine, int seed, int stalledRanges)
+    {
+        byte[] data = _server.Files["/file.bin"] = Bytes(4 * 1024 * 1024, seed);
+        _server.StallFrom = 2 * 1024 * 1024; // ranges in the second half hang after a few bytes
+        (DownloadRequest request, DurableDownloadOptions options) = await NewDownloadAsync("/file.bin", 2);
+        using CancellationTokenSource cts = new();
+        Task first = engine.DownloadAsync(request, options, null, cts.Token);
+        for (Stopwatch wait = Stopwatch.StartNew(); _server.Stalled < stalledRanges && wait.Elapsed < TimeSpan.FromSeconds(20);) await Task.Delay(20);
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        return (data, request, options);
+    }
+
     private async Task<DownloadItemEntity> AssertCompletedAsync(DurableDownloadOptions options, byte[] expected)
     {
         DownloadItemEntity item = (await _repository.FindByIdAsync(options.ItemId))!;
@@ -83,16 +97,8 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
     [Fact]
     public async Task Cancelled_download_resumes_from_its_segments()
     {
-        byte[] data = _server.Files["/file.bin"] = Bytes(4 * 1024 * 1024, 2);
-        _server.StallFrom = 2 * 1024 * 1024; // ranges in the second half hang after a few bytes
-        (DownloadRequest request, DurableDownloadOptions options) = await NewDownloadAsync("/file.bin", 2);
         using ResumableDownloadEngine engine = new(_repository, _settings);
-        using CancellationTokenSource cts = new();
-
-        Task first = engine.DownloadAsync(request, options, null, cts.Token);
-        for (Stopwatch wait = Stopwatch.StartNew(); _server.Stalled < 2 && wait.Elapsed < TimeSpan.FromSeconds(20);) await Task.Delay(20);
-        cts.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        (byte[] data, DownloadRequest request, DurableDownloadOptions options) = await CancelWhileRangesStallAsync(engine, 2, 2);
         Assert.False(File.Exists(request.Destination));
         Assert.Contains(await _repository.GetSegmentsAsync(options.ItemId), s => s.Status == nameof(StoredSegmentStatus.Completed));
 
@@ -248,15 +254,8 @@ public sealed class ResumableDownloadEngineTests : IAsyncLifetime
     [Fact]
     public async Task Segments_left_Active_by_a_killed_process_resume_after_recovery()
     {
-        byte[] data = _server.Files["/file.bin"] = Bytes(4 * 1024 * 1024, 7);
-        _server.StallFrom = 2 * 1024 * 1024;
-        (DownloadRequest request, DurableDownloadOptions options) = await NewDownloadAsync("/file.bin", 2);
         using ResumableDownloadEngine engine = new(_repository, _settings);
-        using CancellationTokenSource cts = new();
-        Task first = engine.DownloadAsync(request, options, null, cts.Token);
-        for (Stopwatch wait = Stopwatch.StartNew(); _server.Stalled < 1 && wait.Elapsed < TimeSpan.FromSeconds(20);) await Task.Delay(20);
-        cts.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        (byte[] data, DownloadRequest request, DurableDownloadOptions options) = await CancelWhileRangesStallAsync(engine, 7, 1);
         foreach (DownloadSegmentEntity s in await _repository.GetSegmentsAsync(options.ItemId)) // as a killed process leaves them
             if (s.Status != nameof(StoredSegmentStatus.Completed)) await _repository.CheckpointAsync(s.Id, s.DownloadedBytes, StoredSegmentStatus.Active);
         _server.StallFrom = long.MaxValue;
