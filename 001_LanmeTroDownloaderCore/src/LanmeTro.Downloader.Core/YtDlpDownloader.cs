@@ -144,6 +144,7 @@ public sealed class YtDlpDownloader
         {
             long size = new FileInfo(destination).Length;
             await _repository.UpdateMetadataAsync(itemId, size, false, null, null, ct).ConfigureAwait(false);
+            await _repository.UpdateDownloadedBytesAsync(itemId, size, ct).ConfigureAwait(false);
             _progress?.Report(new DownloadProgress(size, size, "Downloading"));
         }
     }

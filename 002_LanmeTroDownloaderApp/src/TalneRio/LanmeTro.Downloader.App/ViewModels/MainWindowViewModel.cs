@@ -88,6 +88,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 ExitRequested?.Invoke();
             }
+            else if ((!completedSuccessfully || rule is null || rule.PostCompletionAction == PostCompletionAction.None) && !queueCts.IsCancellationRequested && _queueRuns.Count == 0 && _active.Count == 0 && Settings.PostQueuePowerAction != PostDownloadPowerAction.None)
+            {
+                FamilyAndShariaGuardService.ExecutePostDownloadPowerAction(Settings.PostQueuePowerAction, () => ExitRequested?.Invoke());
+            }
         }
 
         [RelayCommand]
