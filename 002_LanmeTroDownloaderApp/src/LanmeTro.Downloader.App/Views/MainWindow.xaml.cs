@@ -33,10 +33,10 @@ public partial class MainWindow : LocalizedWindow
     /// <summary>The tray icon for the window's life: double-click shows the window, its menu opens or exits the program.</summary>
     private System.Windows.Forms.NotifyIcon CreateTrayIcon()
     {
-        using var iconStream = Application.GetResourceStream(new Uri("pack://application:,,,/LanmeTroDownloader;component/Resources/asfartech.ico", UriKind.Absolute)).Stream;
+        using var iconStream = Application.GetResourceStream(new Uri(IconPackUri, UriKind.Absolute)).Stream;
         var menu = new System.Windows.Forms.ContextMenuStrip();
-        var open = menu.Items.Add(LocalizationManager.Instance["OpenApp"], null, (_, _) => ShowFromTray());
-        var exit = menu.Items.Add(LocalizationManager.Instance["Exit"], null, (_, _) => ViewModel.RequestExit());
+        var open = menu.Items.Add(null, null, (_, _) => ShowFromTray());
+        var exit = menu.Items.Add(null, null, (_, _) => ViewModel.RequestExit());
         menu.Opening += (_, _) => (open.Text, exit.Text) = (LocalizationManager.Instance["OpenApp"], LocalizationManager.Instance["Exit"]);
         var trayIcon = new System.Windows.Forms.NotifyIcon { Icon = new System.Drawing.Icon(iconStream), Text = ViewModel.TrayTooltipText, ContextMenuStrip = menu, Visible = true };
         trayIcon.DoubleClick += (_, _) => ShowFromTray();

@@ -8,11 +8,14 @@ namespace LanmeTro.Downloader.App.Views;
 
 public class LocalizedWindow : Window
 {
+    /// <summary>The program's window icon, also used by the main window's tray icon.</summary>
+    protected const string IconPackUri = "pack://application:,,,/LanmeTroDownloader;component/Resources/asfartech.ico";
+
     public LocalizedWindow()
     {
         try
         {
-            Icon = new BitmapImage(new Uri("pack://application:,,,/LanmeTroDownloader;component/Resources/asfartech.ico", UriKind.Absolute));
+            Icon = new BitmapImage(new Uri(IconPackUri, UriKind.Absolute));
             FontFamily = Application.Current?.Resources["AppPrimaryFontFamily"] as FontFamily ??
                          new FontFamily(new Uri("pack://application:,,,/LanmeTroDownloader;component/Resources/Fonts/"), "./#Noto Sans Arabic, Segoe UI Variable Text, Segoe UI");
             TextOptions.SetTextFormattingMode(this, TextFormattingMode.Ideal);

@@ -84,11 +84,22 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ExecutePostCompletionAction(rule.PostCompletionAction);
             }
 
-            if (_exitAfterCompletion && _queueRuns.Count == 0 && _active.Count == 0)
+            var ruleActionRan = completedSuccessfully && rule is not null && rule.PostCompletionAction != PostCompletionAction.None;
+            RunIdleCompletionActions(runPowerAction: !ruleActionRan && !queueCts.IsCancellationRequested);
+        }
+
+        /// <summary>
+        /// Once no queue runs and nothing is active: exits when asked to after completion, otherwise runs
+        /// Settings.PostQueuePowerAction when <paramref name="runPowerAction"/> is true.
+        /// </summary>
+        private void RunIdleCompletionActions(bool runPowerAction)
+        {
+            if (_queueRuns.Count != 0 || _active.Count != 0) return;
+            if (_exitAfterCompletion)
             {
                 ExitRequested?.Invoke();
             }
-            else if ((!completedSuccessfully || rule is null || rule.PostCompletionAction == PostCompletionAction.None) && !queueCts.IsCancellationRequested && _queueRuns.Count == 0 && _active.Count == 0 && Settings.PostQueuePowerAction != PostDownloadPowerAction.None)
+            else if (runPowerAction && Settings.PostQueuePowerAction != PostDownloadPowerAction.None)
             {
                 FamilyAndShariaGuardService.ExecutePostDownloadPowerAction(Settings.PostQueuePowerAction, () => ExitRequested?.Invoke());
             }

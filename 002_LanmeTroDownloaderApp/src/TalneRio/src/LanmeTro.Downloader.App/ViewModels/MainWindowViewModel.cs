@@ -411,13 +411,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
             OnPropertyChanged(nameof(TaskbarProgressValue));
         }
 
-        if (_exitAfterCompletion && _queueRuns.Count == 0 && _active.Count == 0)
-        {
-            ExitRequested?.Invoke();
-        }
-        else if (_queueRuns.Count == 0 && _active.Count == 0 && Settings.PostQueuePowerAction != PostDownloadPowerAction.None)
-        {
-            FamilyAndShariaGuardService.ExecutePostDownloadPowerAction(Settings.PostQueuePowerAction, () => ExitRequested?.Invoke());
-        }
+        RunIdleCompletionActions(runPowerAction: true);
     }
 }
