@@ -184,7 +184,7 @@ internal class Program
             };
 
             // Start desktop host; the caller polls the pipe until it is ready.
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
         }
         catch
         {
