@@ -113,7 +113,7 @@ public sealed partial class ProgressDialogViewModel : ObservableObject
         _lastSample = now;
 
         var elapsed = now - _started;
-        TimeElapsed = elapsed.ToString("hh\\:mm\\:ss");
+        TimeElapsed = elapsed.ToString(elapsed.Days > 0 ? "d\\.hh\\:mm\\:ss" : "hh\\:mm\\:ss");
         Downloaded = DownloadItemViewModel.FormatBytes(p.Received);
         if (p.Total is > 0)
         {
@@ -141,7 +141,7 @@ public sealed partial class ProgressDialogViewModel : ObservableObject
         TimeLeft = p.Total is > 0 && speed > 0
             ? TimeSpan
                 .FromSeconds(Math.Max(0, p.Total.Value - p.Received) / speed)
-                .ToString("h\\:mm\\:ss", System.Globalization.CultureInfo.CurrentCulture)
+                .ToString(p.Total.Value - p.Received >= speed * 86400 ? "d\\.hh\\:mm\\:ss" : "h\\:mm\\:ss", System.Globalization.CultureInfo.CurrentCulture)
             : "—";
 
         if (p.State == "Paused")
@@ -149,7 +149,7 @@ public sealed partial class ProgressDialogViewModel : ObservableObject
             IsPaused = true;
         }
 
-        if (p.State == "Completed")
+        if (p.State is "Completed" or "Downloading")
         {
             IsPaused = false;
         }

@@ -26,6 +26,8 @@ public sealed class SegmentMapControl : FrameworkElement
         MinHeight = 32;
         Focusable = true;
         MouseMove += OnMouseMove;
+        Loaded += (_, _) => { if (_notifying is not null) { _notifying.CollectionChanged -= CollectionChanged; _notifying.CollectionChanged += CollectionChanged; } InvalidateVisual(); };
+        Unloaded += (_, _) => { if (_notifying is not null) _notifying.CollectionChanged -= CollectionChanged; };
     }
 
     private static void OnSegmentsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

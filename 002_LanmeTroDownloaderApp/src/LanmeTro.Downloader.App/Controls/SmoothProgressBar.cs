@@ -27,6 +27,7 @@ public static class SmoothProgressBar
         double target = Math.Clamp((double)e.NewValue, bar.Minimum, bar.Maximum);
         if (!bar.IsLoaded)
         {
+            bar.BeginAnimation(RangeBase.ValueProperty, null);
             bar.Value = target;
             return;
         }
@@ -34,6 +35,7 @@ public static class SmoothProgressBar
         double from = bar.Value;
         if (Math.Abs(from - target) < 0.05)
         {
+            bar.BeginAnimation(RangeBase.ValueProperty, null);
             bar.Value = target;
             return;
         }

@@ -87,6 +87,7 @@ public sealed class LocalizationManager : INotifyPropertyChanged
         ["VaultMasterPasswordPrompt"] = ("Enter the master password of the credential vault kept with this portable copy.", "أدخل كلمة المرور الرئيسية لخزنة بيانات الدخول المحفوظة مع هذه النسخة المحمولة."),
         ["VaultMasterPasswordRequired"] = ("Enter the master password.", "أدخل كلمة المرور الرئيسية."),
         ["InvalidVaultPassword"] = ("The master password is not correct.", "كلمة المرور الرئيسية غير صحيحة."),
+        ["InvalidSpeedLimit"] = ("The speed limit must be a whole number of KB/s, or empty for none.", "يجب أن يكون حد السرعة عدداً صحيحاً بالكيلوبايت/ث، أو فارغاً بلا حد."),
 
         // Messages
         ["SelectDownload"] = ("Select a download first.", "اختر تحميلاً أولاً."),

@@ -51,20 +51,24 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
             }
 
+            int addedCount = 0;
             foreach (Uri uri in validUris)
             {
-                await CreateQuickDownloadAsync(uri, startNow: batchModel.StartImmediately);
+                if (await CreateQuickDownloadAsync(uri, startNow: batchModel.StartImmediately) is not null)
+                {
+                    addedCount++;
+                }
             }
 
             if (skippedPolicyCount > 0)
             {
                 string skipReportMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], skippedPolicyCount);
-                StatusText = $"Added {validUris.Count} download(s) ({skipReportMessage})";
+                StatusText = $"Added {addedCount} download(s) ({skipReportMessage})";
                 _dialogs.ShowMessage(skipReportMessage);
             }
             else
             {
-                StatusText = $"Added {validUris.Count} download(s).";
+                StatusText = $"Added {addedCount} download(s).";
             }
         }
         catch (Exception ex)
@@ -175,7 +179,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             string fullSavePath = Path.GetFullPath(info.SaveAs);
             _ = Directory.CreateDirectory(Path.GetDirectoryName(fullSavePath)!);
-            if (File.Exists(fullSavePath))
+            if (IsSavePathTaken(fullSavePath))
             {
                 fullSavePath = NextNumberedPath(fullSavePath);
             }
@@ -274,7 +278,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 return null;
             }
 
-            if (isTorrentSource && earlyEthicalBlock != null)
+            if (earlyEthicalBlock != null)
             {
                 return null; // Blocked by ethical standards (Policy)
             }
@@ -327,7 +331,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             
             // ABSOLUTE PATH SANITIZATION & PATH TRAVERSAL SANDBOX
             string fullSavePath = SecurityValidator.EnsureSafeDestinationPath(resolvedFolder, resolvedFileName);
-            if (File.Exists(fullSavePath))
+            if (IsSavePathTaken(fullSavePath))
             {
                 fullSavePath = NextNumberedPath(fullSavePath);
             }

@@ -35,7 +35,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 var folder = Settings.CategoryPaths.TryGetValue(defaultCategory, out var remembered)
                     ? remembered
                     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", defaultCategory);
-                var fileName = Uri.UnescapeDataString(Path.GetFileName(uri.LocalPath));
+                var fileName = SecurityValidator.SanitizeFileName(Uri.UnescapeDataString(Path.GetFileName(uri.LocalPath)), "download.bin", 200);
                 if (string.IsNullOrWhiteSpace(fileName)) fileName = "download.bin";
                 var info = new DownloadFileInfoViewModel
                 {

@@ -443,7 +443,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     continue;
                 }
 
-                string backupPath = CreateBackupPath(targetPath);
+                string backupPath = fileExists ? CreateBackupPath(targetPath) : targetPath;
                 bool movedBackup = false;
 
                 try

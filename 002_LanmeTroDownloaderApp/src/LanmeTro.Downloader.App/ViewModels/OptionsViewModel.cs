@@ -162,7 +162,7 @@ public sealed partial class OptionsViewModel : ObservableObject
             var host = Path.Combine(AppContext.BaseDirectory, "LanmeTro.Downloader.BrowserHost.exe");
             var result = BrowserIntegrationService.RegisterAllBrowsers(host);
             RefreshBrowserIntegrationSummary();
-            ErrorText = result.Success ? "" : string.IsNullOrWhiteSpace(result.ErrorMessage) ? "" : result.ErrorMessage;
+            ErrorText = result.Success ? "" : string.IsNullOrWhiteSpace(result.ErrorMessage) ? LocalizationManager.Instance["Error"] : result.ErrorMessage;
         }
         catch (Exception ex) { ErrorText = ex.Message; }
     }
@@ -206,6 +206,11 @@ public sealed partial class OptionsViewModel : ObservableObject
                 : _initialSettings.ParentalControlPinHash;
 
             int? limit = int.TryParse(GlobalSpeedLimitKbps, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
+            if (limit is null && !string.IsNullOrWhiteSpace(GlobalSpeedLimitKbps))
+            {
+                ErrorText = LocalizationManager.Instance["InvalidSpeedLimit"];
+                return;
+            }
 
             var settings = _initialSettings with
             {
@@ -255,11 +260,11 @@ public sealed partial class OptionsViewModel : ObservableObject
                 ParentalControlPinHash = newHash
             };
 
+            await _service.SaveAsync(settings);
+
             // Synchronize dynamic static guard mode immediately
             SecurityValidator.FamilyContentShieldEnabled = settings.EnableFamilyContentShield;
             SecurityValidator.BlockMusicPlatformsEnabled = settings.BlockMusicPlatforms;
-
-            await _service.SaveAsync(settings);
             _settingsChanged(settings);
             ErrorText = "";
             Saved?.Invoke();

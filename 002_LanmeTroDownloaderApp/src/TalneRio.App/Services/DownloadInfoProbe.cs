@@ -19,13 +19,14 @@ public sealed class DownloadInfoProbe : IDisposable
         var contentType = "application/octet-stream";
         string? etag = null;
         DateTimeOffset? lastModified = null;
+        var failures = 0;
         try { using var head = NewMessage(HttpMethod.Head, address, headers); using var response = await _client.SendAsync(head, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false); if (response.IsSuccessStatusCode) { size = response.Content.Headers.ContentLength; ranges = response.Headers.AcceptRanges.Any(x => x.Equals("bytes", StringComparison.OrdinalIgnoreCase)); contentType = response.Content.Headers.ContentType?.MediaType ?? contentType; fileName = GetFileName(response, address, fileName); etag = response.Headers.ETag?.ToString(); lastModified = response.Content.Headers.LastModified; } }
-        catch (HttpRequestException) { }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { }
+        catch (HttpRequestException) { failures++; }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { failures++; }
         try { using var range = NewMessage(HttpMethod.Get, address, headers); range.Headers.Range = new RangeHeaderValue(0, 0); using var response = await _client.SendAsync(range, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false); if (response.IsSuccessStatusCode) { size = response.Content.Headers.ContentRange?.Length ?? size ?? response.Content.Headers.ContentLength; ranges = ranges || response.StatusCode == HttpStatusCode.PartialContent && response.Content.Headers.ContentRange?.Length > 0; contentType = response.Content.Headers.ContentType?.MediaType ?? contentType; fileName = GetFileName(response, address, fileName); etag ??= response.Headers.ETag?.ToString(); lastModified ??= response.Content.Headers.LastModified; } }
-        catch (HttpRequestException) { }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { }
-        return new FileProbeResult(fileName, size, ranges, contentType, etag, lastModified);
+        catch (HttpRequestException) { failures++; }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { failures++; }
+        return new FileProbeResult(fileName, size, ranges, contentType, etag, lastModified, failures < 2);
     }
     /// <summary>Fast metadata-only probe (HEAD), falling back to the full probe.</summary>
     public async Task<FileProbeResult> InspectHeadAsync(Uri address, IReadOnlyDictionary<string, string>? headers, CancellationToken cancellationToken = default)

@@ -73,7 +73,8 @@ public sealed class QueueSchedulerService : IDisposable
                 var dueTime = ScheduleCalculator.GetDueRun(rule, now);
                 if (dueTime is null || now - dueTime.Value > TimeSpan.FromMinutes(2)) continue;
                 if (!_fired.Add((queue.Id, dueTime.Value))) continue;
-                await _startQueue(queue.Name, rule).ConfigureAwait(true);
+                try { await _startQueue(queue.Name, rule).ConfigureAwait(true); }
+                catch { _fired.Remove((queue.Id, dueTime.Value)); throw; }
             }
         }
         catch

@@ -24,7 +24,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             // 1. Check if it is a Torrent file or Magnet link
             var isTorrent = TorrentParser.TryParseTorrentSource(rawTrimmed, out var torrentSource, out var torrentBlock);
-            if (isTorrent && torrentBlock is not null)
+            if (torrentBlock is not null)
             {
                 var blockMessage = torrentBlock.GetMessage();
                 var friendly = ExceptionTranslator.GetUserFriendlyMessage(new DownloaderException(DownloadErrorCode.PolicyBlocked, blockMessage, null, torrentBlock));

@@ -154,6 +154,8 @@ public partial class DropTargetWindow : Window, INotifyPropertyChanged
             if (data.GetDataPresent(format, autoConvert: true))
             {
                 raw = data.GetData(format, autoConvert: true);
+                if (raw is MemoryStream stream)
+                    raw = (format == "UniformResourceLocatorW" ? System.Text.Encoding.Unicode : System.Text.Encoding.Default).GetString(stream.ToArray());
                 if (raw is not null) break;
             }
         }

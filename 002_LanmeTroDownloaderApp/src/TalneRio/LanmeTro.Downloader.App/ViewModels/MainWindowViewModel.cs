@@ -124,20 +124,21 @@ public sealed partial class MainWindowViewModel : ObservableObject
         [RelayCommand]
         private async Task DeleteSelectedAsync()
         {
-            if (SelectedItem is null || _dialogs is null) return;
-            if (_active.ContainsKey(SelectedItem.Id))
+            var item = SelectedItem;
+            if (item is null || _dialogs is null) return;
+            if (_active.ContainsKey(item.Id))
             {
                 _dialogs.ShowMessage(LocalizationManager.Instance["Pause"]);
                 return;
             }
             if (!_dialogs.Confirm(LocalizationManager.Instance["ConfirmDelete"])) return;
-            if (_torrentEngine is not null && SelectedItem.IsTorrent)
+            if (_torrentEngine is not null && item.IsTorrent)
             {
-                await _torrentEngine.RemoveTorrentAsync(SelectedItem.Id, deleteData: false);
+                await _torrentEngine.RemoveTorrentAsync(item.Id, deleteData: false);
             }
 
-            await _repository.DeleteDownloadAsync(SelectedItem.Id);
-            Items.Remove(SelectedItem);
+            await _repository.DeleteDownloadAsync(item.Id);
+            Items.Remove(item);
             SelectedItem = null;
         }
 
@@ -210,9 +211,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 System.Windows.Clipboard.SetText(magnet);
             }
-            catch
+            catch (Exception ex)
             {
-                // Silently fail
+                _dialogs.ShowMessage(ex.ToUserMessage());
+                return;
             }
 
             StatusText = "Magnet URI copied to clipboard ✓";
@@ -441,7 +443,7 @@ private async Task SaveSpeedLimitAsync(DownloadItemViewModel item, int? speedLim
             return null;
         }
 
-        private static string NextNumberedPath(string path)
+        private string NextNumberedPath(string path)
         {
             var dir = Path.GetDirectoryName(path)!;
             var name = Path.GetFileNameWithoutExtension(path);
@@ -449,9 +451,13 @@ private async Task SaveSpeedLimitAsync(DownloadItemViewModel item, int? speedLim
             for (var i = 1; ; i++)
             {
                 var candidate = Path.Combine(dir, $"{name} ({i}){ext}");
-                if (!File.Exists(candidate)) return candidate;
+                if (!IsSavePathTaken(candidate)) return candidate;
             }
         }
+
+        /// <summary>A save path is taken when its file exists or another download in the list saves to it.</summary>
+        private bool IsSavePathTaken(string path) =>
+            File.Exists(path) || Items.Any(x => string.Equals(x.SavePath, path, StringComparison.OrdinalIgnoreCase));
 
         private void OpenPath(string path)
         {

@@ -250,8 +250,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             if (!string.IsNullOrWhiteSpace(item.ExpectedHash) && File.Exists(item.SavePath))
             {
-                var match = await FileIntegrityVerifier.VerifyHashAsync(item.SavePath, item.ExpectedHash);
-                completionSound += match ? " · Hash Verified ✓" : " · WARNING: Hash Mismatch!";
+                try
+                {
+                    var match = await FileIntegrityVerifier.VerifyHashAsync(item.SavePath, item.ExpectedHash);
+                    completionSound += match ? " · Hash Verified ✓" : " · WARNING: Hash Mismatch!";
+                }
+                catch { }
             }
             else if (Settings.AutoVerifyRemoteChecksumSidecar && File.Exists(item.SavePath))
             {

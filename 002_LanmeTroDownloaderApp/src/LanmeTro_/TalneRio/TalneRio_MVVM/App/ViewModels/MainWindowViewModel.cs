@@ -56,8 +56,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var transfer = item.Item;
                     var uri = item.Uri;
 
-                    await CreateQuickDownloadAsync(uri, null, null, "Main queue", false, null, transfer.Description).ConfigureAwait(true);
-                    count++;
+                    if (await CreateQuickDownloadAsync(uri, null, null, "Main queue", false, null, transfer.Description).ConfigureAwait(true) is not null)
+                        count++;
                 }
                 if (skipped > 0)
                 {
@@ -185,8 +185,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 System.Windows.Clipboard.SetText(magnet);
             }
-            catch
+            catch (Exception ex)
             {
+                _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
+                return;
             }
             StatusText = "Magnet URI copied to clipboard ✓";
             bool confirmStart = _dialogs.Confirm(string.Format(LocalizationManager.Instance["MagnetizeStartPrompt"], (object)magnet));
@@ -215,17 +217,19 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         else
                             skipped++;
                     }
+                    int added = 0;
                     foreach (var item in filtered)
-                        await CreateQuickDownloadAsync(item.Uri, item.FileName, null, "Main queue", evm.StartImmediately, null, "Grabbed (" + item.Category + ")").ConfigureAwait(true);
+                        if (await CreateQuickDownloadAsync(item.Uri, item.FileName, null, "Main queue", evm.StartImmediately, null, "Grabbed (" + item.Category + ")").ConfigureAwait(true) is not null)
+                            added++;
                     if (skipped > 0)
                     {
                         var resStr = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
-                        StatusText = $"Added {filtered.Count} grabbed resource(s) ({resStr})";
+                        StatusText = $"Added {added} grabbed resource(s) ({resStr})";
                         _dialogs.ShowMessage(resStr);
                     }
                     else
                     {
-                        StatusText = $"Added {filtered.Count} grabbed resource(s).";
+                        StatusText = $"Added {added} grabbed resource(s).";
                     }
                 }
             }
