@@ -240,7 +240,12 @@ public sealed class RemoteZipInspector : IDisposable
             throw new InvalidDataException("ZIP64 archive requires a valid ZIP64 End of Central Directory record.");
         }
 
-        if (cdSize <= 0 || cdSize > MaxCentralDirectoryFetchBytes)
+        if (cdSize == 0)
+        {
+            return [];
+        }
+
+        if (cdSize < 0 || cdSize > MaxCentralDirectoryFetchBytes)
         {
             throw new InvalidDataException($"Remote ZIP Central Directory size ({cdSize} bytes) exceeds safe preview bounds.");
         }

@@ -113,7 +113,7 @@ public sealed class SiteCredentialVault
         ArgumentException.ThrowIfNullOrWhiteSpace(hostPattern);
         var normalizedHost = hostPattern.Trim().ToLowerInvariant();
 
-        var diskFile = await LoadDiskFileAsync().ConfigureAwait(false);
+        var diskFile = await LoadDiskFileAsync(rethrowReadErrors: true).ConfigureAwait(false);
 
         var entries = diskFile.Entries;
         entries.RemoveAll(e => e.HostPattern.Equals(normalizedHost, StringComparison.OrdinalIgnoreCase));
@@ -311,7 +311,7 @@ public sealed class SiteCredentialVault
         throw new PlatformNotSupportedException("Windows DPAPI is only supported on Windows.");
     }
 
-    private async Task<VaultDiskFile> LoadDiskFileAsync()
+    private async Task<VaultDiskFile> LoadDiskFileAsync(bool rethrowReadErrors = false)
     {
         if (!File.Exists(_vaultFilePath))
         {
@@ -455,7 +455,7 @@ public sealed class SiteCredentialVault
             return System.Text.Json.JsonSerializer.Deserialize<VaultDiskFile>(json) 
                 ?? new VaultDiskFile("Standard-DPAPI-CurrentUser", null, new List<VaultDiskEntry>());
         }
-        catch
+        catch when (!rethrowReadErrors)
         {
             return new VaultDiskFile("Standard-DPAPI-CurrentUser", null, new List<VaultDiskEntry>());
         }

@@ -63,7 +63,7 @@ public sealed class SiteGrabberService : IDisposable
         }
 
         var items = new List<GrabbedResourceItem>();
-        var seenUrls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenUrls = new HashSet<string>(StringComparer.Ordinal);
         foreach (Match match in AttributeUrlRegex.Matches(html))
         {
             var value = WebUtility.HtmlDecode(match.Groups["url"].Value).Trim();
@@ -86,7 +86,7 @@ public sealed class SiteGrabberService : IDisposable
             }
 
             var tag = match.Groups["tag"].Value.ToLowerInvariant();
-            var fileNameCandidate = Uri.UnescapeDataString(Path.GetFileName(normalized.LocalPath));
+            var fileNameCandidate = Uri.UnescapeDataString(Path.GetFileName(normalized.AbsolutePath));
             var extension = Path.GetExtension(fileNameCandidate).ToLowerInvariant();
             var category = ClassifyResource(tag, extension);
             var fallback = string.IsNullOrWhiteSpace(extension) ? $"resource_{items.Count + 1}.html" : $"resource_{items.Count + 1}{extension}";

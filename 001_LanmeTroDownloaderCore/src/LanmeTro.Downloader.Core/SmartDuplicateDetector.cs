@@ -44,7 +44,7 @@ public static class SmartDuplicateDetector
             }
 
             if (Uri.TryCreate(candidate.Url, UriKind.Absolute, out var candidateUriValue) &&
-                string.Equals(NormalizeUri(candidateUriValue), normalizedCandidateUrl, StringComparison.OrdinalIgnoreCase))
+                string.Equals(NormalizeUri(candidateUriValue), normalizedCandidateUrl, StringComparison.Ordinal))
             {
                 return new DuplicateCheckResult(true, candidate.SavePath, "URL");
             }

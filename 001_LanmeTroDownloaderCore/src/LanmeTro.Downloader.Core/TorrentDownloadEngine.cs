@@ -152,8 +152,9 @@ public sealed class TorrentDownloadEngine : IDisposable
 
         try
         {
-            while (!cancellationToken.IsCancellationRequested)
+            while (true)
             {
+                cancellationToken.ThrowIfCancellationRequested();
                 var totalBytes = manager.Torrent?.Size ?? item.TotalBytes;
                 long downloadedBytes;
                 if (manager.State == TorrentState.Seeding || (manager.HasMetadata && manager.Complete))
@@ -283,6 +284,13 @@ public sealed class TorrentDownloadEngine : IDisposable
                         infoHash));
 
                     break;
+                }
+
+                if (manager.State == TorrentState.Error)
+                {
+                    const string failure = "The torrent stopped with an error (disk or tracker failure).";
+                    await _repository.SetStateAsync(item.Id, LanmeTro.Downloader.Data.StoredDownloadStatus.Paused, failure, CancellationToken.None);
+                    throw new IOException(failure);
                 }
 
                 await Task.Delay(400, cancellationToken);

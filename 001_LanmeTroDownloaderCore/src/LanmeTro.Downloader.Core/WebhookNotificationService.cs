@@ -72,7 +72,14 @@ public static class WebhookNotificationService
         });
         using var content = new StringContent(jsonString, System.Text.Encoding.UTF8, "application/json");
 
-        using var response = await client.PostAsync(safeUri, content, cancellationToken).ConfigureAwait(false);
-        return response.IsSuccessStatusCode;
+        try
+        {
+            using var response = await client.PostAsync(safeUri, content, cancellationToken).ConfigureAwait(false);
+            return response.IsSuccessStatusCode;
+        }
+        catch (Exception ex) when (ex is HttpRequestException || (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+        {
+            return false;
+        }
     }
 }

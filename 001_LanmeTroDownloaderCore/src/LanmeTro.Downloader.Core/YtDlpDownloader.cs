@@ -171,7 +171,8 @@ public sealed class YtDlpDownloader
         {
             await Task.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
             string path = File.Exists(destination + ".part") ? destination + ".part" : destination;
-            long size = File.Exists(path) ? new FileInfo(path).Length : -1;
+            FileInfo file = new(path);
+            long size = file.Exists ? file.Length : -1;
             if (size >= 0 && size != last)
             {
                 last = size;

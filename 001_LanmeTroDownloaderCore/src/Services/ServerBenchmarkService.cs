@@ -97,7 +97,7 @@ public sealed class ServerBenchmarkService : IDisposable
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             return new MirrorBenchmarkResult(uri, false, 0, double.MaxValue, 0, false, ex.Message);
         }

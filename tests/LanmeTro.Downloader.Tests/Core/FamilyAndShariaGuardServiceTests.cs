@@ -46,4 +46,14 @@ public class FamilyAndShariaGuardServiceTests
         Assert.Contains("\"sourceUrl\":\"https://files.example/file.zip\"", body);
         Assert.Contains("\"sizeText\":\"1.5 MB\"", body);
     }
+
+    [Fact]
+    public async Task Sidecar_check_takes_a_server_past_the_timeout_as_no_sidecar()
+    {
+        using var server = new TestHttpServer(_ => Thread.Sleep(TimeSpan.FromSeconds(12)));
+        var file = server.Url("files/a.zip");
+
+        Assert.Equal((false, false, file.AbsoluteUri + ".sha256"), await FamilyAndShariaGuardService.TryAutoVerifySidecarChecksumAsync(file, "/nowhere/a.zip"));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => FamilyAndShariaGuardService.TryAutoVerifySidecarChecksumAsync(file, "/nowhere/a.zip", new CancellationToken(true)));
+    }
 }

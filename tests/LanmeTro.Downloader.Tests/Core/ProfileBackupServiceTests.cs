@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using LanmeTro.Downloader.Core;
 
@@ -42,5 +43,22 @@ public sealed class ProfileBackupServiceTests : IDisposable
         Assert.ThrowsAny<CryptographicException>(() => ProfileBackupService.DecryptBundledCredentials(bundle, "wrong-pw"));
         Assert.Equal(DownloadErrorCode.CredentialVaultPasswordRequired,
             Assert.Throws<InvalidOperationException>(() => ProfileBackupService.DecryptBundledCredentials(bundle, " ")).GetErrorCode());
+    }
+
+    [Fact]
+    public async Task Exports_without_credentials_leave_out_the_proxy_password()
+    {
+        var settings = _settings with { ProxyAddress = "http://bob:pw123@proxy.example:8080" };
+        var path = Path.Combine(_folder, "profile.asfarbackup");
+        await ProfileBackupService.ExportBackupAsync(path, settings, [], []);
+        Assert.Equal("http://proxy.example:8080/", (await ProfileBackupService.ImportBackupAsync(path)).Settings.ProxyAddress);
+
+        var data = Path.Combine(_folder, "data");
+        await new SettingsService(Path.Combine(data, "settings.json")).SaveAsync(settings);
+        var zip = Path.Combine(_folder, "data.zip");
+        Assert.Equal(1, await ProfileBackupService.ExportDataDirectoryBackupAsync(data, zip));
+        using var archive = ZipFile.OpenRead(zip);
+        using var reader = new StreamReader(archive.GetEntry("settings.json")!.Open());
+        Assert.DoesNotContain("pw123", reader.ReadToEnd());
     }
 }

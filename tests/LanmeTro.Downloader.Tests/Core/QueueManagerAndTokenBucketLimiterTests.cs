@@ -65,7 +65,18 @@ public class QueueManagerAndTokenBucketLimiterTests
         limiter.SetLimit(null);
 
         await limiter.WaitAsync(int.MaxValue).AsTask().WaitAsync(TimeSpan.FromSeconds(1));
-        Assert.Throws<ArgumentOutOfRangeException>(() => limiter.SetLimit(0));
+        Assert.Throws<ArgumentOutOfRangeException>(() => limiter.SetLimit(-1));
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => limiter.WaitAsync(-1).AsTask());
+    }
+
+    [Fact]
+    public async Task TokenBucketLimiter_takes_a_zero_limit_as_unlimited()
+    {
+        var limiter = new TokenBucketLimiter(0);
+        await limiter.WaitAsync(int.MaxValue).AsTask().WaitAsync(TimeSpan.FromSeconds(1));
+
+        limiter.SetLimit(1);
+        limiter.SetLimit(0);
+        await limiter.WaitAsync(int.MaxValue).AsTask().WaitAsync(TimeSpan.FromSeconds(1));
     }
 }

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using LanmeTro.Downloader.Core;
 
 namespace LanmeTro.Downloader.Tests.Core;
@@ -38,5 +39,18 @@ public sealed class SiteCredentialVaultTests : IDisposable
 
         Assert.Equal(new SiteCredentialEntry("old.example", "bob", "plain-pw"), entry);
         Assert.DoesNotContain("plain-pw", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public async Task A_save_does_not_overwrite_a_vault_file_it_cannot_read()
+    {
+        var path = Path.Combine(_folder, "vault.json");
+        var vault = new SiteCredentialVault(path, "master-pass");
+        await vault.SaveCredentialAsync("files.example.com", "alice", "s3cret");
+        var cut = File.ReadAllText(path)[..^10]; // a write that never finished
+        File.WriteAllText(path, cut);
+
+        await Assert.ThrowsAnyAsync<JsonException>(() => vault.SaveCredentialAsync("api.example.org", "bob", "pw"));
+        Assert.Equal(cut, File.ReadAllText(path));
     }
 }

@@ -48,4 +48,16 @@ public sealed class SyncMetadataComparerTests : IDisposable
         Assert.Equal("v1", File.ReadAllText(last!));
         Assert.Null(SyncMetadataComparer.CreateTimestampedBackupAndPrune(Path.Combine(_folder, "missing.csv")));
     }
+
+    [Fact]
+    public void Keeping_no_backups_keeps_the_file_and_drops_the_old_backups()
+    {
+        var file = Path.Combine(_folder, "data.csv");
+        File.WriteAllText(file, "v1");
+        SyncMetadataComparer.CreateTimestampedBackupAndPrune(file, 2);
+
+        Assert.Null(SyncMetadataComparer.CreateTimestampedBackupAndPrune(file, 0));
+        Assert.Equal(["data.csv"], Directory.GetFiles(_folder).Select(Path.GetFileName));
+        Assert.Equal("v1", File.ReadAllText(file));
+    }
 }

@@ -141,6 +141,21 @@ public sealed class TorrentTests : IDisposable
         engine.Dispose();
     }
 
+    [Fact]
+    public async Task Engine_fails_an_item_whose_torrent_stops_with_an_error()
+    {
+        var (repo, engine) = await CreateEngineAsync();
+        var (torrent, _) = WriteTorrent("movie.mkv", [new byte[40000]]);
+        var item = await AddItemAsync(repo, torrent, "movie.mkv");
+        File.WriteAllBytes(item.SavePath, new byte[40000]);
+
+        using (new FileStream(item.SavePath, FileMode.Open, FileAccess.Read, FileShare.None)) // the hash check cannot read the file
+            await Assert.ThrowsAsync<IOException>(() => engine.DownloadTorrentAsync(item).WaitAsync(TimeSpan.FromSeconds(10)));
+
+        Assert.NotNull((await repo.FindByIdAsync(item.Id))!.ErrorMessage);
+        engine.Dispose();
+    }
+
     private async Task<(DownloadRepository, TorrentDownloadEngine)> CreateEngineAsync()
     {
         var db = Path.Combine(_dir, "downloads.db");

@@ -6,7 +6,7 @@ namespace LanmeTro.Downloader.Core;
 
 public static partial class ContentDispositionFileNameParser
 {
-    [GeneratedRegex(@"filename\*\s*=\s*(?:UTF-8|utf-8|ISO-8859-1|iso-8859-1)?'[^']*'([^;\r\n]+)", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"filename\*\s*=\s*(UTF-8|utf-8|ISO-8859-1|iso-8859-1)?'[^']*'([^;\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex Rfc5987FileNameStarRegex();
 
     [GeneratedRegex(@"filename\s*=\s*""([^""]+)""|filename\s*=\s*([^;\s\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
@@ -44,7 +44,7 @@ public static partial class ContentDispositionFileNameParser
         // 2. Fallback to URL filename
         if (fallbackUri != null)
         {
-            var rawPath = System.IO.Path.GetFileName(fallbackUri.LocalPath);
+            var rawPath = System.IO.Path.GetFileName(fallbackUri.AbsolutePath);
             var decodedPath = Uri.UnescapeDataString(rawPath);
             if (!string.IsNullOrWhiteSpace(decodedPath))
                 return SecurityValidator.SanitizeFileName(decodedPath, defaultFallback);
@@ -63,8 +63,10 @@ public static partial class ContentDispositionFileNameParser
         var rfc5987 = Rfc5987FileNameStarRegex().Match(rawHeaderValue);
         if (rfc5987.Success)
         {
-            var encoded = rfc5987.Groups[1].Value.Trim('"', '\'', ' ');
-            var decoded = DecodeCandidate(encoded);
+            var encoded = rfc5987.Groups[2].Value.Trim('"', '\'', ' ');
+            var decoded = rfc5987.Groups[1].Value.Equals("ISO-8859-1", StringComparison.OrdinalIgnoreCase)
+                ? System.Web.HttpUtility.UrlDecode(encoded.Replace("+", "%2B"), Encoding.Latin1)
+                : DecodeCandidate(encoded);
             if (!string.IsNullOrWhiteSpace(decoded))
                 return SecurityValidator.SanitizeFileName(decoded);
         }

@@ -60,6 +60,7 @@ public static class ProfileBackupService
             ? settings
             : settings with
             {
+                ProxyAddress = WithoutUserInfo(settings.ProxyAddress),
                 ProxyUsername = null
             };
 
@@ -210,6 +211,11 @@ public static class ProfileBackupService
 
             node.Remove("ProxyPassword");
             node.Remove("ProxyUsername");
+            if (node["ProxyAddress"]?.GetValue<string>() is { } proxyAddress)
+            {
+                node["ProxyAddress"] = WithoutUserInfo(proxyAddress);
+            }
+
             return node.ToJsonString(JsonOptions);
         }
         catch
@@ -217,6 +223,12 @@ public static class ProfileBackupService
             return rawJson;
         }
     }
+
+    /// <summary>The proxy address without the user name and password it may carry ("http://user:pw@host:port").</summary>
+    private static string? WithoutUserInfo(string? proxyAddress) =>
+        Uri.TryCreate(proxyAddress?.Trim(), UriKind.Absolute, out Uri? proxyUri) && proxyUri.UserInfo.Length > 0
+            ? proxyUri.GetComponents(UriComponents.AbsoluteUri & ~UriComponents.UserInfo, UriFormat.UriEscaped)
+            : proxyAddress;
 
     private static byte[] EncryptWithPassword(byte[] plainBytes, string password)
     {

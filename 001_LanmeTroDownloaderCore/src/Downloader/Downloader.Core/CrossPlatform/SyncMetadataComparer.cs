@@ -51,7 +51,7 @@ public static class SyncMetadataComparer
     private static SyncMetadataComparisonResult Changed(SyncMetadataField field, string explanation) =>
         new(SyncMetadataComparisonStatus.Changed, field, explanation);
 
-    /// <summary>Copies the file to a timestamped backup beside it and deletes all but the newest backups.</summary>
+    /// <summary>Copies the file to a timestamped backup beside it and deletes all but the newest backups (with none to keep, makes no backup and deletes them all).</summary>
     public static string? CreateTimestampedBackupAndPrune(string savePath, int maxBackupsToKeep = 2, DateTime? timestampUtc = null)
     {
         if (string.IsNullOrWhiteSpace(savePath) || !File.Exists(savePath)) return null;
@@ -60,15 +60,13 @@ public static class SyncMetadataComparer
         string directory = Path.GetDirectoryName(fullPath) ?? Directory.GetCurrentDirectory();
         string fileName = Path.GetFileName(fullPath);
 
-        if (maxBackupsToKeep <= 0)
+        string? backupPath = null;
+        if (maxBackupsToKeep > 0)
         {
-            File.Delete(fullPath);
-            return null;
+            string stamp = (timestampUtc ?? DateTime.UtcNow).ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
+            backupPath = fullPath + ".bak." + stamp;
+            File.Copy(fullPath, backupPath, overwrite: true);
         }
-
-        string stamp = (timestampUtc ?? DateTime.UtcNow).ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
-        string backupPath = fullPath + ".bak." + stamp;
-        File.Copy(fullPath, backupPath, overwrite: true);
 
         try
         {

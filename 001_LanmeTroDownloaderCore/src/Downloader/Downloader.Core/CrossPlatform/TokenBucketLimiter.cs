@@ -23,7 +23,7 @@ public sealed class TokenBucketLimiter
 
     public void SetLimit(int? kibibytesPerSecond)
     {
-        if (kibibytesPerSecond is <= 0)
+        if (kibibytesPerSecond is < 0)
             throw new ArgumentOutOfRangeException(nameof(kibibytesPerSecond));
 
         long newBytesPerSecond = kibibytesPerSecond is null ? 0 : checked(kibibytesPerSecond.Value * 1024L);
