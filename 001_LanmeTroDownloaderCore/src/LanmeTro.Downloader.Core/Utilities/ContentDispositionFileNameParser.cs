@@ -6,7 +6,7 @@ namespace LanmeTro.Downloader.Core;
 
 public static partial class ContentDispositionFileNameParser
 {
-    [GeneratedRegex(@"filename\*\s*=\s*(UTF-8|utf-8|ISO-8859-1|iso-8859-1)?'[^']*'([^;\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"filename\*\s*=\s*(UTF-8|ISO-8859-1)?'[^']*'([^;\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex Rfc5987FileNameStarRegex();
 
     [GeneratedRegex(@"filename\s*=\s*""([^""]+)""|filename\s*=\s*([^;\s\r\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
