@@ -721,7 +721,7 @@ public sealed class DownloadRepository
     }
 
     /// <summary>Updates torrent-specific progress and peer metrics.</summary>
-    public async Task UpdateTorrentProgressAsync(Guid id, long downloadedBytes, long uploadedBytes, long? totalBytes, int seeds, int peers, CancellationToken ct = default)
+    public async Task UpdateTorrentProgressAsync(Guid id, long downloadedBytes, long uploadedBytes, long? totalBytes, int seeds, int leechers, CancellationToken ct = default)
     {
         await using var db = new DownloaderDbContext(_options);
         var item = await db.Downloads.SingleOrDefaultAsync(x => x.Id == id, ct);
@@ -734,7 +734,7 @@ public sealed class DownloadRepository
                 item.TotalBytes = totalBytes.Value;
             }
             item.SeedersCount = seeds;
-            item.LeechersCount = peers;
+            item.LeechersCount = leechers;
             await db.SaveChangesAsync(ct);
         }
     }
