@@ -29,7 +29,7 @@ internal class Program
 
                 BrowserIntegrationService.RecordHandshakeHeartbeat(message.UserAgent, message.Type);
 
-                if (string.Equals(message.Type, "ping", System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(message.Type, "ping", StringComparison.OrdinalIgnoreCase))
                 {
                     BrowserNativeResponse pingResponse = new BrowserNativeResponse(
                         Ok: true,
@@ -70,19 +70,19 @@ internal class Program
 
     internal static async Task<bool> ForwardMessageToDesktopAsync(BrowserNativeMessage message)
     {
-        // 1. Validerar ingångsmängd med policy-filter
+        // Validate the single URL with the ingress policy filter
         string? validatedUrl = null;
-        if (IngressPolicyFilter.IsUrlAllowed(message.Url, out System.Uri? allowedUri, out PolicyBlockReason _))
+        if (IngressPolicyFilter.IsUrlAllowed(message.Url, out Uri? allowedUri, out PolicyBlockReason _))
         {
             validatedUrl = allowedUri!.AbsoluteUri;
         }
 
-        // 2. Validerar batchmängd urls
+        // Validate the batch URLs
         List<string>? validatedUrls = IngressPolicyFilter.FilterBatchUrls(message.Urls, out int _)
             .Select(u => u.AbsoluteUri)
             .ToList();
 
-        // 3. Sanitizerar filnamn med SecurityValidator
+        // Sanitize the file name with SecurityValidator
         string? validatedFileName = string.IsNullOrWhiteSpace(message.FileName)
             ? null
             : SecurityValidator.SanitizeFileName(message.FileName, "download.bin", 200);
@@ -109,7 +109,7 @@ internal class Program
         };
         string argsJson = JsonSerializer.Serialize(args);
 
-        // Attempt 1: Pipe connection
+        // Try the pipe of a running desktop app first
         bool connected = await TryPipeCommandAsync(argsJson, timeoutMs: 400);
         if (connected)
         {
@@ -154,7 +154,7 @@ internal class Program
             await writer.WriteLineAsync(linePayload);
             string? response = await reader.ReadLineAsync(cts.Token);
 
-            return string.Equals(response, "OK", System.StringComparison.Ordinal);
+            return string.Equals(response, "OK", StringComparison.Ordinal);
         }
         catch
         {
@@ -167,7 +167,7 @@ internal class Program
     {
         try
         {
-            string baseDir = System.AppContext.BaseDirectory;
+            string baseDir = AppContext.BaseDirectory;
             string desktopExePath = Path.Combine(baseDir, "LanmeTroDownloader.exe");
 
             if (!File.Exists(desktopExePath))
