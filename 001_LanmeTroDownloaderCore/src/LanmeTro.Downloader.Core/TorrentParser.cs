@@ -1,9 +1,9 @@
 // <summary>
-// اسکریپت هسته پردازش تمام اشکال منبع تورنت:
-// ۱. تجزیه لینک‌های مگنت (Magnet URIs) و استخراج هش، عنوان، حجم و ترکرها.
-// ۲. پارس کردن فایل‌های تورنت (.torrent) و استخراج فراداده‌ها.
-// ۳. ساخت مگنت از فایل‌های تورنت (برای ارسال به وب‌هوک n8n).
-// ۴. اعتبارسنجی ترکرها بر اساس سیاست اخلاقی (Ethical Policy).
+// Core handling of every form of torrent source:
+// 1. Parsing magnet links (Magnet URIs) and extracting the hash, title, size and trackers.
+// 2. Parsing torrent files (.torrent) and extracting their metadata.
+// 3. Building a magnet link from torrent files (for sending to the n8n webhook).
+// 4. Checking trackers against the ethical policy.
 // </summary>
 
 using System.Diagnostics.CodeAnalysis;
@@ -14,16 +14,16 @@ using MonoTorrent;
 namespace LanmeTro.Downloader.Core;
 
 /// <summary>
-/// نمایشگر توصیفی منبع تورنت پس از تجزیه سرتاسری.
+/// Description of a torrent source after it has been parsed in full.
 /// </summary>
-/// <param name="IsMagnet">آیا منبع مگنت است؟</param>
-/// <param name="RawSource">متن خام ورودی کاربر.</param>
-/// <param name="InfoHash">هش اطلاعاتی تورنت بصورت رشته هگزادسیمال.</param>
-/// <param name="DisplayName">نام تمیز شده فایل.</param>
-/// <param name="TotalBytes">حجم خالص فایل‌ها جمع زده شده.</param>
-/// <param name="Trackers">لیست ترکرهای منبع.</param>
-/// <param name="Magnet">شیء تجزیه شده مگنت (در صورت مگنت بودن).</param>
-/// <param name="Torrent">شیء بارگذاری شده تورنت (در صورت فایل بودن).</param>
+/// <param name="IsMagnet">Whether the source is a magnet link.</param>
+/// <param name="RawSource">The user's raw input text.</param>
+/// <param name="InfoHash">The torrent's info hash as a hexadecimal string.</param>
+/// <param name="DisplayName">The sanitized file name.</param>
+/// <param name="TotalBytes">Total size of the files, summed.</param>
+/// <param name="Trackers">The source's trackers.</param>
+/// <param name="Magnet">The parsed magnet link (when the source is a magnet).</param>
+/// <param name="Torrent">The loaded torrent (when the source is a file).</param>
 public sealed record ParsedTorrentSource(
     bool IsMagnet,
     string RawSource,
@@ -35,19 +35,19 @@ public sealed record ParsedTorrentSource(
     Torrent? Torrent = null);
 
 /// <summary>
-/// کلاس استاتیک و هسته کاری پردازش، تجزیه و مدیریت تمام عملیات مربوط به منابع تورنت و مگنت.
+/// Static core that processes, parses and handles every operation on torrent and magnet sources.
 /// </summary>
 public static partial class TorrentParser
 {
-    // الگوی منظم بهینه‌شده کامپایل‌شده در زمان کامپایل (Source-generated) برای سرعت بالا.
+    // Regular expression generated at compile time (source-generated) for speed.
     [GeneratedRegex(@"^magnet:\?xt=urn:btih:[a-zA-Z0-9]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex MagnetRegex();
 
     /// <summary>
-    /// آیا متن ورودی یک لینک تورنت (مگنت یا فایل محلی .torrent) است؟
+    /// Whether the input text is a torrent link (a magnet or a local .torrent file).
     /// </summary>
-    /// <param name="source">متن ورودی.</param>
-    /// <returns>بوده یا نبودن تطبیق.</returns>
+    /// <param name="source">The input text.</param>
+    /// <returns>Whether it matches.</returns>
     public static bool IsTorrentSource(string source)
     {
         if (string.IsNullOrWhiteSpace(source))
@@ -57,20 +57,20 @@ public static partial class TorrentParser
 
         string cleaned = source.Trim().Trim('"');
 
-        // تشخیص مستقیم مگنت لینک با بهینه‌ترین روش.
+        // A magnet link is recognized directly, the cheapest way.
         if (cleaned.StartsWith("magnet:?", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
 
-        // جلوگیری از اشتباه گرفتن HTTP URLs با فایل تورنت محلی.
+        // Keeps HTTP URLs from being taken for a local torrent file.
         if (cleaned.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
             cleaned.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
 
-        // پسوند .torrent (نام‌گذاری بر مبنای نام فایل یا مسیر مطلق/UNC).
+        // A .torrent extension (going by a file name or an absolute/UNC path).
         if (cleaned.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase))
         {
             return true;
@@ -80,7 +80,7 @@ public static partial class TorrentParser
     }
 
     /// <summary>
-    /// تشخیص آنی مگنت لینک.
+    /// Quick check for a magnet link.
     /// </summary>
     public static bool IsMagnetLink(string source)
     {
@@ -94,7 +94,7 @@ public static partial class TorrentParser
     }
 
     /// <summary>
-    /// تشخیص آنی لینک محلی و فایل تورنت (بدون دسترسی به شبکه).
+    /// Quick check for a local link to a torrent file (without network access).
     /// </summary>
     public static bool IsTorrentFile(string source)
     {
@@ -105,7 +105,7 @@ public static partial class TorrentParser
 
         string cleaned = source.Trim().Trim('"');
 
-        // جلوگیری از اشتباه گرفتن HTTP URLs.
+        // Keeps HTTP URLs from being taken for a file.
         if (cleaned.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
             cleaned.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
@@ -132,12 +132,12 @@ public static partial class TorrentParser
     }
 
     /// <summary>
-    /// بارگذاری، تجزیه و اعتبارسنجی کامل منبع تورنت (مسیر فایل .torrent یا لینک مگنت)
+    /// Loads, parses and fully validates a torrent source (a .torrent file path or a magnet link)
     /// </summary>
-    /// <param name="source">منبع ورودی کاربر.</param>
-    /// <param name="parsed">منبع تجزیه شده در خروجی (در صورت موفقیت).</param>
-    /// <param name="policyReason">خطای سیاست ترکر در صورت استفاده از ترکرهای غیرمجاز.</param>
-    /// <returns>بوده یا نبودن موفقیت تجزیه.</returns>
+    /// <param name="source">The user's input source.</param>
+    /// <param name="parsed">The parsed source (on success).</param>
+    /// <param name="policyReason">The tracker policy error when unauthorized trackers are used.</param>
+    /// <returns>Whether parsing succeeded.</returns>
     public static bool TryParseTorrentSource(
         string source,
         [NotNullWhen(true)] out ParsedTorrentSource? parsed,
@@ -153,7 +153,7 @@ public static partial class TorrentParser
 
         string cleanedSource = source.Trim().Trim('"');
 
-        // --- ۱. تجزیه مگنت ---
+        // --- 1. Magnet link ---
         if (cleanedSource.StartsWith("magnet:?", StringComparison.OrdinalIgnoreCase))
         {
             if (!MagnetLink.TryParse(cleanedSource, out var magnetLink))
@@ -195,7 +195,7 @@ public static partial class TorrentParser
             return true;
         }
 
-        // --- ۲. تجزیه فایل تورنت محلی ---
+        // --- 2. Local torrent file ---
         string? localPath = null;
         if (File.Exists(cleanedSource) && cleanedSource.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase))
         {
@@ -209,7 +209,7 @@ public static partial class TorrentParser
 
         if (localPath is not null)
         {
-            // بستن استثنا جهت جلوگیری از شکست pipeline در صورت تورنت خراب.
+            // Exceptions are caught so that a corrupt torrent does not break the pipeline.
             try
             {
                 var torrent = MonoTorrent.Torrent.Load(localPath);
@@ -259,13 +259,13 @@ public static partial class TorrentParser
     }
 
     /// <summary>
-    /// ساخت لینک مگنت استاندارد از هش، نام، حجم و ترکرها.
+    /// Builds a standard magnet link from the hash, name, size and trackers.
     /// </summary>
-    /// <param name="infoHashHex">هش تورنت در فرمت هگزادسیمال.</param>
-    /// <param name="displayName">نام فایل.</param>
-    /// <param name="totalBytes">حجم کل فایل در بایت.</param>
-    /// <param name="trackers">فهرست ترکرهای شبکه.</param>
-    /// <returns>لینک مگنت ساخته‌شده.</returns>
+    /// <param name="infoHashHex">The torrent hash in hexadecimal.</param>
+    /// <param name="displayName">The file name.</param>
+    /// <param name="totalBytes">Total file size in bytes.</param>
+    /// <param name="trackers">The trackers.</param>
+    /// <returns>The magnet link built.</returns>
     public static string BuildMagnetUri(
         string infoHashHex,
         string? displayName = null,
@@ -305,13 +305,13 @@ public static partial class TorrentParser
     }
 
     /// <summary>
-    /// تبدیل آنی و مطمئن فایل .torrent محلی به دیتای مگنت لینک معتبر (برای ارسال در وب‌هوک n8n).
+    /// Turns a local .torrent file into a valid magnet link (for sending in the n8n webhook).
     /// </summary>
-    /// <param name="torrentFilePath">مسیر فایل تورنت محلی.</param>
-    /// <param name="magnetUri">مگنت تولیدشده در خروجی.</param>
-    /// <param name="parsed">تجزیه‌شده.</param>
-    /// <param name="errorMessage">پیام خطا.</param>
-    /// <returns>موفقیت تبدیل.</returns>
+    /// <param name="torrentFilePath">Path of the local torrent file.</param>
+    /// <param name="magnetUri">The magnet link produced.</param>
+    /// <param name="parsed">The parsed source.</param>
+    /// <param name="errorMessage">The error message.</param>
+    /// <returns>Whether the conversion succeeded.</returns>
     public static bool TryBuildMagnetUriFromTorrentFile(
         string torrentFilePath,
         [NotNullWhen(true)] out string? magnetUri,
@@ -345,14 +345,14 @@ public static partial class TorrentParser
     }
 
     /// <summary>
-    /// بازسازی مگنت لینک برای یک آیتم دانلود از لینک خام، فایل تورنت پوشه موقت یا هش ذخیره‌شده.
+    /// Rebuilds the magnet link of a download item from its raw link, the torrent file in its temporary folder or its stored hash.
     /// </summary>
-    /// <param name="rawUrlOrPath">خام لینک یا مسیر فایل منبع ذخیره شده.</param>
-    /// <param name="fallbackInfoHash">هش جایگزین در صورت نبود منبع.</param>
-    /// <param name="fallbackDisplayName">نام فایل نهایی متادیتا.</param>
-    /// <param name="fallbackTotalBytes">حجم نهایی فایل تورنت.</param>
-    /// <param name="tempFolder">مسیر پوشه موقت حاوی فایل source.torrent.</param>
-    /// <returns>مگنت لینک آماده استفاده در n8n یا null.</returns>
+    /// <param name="rawUrlOrPath">The stored raw link or source file path.</param>
+    /// <param name="fallbackInfoHash">Hash used when there is no source.</param>
+    /// <param name="fallbackDisplayName">Final file name from the metadata.</param>
+    /// <param name="fallbackTotalBytes">Final size of the torrent.</param>
+    /// <param name="tempFolder">Path of the temporary folder holding source.torrent.</param>
+    /// <returns>A magnet link ready for use in n8n, or null.</returns>
     public static string? TryBuildMagnetUriForItem(
         string? rawUrlOrPath,
         string? fallbackInfoHash,
@@ -392,7 +392,7 @@ public static partial class TorrentParser
     }
 
     /// <summary>
-    /// اعتبارسنجی دقیق ترکرها مطابق سیاست استفاده اخلاقی ما.
+    /// Checks the trackers strictly against our ethical use policy.
     /// </summary>
     public static bool ValidateTrackersPolicy(IEnumerable<Uri>? trackers, out PolicyBlockReason? policyReason)
     {

@@ -1,5 +1,5 @@
 // <summary>
-// سرویس ارسال/تریگر خودکار وب‌هوک n8n پس از تکمیل موفق هر دانلود.
+// Service that posts the n8n webhook automatically after each successful download.
 // </summary>
 
 using System.Net.Http.Json;
@@ -8,19 +8,19 @@ using System.Text.Json.Serialization;
 namespace LanmeTro.Downloader.Core;
 
 /// <summary>
-/// پکت داده‌ای حاوی تمام جزئیات فنی یک فایل دانلودشده موفق.
+/// Data packet holding all the technical details of a successfully downloaded file.
 /// </summary>
-/// <param name="EventType">نوع رویداد (مثلاً Completion).</param>
-/// <param name="Application">نام کاربردی برنامه.</param>
-/// <param name="Version">نسخه برنامه.</param>
-/// <param name="FileName">نام نهایی فایل روی دیسک.</param>
-/// <param name="SavePath">مسیر کامل استقرار فایل.</param>
-/// <param name="SizeBytes">حجم نهایی فایل بر حسب بایت.</param>
-/// <param name="Category">دسته‌بندی (Category) دانلود.</param>
-/// <param name="Sha256Hex">هش SHA-256 فایل.</param>
-/// <param name="CompletedAtUtc">زمان پایان دانلود بر حسب UTC.</param>
-/// <param name="SourceUrl">آدرس مبدأ دانلود.</param>
-/// <param name="SizeText">حجم فایل به صورت خوانا (مثلاً 1.5 MB).</param>
+/// <param name="EventType">Event type (e.g. Completion).</param>
+/// <param name="Application">Name of the application.</param>
+/// <param name="Version">Version of the application.</param>
+/// <param name="FileName">Final name of the file on disk.</param>
+/// <param name="SavePath">Full path where the file was saved.</param>
+/// <param name="SizeBytes">Final file size in bytes.</param>
+/// <param name="Category">Category of the download.</param>
+/// <param name="Sha256Hex">SHA-256 hash of the file.</param>
+/// <param name="CompletedAtUtc">Time the download finished, in UTC.</param>
+/// <param name="SourceUrl">Source address of the download.</param>
+/// <param name="SizeText">File size in readable form (e.g. 1.5 MB).</param>
 public sealed record WebhookCompletionPayload(
     string EventType,
     string Application,
@@ -35,24 +35,24 @@ public sealed record WebhookCompletionPayload(
     string? SizeText = null);
 
 /// <summary>
-/// سرویس ارسال و تریگر هوشمند وب‌هوک n8n.
+/// Posts the n8n webhook.
 /// </summary>
 public static class WebhookNotificationService
 {
-    // کلاینت مشترک با مهلت زمانی ۱۰ ثانیه.
+    // Shared client with a 10-second timeout.
     private static readonly HttpClient SharedClient = new()
     {
         Timeout = TimeSpan.FromSeconds(10)
     };
 
     /// <summary>
-    /// ارسال وب‌هوک تکمیل دانلود به صورت کاملاً ایمن و با فرمت JSON به سمت n8n (یا سرور مورد نظر).
+    /// Posts the download-completion webhook safely, as JSON, to n8n (or another chosen server).
     /// </summary>
-    /// <param name="webhookUrl">آدرس امن HTTP/HTTPS وب‌هوک.</param>
-    /// <param name="payload">داده‌ها و جزئیات فایل دانلودشده موفق.</param>
-    /// <param name="customClient">کلاینت HTTP اختصاصی (اختیاری).</param>
-    /// <param name="cancellationToken">توکن لغو عملیات ارسال/نشست.</param>
-    /// <returns>آیا ارسال موفقیت آمیز (کدهای 2xx) بود؟</returns>
+    /// <param name="webhookUrl">Safe HTTP/HTTPS address of the webhook.</param>
+    /// <param name="payload">Data and details of the successfully downloaded file.</param>
+    /// <param name="customClient">Dedicated HTTP client (optional).</param>
+    /// <param name="cancellationToken">Token that cancels the send.</param>
+    /// <returns>Whether the send succeeded (a 2xx status).</returns>
     public static async Task<bool> SendCompletionWebhookAsync(
         string webhookUrl,
         WebhookCompletionPayload payload,
