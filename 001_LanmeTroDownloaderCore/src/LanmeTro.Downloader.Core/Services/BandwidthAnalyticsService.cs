@@ -3,7 +3,7 @@ using LanmeTro.Downloader.Data;
 namespace LanmeTro.Downloader.Core;
 
 /// <summary>
-/// تحليل الباندويث التراكمي من السجل المحفوظ (المكتمل + التقدم من <see cref="DownloadItemEntity.DownloadedBytes"/>).
+/// Cumulative bandwidth analysis of the stored history (completed downloads + progress from <see cref="DownloadItemEntity.DownloadedBytes"/>).
 /// </summary>
 public static class BandwidthAnalyticsService
 {
@@ -88,7 +88,7 @@ public static class BandwidthAnalyticsService
     }
 
     /// <summary>
-    /// يرجّع سرعة السقف بالكيلوبت/ث للـ <see cref="DownloaderSettings"/> مع مراعاة الجدول.
+    /// Returns the speed cap (KB/s) of the <see cref="DownloaderSettings"/>, taking the schedule into account.
     /// </summary>
     public static int? GetEffectiveSpeedLimitKbps(DownloaderSettings settings, DateTime localNow)
     {

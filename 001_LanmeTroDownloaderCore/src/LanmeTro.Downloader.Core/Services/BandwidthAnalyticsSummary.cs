@@ -1,7 +1,7 @@
 namespace LanmeTro.Downloader.Core;
 
 /// <summary>
-/// ملخص تحليل حركة الباندويث.
+/// Summary of the bandwidth traffic analysis.
 /// </summary>
 public sealed record BandwidthAnalyticsSummary(
     long BytesToday,

@@ -5,10 +5,10 @@ using System.Net.Http.Headers;
 namespace LanmeTro.Downloader.Core;
 
 /// <summary>
-/// 🔬 السيربر بنشمارك — اختبار الاستجابة وقياس السرعة
+/// 🔬 Server benchmark — response test and speed measurement
 /// 
-/// يوفر دقة معمارية عالية في تقييم جاهزية خوادم السحب المباشر
-/// عبر اختبار الوصول وسرعة تلقي عينة بيانات تقدر بـ 64KB (Partial Content).
+/// Gauges accurately how ready direct-download servers are
+/// by testing their reachability and how fast a 64KB data sample arrives (Partial Content).
 /// </summary>
 public sealed class ServerBenchmarkService : IDisposable
 {
@@ -38,7 +38,7 @@ public sealed class ServerBenchmarkService : IDisposable
     }
 
     /// <summary>
-    /// يختبر مرآة واحدة مباشرة ويقيس زمن الاستجابة (Latency) والسرعة التقديرية.
+    /// Tests one mirror directly and measures its latency and estimated speed.
     /// </summary>
     public async Task<MirrorBenchmarkResult> ProbeSingleAsync(Uri uri, CancellationToken ct = default)
     {
@@ -53,7 +53,7 @@ public sealed class ServerBenchmarkService : IDisposable
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, uri);
-            // تحميل أول 64 كيلوبايت فقط (65536 بايت) لاختبار السرعة والتجاوب
+            // Fetch only the first 64 KB (65536 bytes) to test speed and responsiveness
             req.Headers.Range = new RangeHeaderValue(0, 65535);
             req.Headers.UserAgent.ParseAdd("LanmeTroDownloader/1.0.0 (+https://downloader.example)");
 
@@ -104,7 +104,7 @@ public sealed class ServerBenchmarkService : IDisposable
     }
 
     /// <summary>
-    /// يختبر قائمة مرايا بالتوازي ويرتبها بناءً على الجاهزية التامة والأعلى سرعة.
+    /// Tests a list of mirrors in parallel and orders them by readiness, then speed.
     /// </summary>
     public async Task<IReadOnlyList<MirrorBenchmarkResult>> BenchmarkMirrorsAsync(IEnumerable<Uri> mirrors, CancellationToken ct = default)
     {
