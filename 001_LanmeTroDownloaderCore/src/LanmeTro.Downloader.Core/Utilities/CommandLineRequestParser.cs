@@ -34,9 +34,9 @@ public static class CommandLineRequestParser
         string? downloadTarget = null;
         string? savePath = null;
         string? fileName = null;
-        var quiet = false;
-        var autoExtract = false;
-        var shutdownOnComplete = false;
+        var exitAfterCompletion = false;
+        var addToQueue = false;
+        var startQueue = false;
 
         for (var i = 0; i < tokens.Count; i++)
         {
@@ -63,11 +63,11 @@ public static class CommandLineRequestParser
             if (option is "/q" or "/a" or "/s")
             {
                 if (option == "/q")
-                    quiet = true;
+                    exitAfterCompletion = true;
                 else if (option == "/a")
-                    autoExtract = true;
+                    addToQueue = true;
                 else
-                    shutdownOnComplete = true;
+                    startQueue = true;
                 continue;
             }
 
@@ -121,7 +121,7 @@ public static class CommandLineRequestParser
         if (errors.Count > 0 || downloadTarget is null)
             return new CommandLineParseResult(null, errors);
 
-        return new CommandLineParseResult(new CommandLineRequest(downloadTarget, savePath, fileName, quiet, autoExtract, shutdownOnComplete), Array.Empty<string>());
+        return new CommandLineParseResult(new CommandLineRequest(downloadTarget, savePath, fileName, exitAfterCompletion, addToQueue, startQueue), Array.Empty<string>());
     }
 
     private static string QuoteArgument(string value)
