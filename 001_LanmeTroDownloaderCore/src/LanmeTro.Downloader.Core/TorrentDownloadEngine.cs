@@ -83,8 +83,8 @@ public sealed class TorrentDownloadEngine : IDisposable
         }
 
         var expectedFinalPath = Path.GetFullPath(item.SavePath);
-        var diskSpacePath = Directory.Exists(expectedFinalPath) ? (Path.GetDirectoryName(expectedFinalPath) ?? expectedFinalPath) : Path.GetDirectoryName(expectedFinalPath);
-        Directory.CreateDirectory(diskSpacePath!);
+        var saveDirectory = Directory.Exists(expectedFinalPath) ? (Path.GetDirectoryName(expectedFinalPath) ?? expectedFinalPath) : Path.GetDirectoryName(expectedFinalPath);
+        Directory.CreateDirectory(saveDirectory!);
 
         var fastResumePath = Path.Combine(item.TempFolder, "fastresume.bin");
         FastResume? fastResume = null;
@@ -111,11 +111,11 @@ public sealed class TorrentDownloadEngine : IDisposable
 
                 if (parsedSource.IsMagnet)
                 {
-                    manager = await _engine.AddAsync(parsedSource.Magnet, diskSpacePath!, torrentSettingsBuilder.ToSettings());
+                    manager = await _engine.AddAsync(parsedSource.Magnet, saveDirectory!, torrentSettingsBuilder.ToSettings());
                 }
                 else
                 {
-                    manager = await _engine.AddAsync(parsedSource.Torrent, diskSpacePath!, torrentSettingsBuilder.ToSettings());
+                    manager = await _engine.AddAsync(parsedSource.Torrent, saveDirectory!, torrentSettingsBuilder.ToSettings());
                 }
 
                 if (fastResume != null)
@@ -147,7 +147,7 @@ public sealed class TorrentDownloadEngine : IDisposable
             await manager.StartAsync();
         }
 
-        var totalBytesTrack = item.UploadedBytes;
+        var previouslyUploadedBytes = item.UploadedBytes;
         var lastProgressUpdate = DateTime.UtcNow;
 
         try
@@ -172,7 +172,7 @@ public sealed class TorrentDownloadEngine : IDisposable
                     downloadedBytes = Math.Max(item.DownloadedBytes, manager.Monitor.DataBytesReceived);
                 }
 
-                var uploadedBytesValue = totalBytesTrack + manager.Monitor.DataBytesSent;
+                var uploadedBytesValue = previouslyUploadedBytes + manager.Monitor.DataBytesSent;
                 var downloadRate = manager.Monitor.DownloadRate;
                 var uploadRate = manager.Monitor.UploadRate;
                 var seeds = manager.Peers.Seeds;
