@@ -19,11 +19,11 @@ public static class BandwidthAnalyticsService
         var from30 = now.AddDays(-30);
 
         var list = items.ToList();
-        long b1 = 0, b7 = 0, b30 = 0, bAll = 0;
+        long bytesToday = 0, bytesLast7Days = 0, bytesLast30Days = 0, bytesAllTime = 0;
         var completed = 0;
         var unfinished = 0;
 
-        var catMap = new Dictionary<string, (int C, long B)>(StringComparer.OrdinalIgnoreCase);
+        var catMap = new Dictionary<string, (int Count, long Bytes)>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var it in list)
         {
@@ -38,27 +38,27 @@ public static class BandwidthAnalyticsService
                 unfinished++;
             }
 
-            bAll += bytes;
+            bytesAllTime += bytes;
 
             if (it.CreatedAt >= todayStart)
             {
-                b1 += bytes;
+                bytesToday += bytes;
             }
 
             if (it.CreatedAt >= from7)
             {
-                b7 += bytes;
+                bytesLast7Days += bytes;
             }
 
             if (it.CreatedAt >= from30)
             {
-                b30 += bytes;
+                bytesLast30Days += bytes;
             }
 
             var key = string.IsNullOrWhiteSpace(it.Category) ? "General" : it.Category!;
             if (catMap.TryGetValue(key, out var cur))
             {
-                catMap[key] = (cur.C + 1, cur.B + bytes);
+                catMap[key] = (cur.Count + 1, cur.Bytes + bytes);
             }
             else
             {
@@ -67,20 +67,20 @@ public static class BandwidthAnalyticsService
         }
 
         var breakdown = catMap
-            .OrderByDescending(kv => kv.Value.B)
+            .OrderByDescending(kv => kv.Value.Bytes)
             .ThenBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
             .Select(kv => new CategoryBandwidthStat(
                 kv.Key,
-                kv.Value.C,
-                kv.Value.B,
-                bAll > 0 ? Math.Round(kv.Value.B * 100.0 / bAll, 1) : 0))
+                kv.Value.Count,
+                kv.Value.Bytes,
+                bytesAllTime > 0 ? Math.Round(kv.Value.Bytes * 100.0 / bytesAllTime, 1) : 0))
             .ToList();
 
         return new BandwidthAnalyticsSummary(
-            b1,
-            b7,
-            b30,
-            bAll,
+            bytesToday,
+            bytesLast7Days,
+            bytesLast30Days,
+            bytesAllTime,
             list.Count,
             completed,
             unfinished,
