@@ -281,11 +281,11 @@ public partial class NetworkCostMonitor
             const uint NLM_CONNECTION_COST_ROAMING = 0x00040000;
             const uint NLM_CONNECTION_COST_APPROACHINGDATALIMIT = 0x00080000;
 
-            uint metalFlags = NLM_CONNECTION_COST_FIXED | NLM_CONNECTION_COST_VARIABLE |
+            uint meteredFlags = NLM_CONNECTION_COST_FIXED | NLM_CONNECTION_COST_VARIABLE |
                               NLM_CONNECTION_COST_OVERDATALIMIT | NLM_CONNECTION_COST_CONGESTED |
                               NLM_CONNECTION_COST_ROAMING | NLM_CONNECTION_COST_APPROACHINGDATALIMIT;
 
-            if ((cost & metalFlags) != 0)
+            if ((cost & meteredFlags) != 0)
             {
                 isMetered = true;
                 var activeFlags = new List<string>();

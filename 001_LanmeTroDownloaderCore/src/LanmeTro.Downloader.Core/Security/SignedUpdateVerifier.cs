@@ -100,8 +100,8 @@ public static class SignedUpdateVerifier
         var ownsClient = httpClient is null;
         try
         {
-            var responses = await client.GetStringAsync(safeManifestUri, cancellationToken).ConfigureAwait(false);
-            var manifest = JsonSerializer.Deserialize<UpdateManifest>(responses, new JsonSerializerOptions
+            var manifestJson = await client.GetStringAsync(safeManifestUri, cancellationToken).ConfigureAwait(false);
+            var manifest = JsonSerializer.Deserialize<UpdateManifest>(manifestJson, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true,
             });
