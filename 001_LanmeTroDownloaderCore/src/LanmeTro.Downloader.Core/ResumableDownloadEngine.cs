@@ -272,8 +272,8 @@ public sealed class ResumableDownloadEngine : IDisposable
             {
                 int requestedConnections = ResolveEffectiveConnectionCount(options.Connections, _settings);
                 long minSegmentSize = _settings.MinimumSegmentBytes;
-                long maxConnectionsByDims = (total.Value + minSegmentSize - 1) / minSegmentSize;
-                int connections = (int)Math.Min(requestedConnections, Math.Max(1L, maxConnectionsByDims));
+                long maxConnectionsBySize = (total.Value + minSegmentSize - 1) / minSegmentSize;
+                int connections = (int)Math.Min(requestedConnections, Math.Max(1L, maxConnectionsBySize));
                 IReadOnlyList<ByteRange> planned = _settings.SegmentPlanner.CreateRanges(total.Value, connections);
                 for (int index = 0; index < planned.Count; index++)
                 {
