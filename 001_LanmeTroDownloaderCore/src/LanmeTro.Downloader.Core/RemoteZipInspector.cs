@@ -110,23 +110,23 @@ public sealed class RemoteZipInspector : IDisposable
         // 2. Fallback: Parse Content-Range header from 1-byte request if HEAD is blocked or lacks Content-Length
         if (totalLength < 22)
         {
-            using var headReq = new HttpRequestMessage(HttpMethod.Get, zipUri);
-            ApplyHeaders(headReq, headers);
-            headReq.Headers.Range = new RangeHeaderValue(0, 0);
+            using var rangeProbeReq = new HttpRequestMessage(HttpMethod.Get, zipUri);
+            ApplyHeaders(rangeProbeReq, headers);
+            rangeProbeReq.Headers.Range = new RangeHeaderValue(0, 0);
 
-            using var headResp = await _httpClient.SendAsync(
-                headReq,
+            using var rangeProbeResp = await _httpClient.SendAsync(
+                rangeProbeReq,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
 
-            if (headResp.StatusCode != HttpStatusCode.PartialContent)
+            if (rangeProbeResp.StatusCode != HttpStatusCode.PartialContent)
             {
                 throw DownloadException.Create(
                     DownloadErrorCode.ZipRangeNotSupported,
                     "الخادم لا يدعم طلبات النطاق الجزئي (HTTP Range) اللازمة لمعاينة محتويات ملف ZIP عن بُعد دون تحميله بالكامل.\nThe server does not support HTTP Range requests required to preview a remote ZIP archive.");
             }
 
-            if (headResp.Content.Headers.ContentRange?.Length is long cr && cr > 0)
+            if (rangeProbeResp.Content.Headers.ContentRange?.Length is long cr && cr > 0)
             {
                 totalLength = cr;
             }
