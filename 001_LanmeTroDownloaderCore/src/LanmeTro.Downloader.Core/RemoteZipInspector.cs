@@ -490,7 +490,7 @@ public sealed class RemoteZipInspector : IDisposable
             DiskSpaceValidator.EnsureSufficientDiskSpace(
                 fullRoot,
                 Math.Max(declaredTotalBytes, 1024 * 1024), // at least 1 MB
-                32 * 1024 * 1024); // 32 MB safety buffer
+                DiskSpaceValidator.DefaultSafetyMarginBytes);
 
             int extractedCount = 0;
             long writtenBytes = 0;
