@@ -548,7 +548,7 @@ public sealed class RemoteZipInspector : IDisposable
                 // Files Entry
                 if (entry.Length > 65536 && entry.CompressedLength > 0)
                 {
-                    double ratio = (double)entry.Length / (double)entry.CompressedLength;
+                    double ratio = (double)entry.Length / entry.CompressedLength;
                     if (ratio > opts.MaxCompressionRatio)
                     {
                         var overridePrompt = opts.FormatOverridePrompt?.Invoke(
@@ -600,7 +600,7 @@ public sealed class RemoteZipInspector : IDisposable
                         // Real-time compression ratio check to tame zip-bomb mid-extraction
                         if (entryWritten > 65536 && entry.CompressedLength > 0)
                         {
-                            if ((double)entryWritten / (double)entry.CompressedLength > opts.MaxCompressionRatio)
+                            if ((double)entryWritten / entry.CompressedLength > opts.MaxCompressionRatio)
                             {
                                 throw new InvalidOperationException(
                                     $"تم إيقاف فك الضغط: نسبة ضغط الملف «{entry.Name}» تجاوزت الحد الآمن ({opts.MaxCompressionRatio:F0}x).\n" +
