@@ -515,8 +515,7 @@ public sealed class ResumableDownloadEngine : IDisposable
         using HttpResponseMessage response = await _client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.TooManyRequests || response.StatusCode == HttpStatusCode.ServiceUnavailable)
         {
-            TimeSpan? hdrDelay = ParseRetryAfterDelay(response.Headers);
-            throw new ServerThrottledException(response.StatusCode, hdrDelay, $"Server throttled request with HTTP {(int)response.StatusCode} ({response.StatusCode}).");
+            throw new ServerThrottledException(response.StatusCode, ParseRetryAfterDelay(response.Headers), $"Server throttled request with HTTP {(int)response.StatusCode} ({response.StatusCode}).");
         }
 
         if (response.StatusCode != HttpStatusCode.PartialContent ||

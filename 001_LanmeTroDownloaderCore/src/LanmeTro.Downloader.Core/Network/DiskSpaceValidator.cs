@@ -20,8 +20,7 @@ public static class DiskSpaceValidator
         bool isTorrent,
         long safetyMarginBytes = DefaultSafetyMarginBytes)
     {
-        var destResult = CheckDiskSpace(targetFileOrFolderPath, requiredBytes, safetyMarginBytes);
-        return destResult;
+        return CheckDiskSpace(targetFileOrFolderPath, requiredBytes, safetyMarginBytes);
     }
 
     /// <summary>

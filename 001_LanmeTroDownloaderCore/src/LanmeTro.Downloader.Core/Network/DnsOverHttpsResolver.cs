@@ -90,14 +90,12 @@ public sealed class DnsOverHttpsResolver : IDisposable
             AutomaticDecompression = System.Net.DecompressionMethods.All
         };
 
-        var client = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             Timeout = timeout ?? TimeSpan.FromSeconds(30),
             DefaultRequestVersion = HttpVersion.Version30,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower
         };
-
-        return client;
     }
 
     /// <summary>Resolves hostname into A addresses. Validates cache before query, bypasses on proxy.</summary>
