@@ -110,23 +110,23 @@ public sealed class RemoteZipInspector : IDisposable
         // 2. Fallback: Parse Content-Range header from 1-byte request if HEAD is blocked or lacks Content-Length
         if (totalLength < 22)
         {
-            using var headReq = new HttpRequestMessage(HttpMethod.Get, zipUri);
-            ApplyHeaders(headReq, headers);
-            headReq.Headers.Range = new RangeHeaderValue(0, 0);
+            using var rangeProbeReq = new HttpRequestMessage(HttpMethod.Get, zipUri);
+            ApplyHeaders(rangeProbeReq, headers);
+            rangeProbeReq.Headers.Range = new RangeHeaderValue(0, 0);
 
-            using var headResp = await _httpClient.SendAsync(
-                headReq,
+            using var rangeProbeResp = await _httpClient.SendAsync(
+                rangeProbeReq,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
 
-            if (headResp.StatusCode != HttpStatusCode.PartialContent)
+            if (rangeProbeResp.StatusCode != HttpStatusCode.PartialContent)
             {
                 throw DownloadException.Create(
                     DownloadErrorCode.ZipRangeNotSupported,
                     "الخادم لا يدعم طلبات النطاق الجزئي (HTTP Range) اللازمة لمعاينة محتويات ملف ZIP عن بُعد دون تحميله بالكامل.\nThe server does not support HTTP Range requests required to preview a remote ZIP archive.");
             }
 
-            if (headResp.Content.Headers.ContentRange?.Length is long cr && cr > 0)
+            if (rangeProbeResp.Content.Headers.ContentRange?.Length is long cr && cr > 0)
             {
                 totalLength = cr;
             }
@@ -490,7 +490,7 @@ public sealed class RemoteZipInspector : IDisposable
             DiskSpaceValidator.EnsureSufficientDiskSpace(
                 fullRoot,
                 Math.Max(declaredTotalBytes, 1024 * 1024), // at least 1 MB
-                32 * 1024 * 1024); // 32 MB safety buffer
+                DiskSpaceValidator.DefaultSafetyMarginBytes);
 
             int extractedCount = 0;
             long writtenBytes = 0;
@@ -548,7 +548,7 @@ public sealed class RemoteZipInspector : IDisposable
                 // Files Entry
                 if (entry.Length > 65536 && entry.CompressedLength > 0)
                 {
-                    double ratio = (double)entry.Length / (double)entry.CompressedLength;
+                    double ratio = (double)entry.Length / entry.CompressedLength;
                     if (ratio > opts.MaxCompressionRatio)
                     {
                         var overridePrompt = opts.FormatOverridePrompt?.Invoke(
@@ -600,7 +600,7 @@ public sealed class RemoteZipInspector : IDisposable
                         // Real-time compression ratio check to tame zip-bomb mid-extraction
                         if (entryWritten > 65536 && entry.CompressedLength > 0)
                         {
-                            if ((double)entryWritten / (double)entry.CompressedLength > opts.MaxCompressionRatio)
+                            if ((double)entryWritten / entry.CompressedLength > opts.MaxCompressionRatio)
                             {
                                 throw new InvalidOperationException(
                                     $"تم إيقاف فك الضغط: نسبة ضغط الملف «{entry.Name}» تجاوزت الحد الآمن ({opts.MaxCompressionRatio:F0}x).\n" +

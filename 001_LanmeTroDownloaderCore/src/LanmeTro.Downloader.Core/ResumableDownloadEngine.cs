@@ -272,8 +272,8 @@ public sealed class ResumableDownloadEngine : IDisposable
             {
                 int requestedConnections = ResolveEffectiveConnectionCount(options.Connections, _settings);
                 long minSegmentSize = _settings.MinimumSegmentBytes;
-                long maxConnectionsByDims = (total.Value + minSegmentSize - 1) / minSegmentSize;
-                int connections = (int)Math.Min(requestedConnections, Math.Max(1L, maxConnectionsByDims));
+                long maxConnectionsBySize = (total.Value + minSegmentSize - 1) / minSegmentSize;
+                int connections = (int)Math.Min(requestedConnections, Math.Max(1L, maxConnectionsBySize));
                 IReadOnlyList<ByteRange> planned = _settings.SegmentPlanner.CreateRanges(total.Value, connections);
                 for (int index = 0; index < planned.Count; index++)
                 {
@@ -515,8 +515,7 @@ public sealed class ResumableDownloadEngine : IDisposable
         using HttpResponseMessage response = await _client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.TooManyRequests || response.StatusCode == HttpStatusCode.ServiceUnavailable)
         {
-            TimeSpan? hdrDelay = ParseRetryAfterDelay(response.Headers);
-            throw new ServerThrottledException(response.StatusCode, hdrDelay, $"Server throttled request with HTTP {(int)response.StatusCode} ({response.StatusCode}).");
+            throw new ServerThrottledException(response.StatusCode, ParseRetryAfterDelay(response.Headers), $"Server throttled request with HTTP {(int)response.StatusCode} ({response.StatusCode}).");
         }
 
         if (response.StatusCode != HttpStatusCode.PartialContent ||
