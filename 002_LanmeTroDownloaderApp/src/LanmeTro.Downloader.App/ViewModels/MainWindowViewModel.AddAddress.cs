@@ -22,7 +22,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var rawTrimmed = rawAddress.Trim().Trim('"');
 
-            // 1. Check if it is a Torrent file or Magnet link
+            // Check if it is a Torrent file or Magnet link
             var isTorrent = TorrentParser.TryParseTorrentSource(rawTrimmed, out var torrentSource, out var torrentBlock);
             if (torrentBlock is not null)
             {
@@ -106,7 +106,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 return;
             }
 
-            // 2. Regular URL download flow
+            // Regular URL download flow
             Dictionary<string, string>? headers = null;
             if (useAuthorization)
             {

@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        // 1. Battery Guard
+        // Battery Guard
         if (Settings.PauseOnLowBattery && BatteryPowerMonitor.ShouldPauseForLowBattery(Settings.PauseOnLowBattery, Settings.LowBatteryThresholdPercent, out var batteryStatus))
         {
             if (!_dialogs.Confirm(string.Format(LocalizationManager.Instance["LowBatteryWarningPrompt"], batteryStatus.BatteryPercent, Settings.LowBatteryThresholdPercent)))
@@ -30,7 +30,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         }
 
-        // 2. Metered Network Guard
+        // Metered Network Guard
         var netAssess = NetworkCostMonitor.AssessCurrentNetwork(Settings.TreatCurrentNetworkAsMetered);
         if (Settings.PauseOnMeteredNetwork && netAssess.IsMeteredOrHotspotLikely)
         {
@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         }
 
-        // 3. Pre-flight Disk Space Guard
+        // Pre-flight Disk Space Guard
         if (item.TotalBytes is > 0)
         {
             var isTorrent = item.IsTorrent || TorrentParser.IsTorrentSource(item.Url);

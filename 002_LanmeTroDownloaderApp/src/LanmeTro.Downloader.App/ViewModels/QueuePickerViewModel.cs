@@ -8,10 +8,9 @@ using System.Linq;
 namespace LanmeTro.Downloader.App.ViewModels;
 
 /// <summary>
-/// View model dédié au sélecteur de file (modale). Aucune dépendance Setup :
-/// on lui passe la liste des files nommées en construction, pas le SetupViewModel
-/// entier. Le résultat est exposé via <see cref="CloseRequested"/> -> bool?
-/// (true = validation, false = annulation).
+/// View model of the queue picker (modal). It is given the list of queue names
+/// when built, nothing more. The result comes through <see cref="CloseRequested"/>
+/// (true = accepted, false = cancelled).
 /// </summary>
 public sealed partial class QueuePickerViewModel : ObservableObject
 {
@@ -26,8 +25,8 @@ public sealed partial class QueuePickerViewModel : ObservableObject
         SelectedQueue = selected ?? Queues.FirstOrDefault();
     }
 
-    /// <summary>Invoqué par la vue pour fermer la modale avec le résultat.
-    /// true = validation, false = annulation.</summary>
+    /// <summary>Raised to close the modal with its result:
+    /// true = accepted, false = cancelled.</summary>
     public event Action<bool>? CloseRequested;
 
     [RelayCommand]
