@@ -41,9 +41,9 @@ public partial class App : Application
         window.Show();
         await window.ViewModel.Initialization;
 
-        _pipe.ArgumentsReceived += args => Dispatcher.InvokeAsync(() => window.ViewModel.OpenMonitoredUrlFromSingleInstanceAsync(args));
+        _pipe.ArgumentsReceived += args => Dispatcher.InvokeAsync(() => window.ViewModel.HandleLaunchArgumentsAsync(args));
         _ = _pipe.RunServerAsync(_pipeCts.Token);
-        await window.ViewModel.OpenMonitoredUrlFromSingleInstanceAsync(e.Args);
+        await window.ViewModel.HandleLaunchArgumentsAsync(e.Args);
     }
 
     protected override void OnExit(ExitEventArgs e)

@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         }
     }
 
-    public async Task OpenMonitoredUrlFromSingleInstanceAsync(IEnumerable<string> arguments) {
+    public async Task HandleLaunchArgumentsAsync(IEnumerable<string> arguments) {
         try {
             var args = arguments.ToArray();
             if (args.Length == 0) {
@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             var start = !req.AddToQueue && !req.StartQueue;
             var item = await CreateQuickDownloadAsync(parsedUri!, req.Filename, req.Path, queueName: "Main queue", startNow: start);
             if (item is not null && req.StartQueue) {
-                await TryStartNextQueue(item.QueueName);
+                await TryStartQueueAsync(item.QueueName);
             }
         } catch (Exception ex) {
             _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));

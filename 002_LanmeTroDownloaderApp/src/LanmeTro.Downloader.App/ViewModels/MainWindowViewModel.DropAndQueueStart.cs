@@ -12,7 +12,7 @@ namespace LanmeTro.Downloader.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    public async Task EnqueueAdd(string? address)
+    public async Task AddDroppedLinkAsync(string? address)
     {
         try
         {
@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    private async Task TryStartNextQueue(string queueName, LanmeTro.Downloader.Core.Scheduling.ScheduleRule? rule = null)
+    private async Task TryStartQueueAsync(string queueName, LanmeTro.Downloader.Core.Scheduling.ScheduleRule? rule = null)
     {
         if (_shuttingDown || string.IsNullOrWhiteSpace(queueName) || IsQueueRunning(queueName))
         {

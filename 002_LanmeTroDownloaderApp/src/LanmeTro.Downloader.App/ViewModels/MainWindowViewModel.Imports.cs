@@ -43,7 +43,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 {
                     if (!SecurityValidator.IsSafeHttpUri(item.Url, out var uri))
                         continue;
-                    if (!(Items ?? new ObservableCollection<DownloadItemViewModel>()).Any((DownloadItemViewModel x) => _sameDest(x.Uri, uri)))
+                    if (!(Items ?? new ObservableCollection<DownloadItemViewModel>()).Any((DownloadItemViewModel x) => _sameUri(x.Uri, uri)))
                     {
                         if (!SecurityValidator.IsEthicalAndAuthorizedUri(uri, out _))
                             skipped++;

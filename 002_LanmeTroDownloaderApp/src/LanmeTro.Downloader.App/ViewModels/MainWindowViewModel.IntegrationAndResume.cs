@@ -71,7 +71,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         catch (Exception ex) { _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex)); }
     }
 
-    public async Task NewDownloadAsync()
+    public async Task RefreshSelectedAddressAsync()
     {
         if (SelectedItem is null || _dialogs is null)
         {

@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// switches to the fastest reachable mirror and shows a report.
     /// </summary>
     /// <returns>A task representing the asynchronous server benchmark execution.</returns>
-    [RelayCommand(CanExecute = nameof(CanPause))]
+    [RelayCommand(CanExecute = nameof(CanBenchmarkServer))]
     private async Task ServerBenchmarkAsync()
     {
         if (SelectedItem is null || _dialogs is null)

@@ -148,12 +148,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty] private bool isPowerCountdownActive;
     [ObservableProperty] private string pendingPowerActionTitle;
     [RelayCommand(AllowConcurrentExecutions = true)] private async Task AddUrlAsync() { if (_dialogs is null) return; var result = _dialogs.ShowAddUrl(null); if (result is null) return; await AddAddressInteractiveAsync(result.Address ?? "", result.Login, result.Password, result.UseAuthorization); }
-    [RelayCommand] private Task StartQueueCommandAsync() => TryStartNextQueue(GetSelectedQueueName());
+    [RelayCommand] private Task StartQueueCommandAsync() => TryStartQueueAsync(GetSelectedQueueName());
     [RelayCommand] private Task StopQueueCommandAsync() { StopAll(); return Task.CompletedTask; }
     [RelayCommand(AllowConcurrentExecutions = true)] private Task ResumeSelectedAsync() => ResumeDownloadAsync();
     [RelayCommand] private Task ImportProfileBackupAsync() => RestoreBackupAsync();
     [RelayCommand(AllowConcurrentExecutions = true)] private Task OpenGrabberAsync() => GrabClipboardResourcesAsync();
     [RelayCommand] private Task BenchmarkSelectedAsync() => ServerBenchmarkAsync();
     [RelayCommand(AllowConcurrentExecutions = true)] private Task AddBatchAsync() => BatchDownloadAsync();
-    [RelayCommand(AllowConcurrentExecutions = true)] private Task RefreshAddressAsync() => NewDownloadAsync();
+    [RelayCommand(AllowConcurrentExecutions = true)] private Task RefreshAddressAsync() => RefreshSelectedAddressAsync();
 }

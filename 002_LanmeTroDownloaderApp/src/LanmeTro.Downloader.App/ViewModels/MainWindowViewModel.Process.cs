@@ -364,7 +364,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 if (currentProgressVm.ShowCompleteDialog && Settings.ShowDownloadCompleteDialog && !isWithinPrayerQuietWindow)
                 {
-                    _dialogs?.ShowComplete(new DownloadCompleteViewModel(item, OpenDirectoryAsync));
+                    _dialogs?.ShowComplete(new DownloadCompleteViewModel(item, OnCompleteDialogClosedAsync));
                 }
 
                 currentProgressVm.RequestClose();

@@ -39,7 +39,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private DateTimeOffset _lastClipboardPrompt;
     private CancellationTokenSource? _pendingPowerActionCts;
     private ICollectionView? _downloadsView;
-    private static readonly Func<Uri?, Uri, bool> _sameDest = (existing, uri) => existing is not null && existing.Equals(uri);
+    private static readonly Func<Uri?, Uri, bool> _sameUri = (existing, uri) => existing is not null && existing.Equals(uri);
 
     public event Action? ExitRequested;
     public event Action? SchedulerRequested;
@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public ICollectionView DownloadsView => _downloadsView ??= CreateDownloadsView();
 
     public bool HasSelection => SelectedItem is not null;
-    public bool CanPause => HasSelection;
+    public bool CanBenchmarkServer => HasSelection;
     public string ItemCountText => string.Format(LocalizationManager.Instance["ItemCount"], Items.Count);
     public string ProgressText => _active.Count == 0 ? "" : $"{TaskbarProgressValue * 100:0}%";
     public string TrayTooltipText => _active.Count == 0
@@ -83,7 +83,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Items.CollectionChanged += Items_CollectionChanged;
         LocalizationManager.Instance.PropertyChanged += LocalizationChanged;
 
-        _queueScheduler = new QueueSchedulerService(_repository, (queueName, rule) => TryStartNextQueue(queueName, rule), StopQueue, IsQueueRunning);
+        _queueScheduler = new QueueSchedulerService(_repository, (queueName, rule) => TryStartQueueAsync(queueName, rule), StopQueue, IsQueueRunning);
         _queueScheduler.Start();
         _synchronizationTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(settings.SynchronizationIntervalMinutes) };
         _synchronizationTimer.Tick += SynchronizationTimer_Tick;
@@ -125,7 +125,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>The scheduler window over this view model's repository and queue runs.</summary>
     public SchedulerWindow CreateSchedulerWindow() =>
-        new(_repository, queueName => TryStartNextQueue(queueName), StopQueue, ExecutePostCompletionAction, UpdateQueueConcurrency);
+        new(_repository, queueName => TryStartQueueAsync(queueName), StopQueue, ExecutePostCompletionAction, UpdateQueueConcurrency);
 
     private void StopQueue(string queueName)
     {
@@ -194,7 +194,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>Called when the download complete dialog closes; remembers "don't show again".</summary>
-    private async Task OpenDirectoryAsync(bool dontShowAgain)
+    private async Task OnCompleteDialogClosedAsync(bool dontShowAgain)
     {
         if (!dontShowAgain) return;
         Settings = Settings with { ShowDownloadCompleteDialog = false };

@@ -67,7 +67,7 @@ public partial class MainWindow : LocalizedWindow
                 pauseAll: () => ViewModel.StopAllCommand.Execute(null),
                 toggleSpeedLimiter: () => _ = ViewModel.ToggleGlobalSpeedLimiterAsync(),
                 exit: ViewModel.RequestExit);
-            _dropTarget.LinkDropped += link => _ = ViewModel.EnqueueAdd(link);
+            _dropTarget.LinkDropped += link => _ = ViewModel.AddDroppedLinkAsync(link);
             _dropTarget.Closed += (_, _) => _dropTarget = null;
         }
         _dropTarget.Show();
