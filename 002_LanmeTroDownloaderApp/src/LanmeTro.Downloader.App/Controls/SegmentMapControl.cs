@@ -66,8 +66,8 @@ public sealed class SegmentMapControl : FrameworkElement
             double filled = cell.Width * Math.Clamp(segment.Progress / 100, 0, 1);
             if (filled > 0)
             {
-                var gradientColor = segment.Status == "Completed" ? Color.FromRgb(0, 191, 165) : Color.FromRgb(30, 136, 229);
-                dc.DrawRectangle(new SolidColorBrush(gradientColor), null, new Rect(cell.X, cell.Y, filled, cell.Height));
+                var fillColor = segment.Status == "Completed" ? Color.FromRgb(0, 191, 165) : Color.FromRgb(30, 136, 229);
+                dc.DrawRectangle(new SolidColorBrush(fillColor), null, new Rect(cell.X, cell.Y, filled, cell.Height));
             }
             dc.DrawRectangle(null, new Pen(Brushes.White, 1), cell);
         }

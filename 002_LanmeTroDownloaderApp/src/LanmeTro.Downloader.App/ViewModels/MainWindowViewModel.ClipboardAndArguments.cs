@@ -127,8 +127,8 @@ public sealed partial class MainWindowViewModel : ObservableObject {
                 return;
             }
 
-            var isManyProtocolTokens = !args.Any(a => a.StartsWith("/", StringComparison.Ordinal) && a.Length == 2);
-            if (isManyProtocolTokens) {
+            var hasNoSwitches = !args.Any(a => a.StartsWith("/", StringComparison.Ordinal) && a.Length == 2);
+            if (hasNoSwitches) {
                 var protocolText = (args.Length == 1 ? args[0] : string.Join(" ", args)).Trim().Trim('"');
                 if ((protocolText.EndsWith(".metalink", StringComparison.OrdinalIgnoreCase)
                      || protocolText.EndsWith(".meta4", StringComparison.OrdinalIgnoreCase)
@@ -147,7 +147,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
 
             var req = classic.Request;
             _exitAfterCompletion = req.ExitAfterCompletion;
-            if (isManyProtocolTokens && TorrentParser.IsTorrentSource(req.Url!)) {
+            if (hasNoSwitches && TorrentParser.IsTorrentSource(req.Url!)) {
                 await AddAddressInteractiveAsync(req.Url!, string.Empty, string.Empty, false);
                 return;
             }

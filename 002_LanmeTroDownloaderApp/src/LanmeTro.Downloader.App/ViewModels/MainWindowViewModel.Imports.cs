@@ -38,7 +38,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                 int count = 0;
                 int skipped = 0;
-                var snapped = new List<(Ef2TransferItem Item, Uri Uri)>();
+                var transfers = new List<(Ef2TransferItem Item, Uri Uri)>();
                 foreach (var item in bundle.Transfers)
                 {
                     if (!SecurityValidator.IsSafeHttpUri(item.Url, out var uri))
@@ -48,10 +48,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         if (!SecurityValidator.IsEthicalAndAuthorizedUri(uri, out _))
                             skipped++;
                         else
-                            snapped.Add((item, uri));
+                            transfers.Add((item, uri));
                     }
                 }
-                foreach (var item in snapped)
+                foreach (var item in transfers)
                 {
                     var transfer = item.Item;
                     var uri = item.Uri;
@@ -112,9 +112,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     }
                     if (skippedPolicy > 0)
                     {
-                        var resultStr = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skippedPolicy);
-                        StatusText = $"Imported {count} Metalink file(s) ({resultStr})";
-                        _dialogs?.ShowMessage(resultStr);
+                        var skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skippedPolicy);
+                        StatusText = $"Imported {count} Metalink file(s) ({skippedMessage})";
+                        _dialogs?.ShowMessage(skippedMessage);
                     }
                     else
                     {
@@ -150,9 +150,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     }
                     if (skipped > 0)
                     {
-                        string res = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
-                        StatusText = $"Imported {count} download(s) ({res})";
-                        _dialogs?.ShowMessage(res);
+                        string skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                        StatusText = $"Imported {count} download(s) ({skippedMessage})";
+                        _dialogs?.ShowMessage(skippedMessage);
                     }
                     else
                     {
@@ -172,10 +172,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (_dialogs == null)
             return;
-        string? text = _dialogs.PromptOpenTorrentFile(LocalizationManager.Instance["MagnetizeTorrentFile"]);
-        if (!string.IsNullOrWhiteSpace(text))
+        string? torrentPath = _dialogs.PromptOpenTorrentFile(LocalizationManager.Instance["MagnetizeTorrentFile"]);
+        if (!string.IsNullOrWhiteSpace(torrentPath))
         {
-            if (!TorrentParser.TryBuildMagnetUriFromTorrentFile(text, out var magnet, out _, out var error))
+            if (!TorrentParser.TryBuildMagnetUriFromTorrentFile(torrentPath, out var magnet, out _, out var error))
             {
                 _dialogs.ShowMessage(error ?? "Invalid .torrent file.");
                 return;
@@ -205,12 +205,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 var clipboardText = MainWindowViewModel.GetSafeClipboardText();
                 string initialUrl = !string.IsNullOrWhiteSpace(clipboardText) && SecurityValidator.IsSafeHttpUri(clipboardText, out var uri) ? uri.AbsoluteUri : "https://start.example";
-                var evm = _dialogs.ShowSiteGrabber(initialUrl);
-                if (evm != null && evm.AcceptedItems.Count != 0)
+                var grabber = _dialogs.ShowSiteGrabber(initialUrl);
+                if (grabber != null && grabber.AcceptedItems.Count != 0)
                 {
                     var filtered = new List<GrabbedRowViewModel>();
                     int skipped = 0;
-                    foreach (var x in evm.AcceptedItems)
+                    foreach (var x in grabber.AcceptedItems)
                     {
                         if (SecurityValidator.IsEthicalAndAuthorizedUri(x.Uri, out _))
                             filtered.Add(x);
@@ -219,13 +219,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     }
                     int added = 0;
                     foreach (var item in filtered)
-                        if (await CreateQuickDownloadAsync(item.Uri, item.FileName, null, "Main queue", evm.StartImmediately, null, "Grabbed (" + item.Category + ")").ConfigureAwait(true) is not null)
+                        if (await CreateQuickDownloadAsync(item.Uri, item.FileName, null, "Main queue", grabber.StartImmediately, null, "Grabbed (" + item.Category + ")").ConfigureAwait(true) is not null)
                             added++;
                     if (skipped > 0)
                     {
-                        var resStr = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
-                        StatusText = $"Added {added} grabbed resource(s) ({resStr})";
-                        _dialogs.ShowMessage(resStr);
+                        var skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                        StatusText = $"Added {added} grabbed resource(s) ({skippedMessage})";
+                        _dialogs.ShowMessage(skippedMessage);
                     }
                     else
                     {
@@ -233,9 +233,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex2));
+                _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
             }
         }
     }

@@ -19,12 +19,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             if (_dialogs is not null)
             {
-                if (!IngressPolicyFilter.IsUriAllowed(uri, out var policyBarrier))
+                if (!IngressPolicyFilter.IsUriAllowed(uri, out var blockReason))
                 {
                     var policyEx = new DownloaderException(
                         DownloadErrorCode.Internal,
-                        policyBarrier?.GetMessage() ?? "This URL is blocked by ethical/authorized download policy.",
-                        policyReason: policyBarrier);
+                        blockReason?.GetMessage() ?? "This URL is blocked by ethical/authorized download policy.",
+                        policyReason: blockReason);
                     _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(policyEx));
                     return;
                 }
@@ -83,10 +83,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var dialog = _dialogs.ShowAddUrl(SelectedItem.Url);
             if (dialog is null) return;
-            if (!IngressPolicyFilter.ValidateAddressUpdate(dialog.Address, out var uri, out var addrBarrier))
+            if (!IngressPolicyFilter.ValidateAddressUpdate(dialog.Address, out var uri, out var blockReason))
             {
-                var ex = addrBarrier != null
-                    ? new DownloaderException(DownloadErrorCode.Internal, addrBarrier.GetMessage(), policyReason: addrBarrier)
+                var ex = blockReason != null
+                    ? new DownloaderException(DownloadErrorCode.Internal, blockReason.GetMessage(), policyReason: blockReason)
                     : new DownloaderException(DownloadErrorCode.InvalidUrl, "Invalid or unsupported URL address.");
                 _dialogs.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));
                 return;

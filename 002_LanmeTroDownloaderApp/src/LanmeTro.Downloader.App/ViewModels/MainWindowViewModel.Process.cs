@@ -210,7 +210,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             // Completion sound, muted during prayer quiet windows
-            var completionSound = LocalizationManager.Instance["Completed"];
+            var completionStatus = LocalizationManager.Instance["Completed"];
             var isWithinPrayerQuietWindow = Settings.PrayerQuietModeEnabled && FamilyAndShariaGuardService.IsWithinPrayerQuietWindow(Settings.PrayerQuietWindowsText, DateTimeOffset.Now);
             if (Settings.PlaySoundOnComplete && !isWithinPrayerQuietWindow)
             {
@@ -238,7 +238,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var defReport = await FileIntegrityVerifier.TryScanWithWindowsDefenderAsync(item.SavePath);
                     if (defReport.ScannerAvailable)
                     {
-                        completionSound += defReport.Clean ? " · Defender Clean ✓" : " · ⚠ Defender Threat!";
+                        completionStatus += defReport.Clean ? " · Defender Clean ✓" : " · ⚠ Defender Threat!";
                         if (!defReport.Clean)
                         {
                             _dialogs?.ShowMessage("⚠ تحذير أمني من Windows Defender:\nتم اكتشاف تهديد محتمل في الملف:\n" + item.SavePath + "\n\n" + defReport.Output);
@@ -253,7 +253,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 try
                 {
                     var match = await FileIntegrityVerifier.VerifyHashAsync(item.SavePath, item.ExpectedHash);
-                    completionSound += match ? " · Hash Verified ✓" : " · WARNING: Hash Mismatch!";
+                    completionStatus += match ? " · Hash Verified ✓" : " · WARNING: Hash Mismatch!";
                 }
                 catch { }
             }
@@ -266,7 +266,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         item.SavePath);
                     if (foundSidecar)
                     {
-                        completionSound += matchedSidecar ? " · Auto-SHA256 ✓" : " · ⚠ Auto-SHA256 Mismatch!";
+                        completionStatus += matchedSidecar ? " · Auto-SHA256 ✓" : " · ⚠ Auto-SHA256 Mismatch!";
                     }
                 }
                 catch { }
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 try
                 {
                     await FileIntegrityVerifier.WriteSha256SidecarAsync(item.SavePath);
-                    completionSound += " · .sha256 Saved";
+                    completionStatus += " · .sha256 Saved";
                 }
                 catch { }
             }
@@ -324,14 +324,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     await RemoteZipInspector.ExtractZipSafelyAsync(item.SavePath, null, archiveOptions, cancellationToken: default);
 
                     item.Description = LocalizationManager.Instance["ZipExtractionSuccess"];
-                    completionSound += " · " + LocalizationManager.Instance["ZipExtracted"];
+                    completionStatus += " · " + LocalizationManager.Instance["ZipExtracted"];
                 }
                 catch (Exception zipEx) when ((zipEx as DownloaderException)?.ErrorCode == DownloadErrorCode.Guard || zipEx.GetErrorCode() == DownloadErrorCode.Guard || zipEx.Message.Contains("exceeds", StringComparison.OrdinalIgnoreCase) || zipEx.Message.Contains("يتجاوز", StringComparison.OrdinalIgnoreCase))
                 {
                     var cancelMsg = LocalizationManager.Instance["ZipExtractionCancelledLimits"];
                     StatusText = cancelMsg;
                     item.Description = cancelMsg;
-                    completionSound += " · " + cancelMsg;
+                    completionStatus += " · " + cancelMsg;
                     if (SelectedItem == item)
                     {
                         _dialogs?.ShowMessage(cancelMsg);
@@ -342,14 +342,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var cancelMsg = LocalizationManager.Instance["ZipExtractionCancelled"];
                     StatusText = cancelMsg;
                     item.Description = cancelMsg;
-                    completionSound += " · " + cancelMsg;
+                    completionStatus += " · " + cancelMsg;
                 }
                 catch (Exception zipEx)
                 {
                     var failMsg = string.Format(LocalizationManager.Instance["ZipExtractionFailed"], zipEx.Message);
                     StatusText = failMsg;
                     item.Description = failMsg;
-                    completionSound += " · " + failMsg;
+                    completionStatus += " · " + failMsg;
                 }
             }
 
@@ -357,7 +357,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!isTorrent && item.SavePath.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) && TorrentParser.IsTorrentFile(item.SavePath))
             {
                 currentProgressVm.RequestClose();
-                StatusText = completionSound;
+                StatusText = completionStatus;
                 _ = Application.Current?.Dispatcher.BeginInvoke(() => AddAddressInteractiveAsync(item.SavePath, "", "", false));
             }
             else
@@ -368,7 +368,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
 
                 currentProgressVm.RequestClose();
-                StatusText = completionSound;
+                StatusText = completionStatus;
             }
         }
         catch (OperationCanceledException)

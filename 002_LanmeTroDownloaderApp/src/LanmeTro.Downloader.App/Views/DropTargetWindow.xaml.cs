@@ -10,7 +10,7 @@ namespace LanmeTro.Downloader.App.Views;
 
 public partial class DropTargetWindow : Window, INotifyPropertyChanged
 {
-    private bool _isActive;
+    private bool _hasActivity;
     private string _speedText = "Ready";
 
     public event Action<string>? LinkDropped;
@@ -35,11 +35,11 @@ public partial class DropTargetWindow : Window, INotifyPropertyChanged
 
     public bool HasActivity
     {
-        get => _isActive;
+        get => _hasActivity;
         set
         {
-            if (_isActive == value) return;
-            _isActive = value;
+            if (_hasActivity == value) return;
+            _hasActivity = value;
             OnPropertyChanged();
         }
     }
@@ -89,7 +89,7 @@ public partial class DropTargetWindow : Window, INotifyPropertyChanged
 
     private static void UpdateDragEffect(DragEventArgs e)
     {
-        e.Effects = TryGetHttpLink(e.Data, out _)
+        e.Effects = TryGetDroppedLink(e.Data, out _)
             ? DragDropEffects.Copy
             : DragDropEffects.None;
         e.Handled = true;
@@ -97,7 +97,7 @@ public partial class DropTargetWindow : Window, INotifyPropertyChanged
 
     private void Window_Drop(object sender, DragEventArgs e)
     {
-        if (TryGetHttpLink(e.Data, out var link))
+        if (TryGetDroppedLink(e.Data, out var link))
         {
             LinkDropped?.Invoke(link);
             e.Effects = DragDropEffects.Copy;
@@ -116,10 +116,10 @@ public partial class DropTargetWindow : Window, INotifyPropertyChanged
     /// </summary>
     public static bool TryExtractDroppedTarget(System.Windows.IDataObject data, out string link)
     {
-        return TryGetHttpLink(data, out link);
+        return TryGetDroppedLink(data, out link);
     }
 
-    private static bool TryGetHttpLink(System.Windows.IDataObject data, out string link)
+    private static bool TryGetDroppedLink(System.Windows.IDataObject data, out string link)
     {
         link = string.Empty;
 
