@@ -81,7 +81,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             long remaining = drive.Sum(x => Math.Max(0L, x.TotalBytes.GetValueOrDefault() - x.DownloadedBytes));
             if (remaining > 0L)
             {
-                var check = DiskSpaceValidator.CheckDownloadDiskSpace(drive.First().SavePath, remaining, Settings.TemporaryDirectory, true, 32L * 1024 * 1024);
+                var check = DiskSpaceValidator.CheckDownloadDiskSpace(drive.First().SavePath, remaining, Settings.TemporaryDirectory, true, DiskSpaceValidator.DefaultSafetyMarginBytes);
                 if (!check.IsSufficient)
                 {
                     var message = string.Format(

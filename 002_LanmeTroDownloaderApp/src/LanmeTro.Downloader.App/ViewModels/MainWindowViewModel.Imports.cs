@@ -61,14 +61,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
                 if (skipped > 0)
                 {
-                    string text = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                    string text = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], skipped);
                     StatusText = "Restored profile backup (" + count + " transfer(s), " + text + ")";
                 }
                 else
                 {
                     StatusText = "Restored profile backup (" + count + " new transfer(s)).";
                 }
-                _dialogs.ShowMessage(string.Format(LocalizationManager.Instance["BackupRestoreSuccess"], (object)count));
+                _dialogs.ShowMessage(string.Format(LocalizationManager.Instance["BackupRestoreSuccess"], count));
             }
             catch (Exception ex)
             {
@@ -112,7 +112,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     }
                     if (skippedPolicy > 0)
                     {
-                        var skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skippedPolicy);
+                        var skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], skippedPolicy);
                         StatusText = $"Imported {count} Metalink file(s) ({skippedMessage})";
                         _dialogs?.ShowMessage(skippedMessage);
                     }
@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     }
                     if (skipped > 0)
                     {
-                        string skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                        string skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], skipped);
                         StatusText = $"Imported {count} download(s) ({skippedMessage})";
                         _dialogs?.ShowMessage(skippedMessage);
                     }
@@ -191,7 +191,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 return;
             }
             StatusText = "Magnet URI copied to clipboard ✓";
-            bool confirmStart = _dialogs.Confirm(string.Format(LocalizationManager.Instance["MagnetizeStartPrompt"], (object)magnet));
+            bool confirmStart = _dialogs.Confirm(string.Format(LocalizationManager.Instance["MagnetizeStartPrompt"], magnet));
             if (confirmStart)
                 await AddAddressInteractiveAsync(magnet, "", "", false).ConfigureAwait(true);
         }
@@ -223,7 +223,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                             added++;
                     if (skipped > 0)
                     {
-                        var skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], (object)skipped);
+                        var skippedMessage = string.Format(LocalizationManager.Instance["BatchLinksSkippedPolicy"], skipped);
                         StatusText = $"Added {added} grabbed resource(s) ({skippedMessage})";
                         _dialogs.ShowMessage(skippedMessage);
                     }

@@ -52,9 +52,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (item.TotalBytes is > 0)
         {
             var isTorrent = item.IsTorrent || TorrentParser.IsTorrentSource(item.Url);
-            const long safetyBuffer = 32L * 1024 * 1024; // 32 MB safety buffer
             var remainingBytes = Math.Max(0L, item.TotalBytes.Value - item.DownloadedBytes);
-            var diskCheck = DiskSpaceValidator.CheckDownloadDiskSpace(item.SavePath, remainingBytes, Settings.TemporaryDirectory, isTorrent, safetyBuffer);
+            var diskCheck = DiskSpaceValidator.CheckDownloadDiskSpace(item.SavePath, remainingBytes, Settings.TemporaryDirectory, isTorrent, DiskSpaceValidator.DefaultSafetyMarginBytes);
             if (!diskCheck.IsSufficient)
             {
                 var warnMsg = string.Format(

@@ -32,7 +32,7 @@ public sealed partial class PasswordPromptViewModel : ObservableObject
 
     public event Action<bool>? CloseRequested;
 
-    [global::CommunityToolkit.Mvvm.Input.RelayCommand]
+    [RelayCommand]
     private void Submit()
     {
         if (string.IsNullOrWhiteSpace(Password))
@@ -43,7 +43,7 @@ public sealed partial class PasswordPromptViewModel : ObservableObject
         CloseRequested?.Invoke(true);
     }
 
-    [global::CommunityToolkit.Mvvm.Input.RelayCommand]
+    [RelayCommand]
     private void Cancel()
     {
         CloseRequested?.Invoke(false);
