@@ -302,7 +302,7 @@ public sealed partial class SchedulerViewModel : ObservableObject
         {
             return;
         }
-        if (MaxSimultaneous is < 1 or > 32)
+        if (MaxSimultaneous is < DownloadRepository.MinQueueConcurrency or > DownloadRepository.MaxQueueConcurrency)
         {
             StatusMessage = LocalizationManager.Instance["SchedulerConcurrencyRange"];
             return;
