@@ -43,7 +43,7 @@ public sealed partial class PropertiesViewModel : ObservableObject
     private async Task ChangeLocationAsync()
     {
         if (ChangeLocationHandler is null) return;
-        var v = await ChangeLocationHandler();
-        if (!string.IsNullOrWhiteSpace(v)) SavePath = v;
+        var newPath = await ChangeLocationHandler();
+        if (!string.IsNullOrWhiteSpace(newPath)) SavePath = newPath;
     }
 }
