@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             try
             {
-                var clipboardText = MainWindowViewModel.GetSafeClipboardText();
+                var clipboardText = GetSafeClipboardText();
                 string initialUrl = !string.IsNullOrWhiteSpace(clipboardText) && SecurityValidator.IsSafeHttpUri(clipboardText, out var uri) ? uri.AbsoluteUri : "https://start.example";
                 var grabber = _dialogs.ShowSiteGrabber(initialUrl);
                 if (grabber != null && grabber.AcceptedItems.Count != 0)
