@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         }
     }
 
-    public async Task OpenMonitoredUrlFromSingleInstanceAsync(IEnumerable<string> arguments) {
+    public async Task HandleLaunchArgumentsAsync(IEnumerable<string> arguments) {
         try {
             var args = arguments.ToArray();
             if (args.Length == 0) {
@@ -127,8 +127,8 @@ public sealed partial class MainWindowViewModel : ObservableObject {
                 return;
             }
 
-            var isManyProtocolTokens = !args.Any(a => a.StartsWith("/", StringComparison.Ordinal) && a.Length == 2);
-            if (isManyProtocolTokens) {
+            var hasNoSwitches = !args.Any(a => a.StartsWith("/", StringComparison.Ordinal) && a.Length == 2);
+            if (hasNoSwitches) {
                 var protocolText = (args.Length == 1 ? args[0] : string.Join(" ", args)).Trim().Trim('"');
                 if ((protocolText.EndsWith(".metalink", StringComparison.OrdinalIgnoreCase)
                      || protocolText.EndsWith(".meta4", StringComparison.OrdinalIgnoreCase)
@@ -147,7 +147,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
 
             var req = classic.Request;
             _exitAfterCompletion = req.ExitAfterCompletion;
-            if (isManyProtocolTokens && TorrentParser.IsTorrentSource(req.Url!)) {
+            if (hasNoSwitches && TorrentParser.IsTorrentSource(req.Url!)) {
                 await AddAddressInteractiveAsync(req.Url!, string.Empty, string.Empty, false);
                 return;
             }
@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             var start = !req.AddToQueue && !req.StartQueue;
             var item = await CreateQuickDownloadAsync(parsedUri!, req.Filename, req.Path, queueName: "Main queue", startNow: start);
             if (item is not null && req.StartQueue) {
-                await TryStartNextQueue(item.QueueName);
+                await TryStartQueueAsync(item.QueueName);
             }
         } catch (Exception ex) {
             _dialogs?.ShowMessage(ExceptionTranslator.GetUserFriendlyMessage(ex));

@@ -12,7 +12,7 @@ namespace LanmeTro.Downloader.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    public async Task EnqueueAdd(string? address)
+    public async Task AddDroppedLinkAsync(string? address)
     {
         try
         {
@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    private async Task TryStartNextQueue(string queueName, LanmeTro.Downloader.Core.Scheduling.ScheduleRule? rule = null)
+    private async Task TryStartQueueAsync(string queueName, LanmeTro.Downloader.Core.Scheduling.ScheduleRule? rule = null)
     {
         if (_shuttingDown || string.IsNullOrWhiteSpace(queueName) || IsQueueRunning(queueName))
         {
@@ -81,7 +81,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             long remaining = drive.Sum(x => Math.Max(0L, x.TotalBytes.GetValueOrDefault() - x.DownloadedBytes));
             if (remaining > 0L)
             {
-                var check = DiskSpaceValidator.CheckDownloadDiskSpace(drive.First().SavePath, remaining, Settings.TemporaryDirectory, true, 32L * 1024 * 1024);
+                var check = DiskSpaceValidator.CheckDownloadDiskSpace(drive.First().SavePath, remaining, Settings.TemporaryDirectory, true, DiskSpaceValidator.DefaultSafetyMarginBytes);
                 if (!check.IsSufficient)
                 {
                     var message = string.Format(

@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        // 1. Battery Guard
+        // Battery Guard
         if (Settings.PauseOnLowBattery && BatteryPowerMonitor.ShouldPauseForLowBattery(Settings.PauseOnLowBattery, Settings.LowBatteryThresholdPercent, out var batteryStatus))
         {
             if (!_dialogs.Confirm(string.Format(LocalizationManager.Instance["LowBatteryWarningPrompt"], batteryStatus.BatteryPercent, Settings.LowBatteryThresholdPercent)))
@@ -30,7 +30,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         }
 
-        // 2. Metered Network Guard
+        // Metered Network Guard
         var netAssess = NetworkCostMonitor.AssessCurrentNetwork(Settings.TreatCurrentNetworkAsMetered);
         if (Settings.PauseOnMeteredNetwork && netAssess.IsMeteredOrHotspotLikely)
         {
@@ -48,13 +48,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         }
 
-        // 3. Pre-flight Disk Space Guard
+        // Pre-flight Disk Space Guard
         if (item.TotalBytes is > 0)
         {
             var isTorrent = item.IsTorrent || TorrentParser.IsTorrentSource(item.Url);
-            const long safetyBuffer = 32L * 1024 * 1024; // 32 MB safety buffer
             var remainingBytes = Math.Max(0L, item.TotalBytes.Value - item.DownloadedBytes);
-            var diskCheck = DiskSpaceValidator.CheckDownloadDiskSpace(item.SavePath, remainingBytes, Settings.TemporaryDirectory, isTorrent, safetyBuffer);
+            var diskCheck = DiskSpaceValidator.CheckDownloadDiskSpace(item.SavePath, remainingBytes, Settings.TemporaryDirectory, isTorrent, DiskSpaceValidator.DefaultSafetyMarginBytes);
             if (!diskCheck.IsSufficient)
             {
                 var warnMsg = string.Format(
@@ -210,7 +209,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             // Completion sound, muted during prayer quiet windows
-            var completionSound = LocalizationManager.Instance["Completed"];
+            var completionStatus = LocalizationManager.Instance["Completed"];
             var isWithinPrayerQuietWindow = Settings.PrayerQuietModeEnabled && FamilyAndShariaGuardService.IsWithinPrayerQuietWindow(Settings.PrayerQuietWindowsText, DateTimeOffset.Now);
             if (Settings.PlaySoundOnComplete && !isWithinPrayerQuietWindow)
             {
@@ -238,7 +237,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var defReport = await FileIntegrityVerifier.TryScanWithWindowsDefenderAsync(item.SavePath);
                     if (defReport.ScannerAvailable)
                     {
-                        completionSound += defReport.Clean ? " · Defender Clean ✓" : " · ⚠ Defender Threat!";
+                        completionStatus += defReport.Clean ? " · Defender Clean ✓" : " · ⚠ Defender Threat!";
                         if (!defReport.Clean)
                         {
                             _dialogs?.ShowMessage("⚠ تحذير أمني من Windows Defender:\nتم اكتشاف تهديد محتمل في الملف:\n" + item.SavePath + "\n\n" + defReport.Output);
@@ -253,7 +252,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 try
                 {
                     var match = await FileIntegrityVerifier.VerifyHashAsync(item.SavePath, item.ExpectedHash);
-                    completionSound += match ? " · Hash Verified ✓" : " · WARNING: Hash Mismatch!";
+                    completionStatus += match ? " · Hash Verified ✓" : " · WARNING: Hash Mismatch!";
                 }
                 catch { }
             }
@@ -266,7 +265,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         item.SavePath);
                     if (foundSidecar)
                     {
-                        completionSound += matchedSidecar ? " · Auto-SHA256 ✓" : " · ⚠ Auto-SHA256 Mismatch!";
+                        completionStatus += matchedSidecar ? " · Auto-SHA256 ✓" : " · ⚠ Auto-SHA256 Mismatch!";
                     }
                 }
                 catch { }
@@ -277,7 +276,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 try
                 {
                     await FileIntegrityVerifier.WriteSha256SidecarAsync(item.SavePath);
-                    completionSound += " · .sha256 Saved";
+                    completionStatus += " · .sha256 Saved";
                 }
                 catch { }
             }
@@ -324,14 +323,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     await RemoteZipInspector.ExtractZipSafelyAsync(item.SavePath, null, archiveOptions, cancellationToken: default);
 
                     item.Description = LocalizationManager.Instance["ZipExtractionSuccess"];
-                    completionSound += " · " + LocalizationManager.Instance["ZipExtracted"];
+                    completionStatus += " · " + LocalizationManager.Instance["ZipExtracted"];
                 }
                 catch (Exception zipEx) when ((zipEx as DownloaderException)?.ErrorCode == DownloadErrorCode.Guard || zipEx.GetErrorCode() == DownloadErrorCode.Guard || zipEx.Message.Contains("exceeds", StringComparison.OrdinalIgnoreCase) || zipEx.Message.Contains("يتجاوز", StringComparison.OrdinalIgnoreCase))
                 {
                     var cancelMsg = LocalizationManager.Instance["ZipExtractionCancelledLimits"];
                     StatusText = cancelMsg;
                     item.Description = cancelMsg;
-                    completionSound += " · " + cancelMsg;
+                    completionStatus += " · " + cancelMsg;
                     if (SelectedItem == item)
                     {
                         _dialogs?.ShowMessage(cancelMsg);
@@ -342,14 +341,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var cancelMsg = LocalizationManager.Instance["ZipExtractionCancelled"];
                     StatusText = cancelMsg;
                     item.Description = cancelMsg;
-                    completionSound += " · " + cancelMsg;
+                    completionStatus += " · " + cancelMsg;
                 }
                 catch (Exception zipEx)
                 {
                     var failMsg = string.Format(LocalizationManager.Instance["ZipExtractionFailed"], zipEx.Message);
                     StatusText = failMsg;
                     item.Description = failMsg;
-                    completionSound += " · " + failMsg;
+                    completionStatus += " · " + failMsg;
                 }
             }
 
@@ -357,18 +356,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!isTorrent && item.SavePath.EndsWith(".torrent", StringComparison.OrdinalIgnoreCase) && TorrentParser.IsTorrentFile(item.SavePath))
             {
                 currentProgressVm.RequestClose();
-                StatusText = completionSound;
+                StatusText = completionStatus;
                 _ = Application.Current?.Dispatcher.BeginInvoke(() => AddAddressInteractiveAsync(item.SavePath, "", "", false));
             }
             else
             {
                 if (currentProgressVm.ShowCompleteDialog && Settings.ShowDownloadCompleteDialog && !isWithinPrayerQuietWindow)
                 {
-                    _dialogs?.ShowComplete(new DownloadCompleteViewModel(item, OpenDirectoryAsync));
+                    _dialogs?.ShowComplete(new DownloadCompleteViewModel(item, OnCompleteDialogClosedAsync));
                 }
 
                 currentProgressVm.RequestClose();
-                StatusText = completionSound;
+                StatusText = completionStatus;
             }
         }
         catch (OperationCanceledException)
